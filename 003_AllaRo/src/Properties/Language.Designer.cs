@@ -233,6 +233,12 @@ namespace AllaRo.Properties {
             }
         }
         
+        public static string Generate {
+            get {
+                return ResourceManager.GetString("Generate", resourceCulture);
+            }
+        }
+        
         public static string help {
             get {
                 return ResourceManager.GetString("help", resourceCulture);

@@ -563,7 +563,7 @@ namespace AllaRo.plugin
 				minY = Math.Min(minY, point.getLocation()[1] - point.getRadius());
 				minZ = Math.Min(minZ, point.getLocation()[2] - point.getRadius());
 			}
-			return	Vector3d.Distance(new Vector3d(minX, minY, minZ), new Vector3d(maxX, maxY, maxZ)) / 2.0;
+			return	(new Vector3d(minX, minY, minZ) - new Vector3d(maxX, maxY, maxZ)).Length / 2.0;
 		}
 
 		/// <summary>

@@ -376,7 +376,7 @@ namespace AllaRo.ui
                 }
             );
             layout.EndVertical();
-            layout.BeginVertical(xScale: true, yScale: true);
+            layout.BeginVertical(xscale: true, yscale: true);
             layout.BeginScrollable(BorderType.Bezel);
             layout.AddRow(m_grid_clips);
             layout.EndScrollable();
@@ -392,7 +392,7 @@ namespace AllaRo.ui
                 }
             );
             layout.EndVertical();
-            layout.BeginVertical(xScale: true, yScale: true);
+            layout.BeginVertical(xscale: true, yscale: true);
             layout.BeginScrollable(BorderType.Bezel);
             layout.AddRow(m_grid_groups);
             layout.EndScrollable();

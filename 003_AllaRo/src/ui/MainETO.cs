@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Reflection;
 using AllaRo.api;
 using AllaRo.license;
-using AllaRo.pointcloud;
 
 namespace AllaRo.ui
 {
@@ -182,8 +181,8 @@ namespace AllaRo.ui
             colourMode = currentColourMode;
 
             var runPath = Assembly.GetExecutingAssembly().Location;
-            // Strips the file name, leaving the directory with no trailing backslash.
-            runPath = runPath.Substring(0, runPath.LastIndexOf("\\"));
+            // Strips the file name, leaving the directory with no trailing separator.
+            runPath = Path.GetDirectoryName(runPath);
 
             System.Environment.SetEnvironmentVariable("PATH",
                 System.Environment.GetEnvironmentVariable("PATH") + ";" + runPath);

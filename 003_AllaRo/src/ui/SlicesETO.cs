@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using AllaRo.api;
 using AllaRo.plugin;
+using Eto.Forms;
 
 namespace AllaRo.ui
 {
@@ -446,7 +447,7 @@ namespace AllaRo.ui
                     // the normal.
                     if (slice.getCurveSlice())
                     {
-                        long curveID = slice.getCurveID();
+                        Guid curveID = slice.getCurveID();
                         manager.sliceFollowCurve(true);
                     }
                     else
@@ -481,7 +482,7 @@ namespace AllaRo.ui
                 {
                     if (slice.getCurveSlice())
                     {
-                        long curveID = slice.getCurveID();
+                        Guid curveID = slice.getCurveID();
                         manager.sliceFollowCurve(false);
                     }
                     else
