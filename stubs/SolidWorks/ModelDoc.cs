@@ -1,0 +1,348 @@
+// Stand-in for SolidWorks' documents (SolidWorks.Interop.sldworks): views, sketches, features, bodies, selections and custom properties held in lists.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks
+{
+    public class IModelDoc2
+    {
+        public readonly List<ModelView> Views = new List<ModelView>();
+        public readonly List<Sketch> Sketches = new List<Sketch>();
+        public readonly List<Feature> Features = new List<Feature>();
+        public readonly List<object> Selection = new List<object>();
+        public bool AddToDB;
+        public bool DisplayWhenAdded;
+        public bool SaveFlag;
+        public bool EditingSelf = true;
+
+        public ModelDocExtension Extension { get; } = new ModelDocExtension();
+        public SketchManager SketchManager { get; }
+        public FeatureManager FeatureManager { get; } = new FeatureManager();
+        public SelectionMgr ISelectionManager { get; }
+        public object SelectionManager => ISelectionManager;
+
+        public IModelDoc2()
+        {
+            Views.Add(new ModelView(this));
+            SketchManager = new SketchManager(this);
+            ISelectionManager = new SelectionMgr(this);
+        }
+
+        public ModelView IActiveView => Views.Count > 0 ? Views[0] : null;
+        public object ActiveView => IActiveView;
+
+        public object GetFirstModelView() => IActiveView;
+
+        public bool IsEditingSelf() => EditingSelf;
+
+        public void SetSaveFlag()
+        {
+            SaveFlag = true;
+        }
+
+        public void SetAddToDB(bool addToDB)
+        {
+            AddToDB = addToDB;
+        }
+
+        public void SetDisplayWhenAdded(bool display)
+        {
+            DisplayWhenAdded = display;
+        }
+
+        public void GraphicsRedraw2()
+        {
+            int rect = 0;
+            IActiveView?.IGraphicsRedraw(ref rect);
+        }
+
+        public void ViewZoomTo2(double x1, double y1, double z1, double x2, double y2, double z2)
+        {
+            IActiveView.ZoomBox = new[] { x1, y1, z1, x2, y2, z2 };
+        }
+
+        public SketchPoint ICreatePoint2(double x, double y, double z) => SketchManager.CreatePoint(x, y, z);
+
+        public SketchSegment ICreateLine2(double x1, double y1, double z1, double x2, double y2, double z2) => SketchManager.CreateLine(x1, y1, z1, x2, y2, z2);
+
+        /// <summary>A spline through the packed x, y, z points; null without an active sketch.</summary>
+        public SketchSegment CreateSpline(object pointData) => SketchManager.add(new SketchSegment(SketchManager.ActiveSketch, (double[])pointData, false));
+
+        public void ClearSelection2(bool all)
+        {
+            Selection.Clear();
+        }
+
+        /// <summary>Adds a reference plane through the three selected sketch points: origin at the first, X towards the second.</summary>
+        public bool CreatePlaneThru3Points3(bool useSelection)
+        {
+            List<double[]> p = new List<double[]>();
+            foreach (object o in Selection)
+            {
+                if (o is SketchPoint sp)
+                {
+                    p.Add(new MathPoint(new[] { sp.X, sp.Y, sp.Z }).IMultiplyTransform(sp.GetSketch().ModelToSketchTransform.IInverse()).ArrayData);
+                }
+            }
+            if (p.Count != 3)
+            {
+                return false;
+            }
+            double[] x = Vec.sub(p[1], p[0]);
+            double[] z = Vec.cross(x, Vec.sub(p[2], p[0]));
+            if (Vec.len(z) == 0)
+            {
+                return false;
+            }
+            x = Vec.unit(x);
+            z = Vec.unit(z);
+            double[] y = Vec.cross(z, x);
+            MathTransform t = new MathTransform(new[] { x[0], x[1], x[2], y[0], y[1], y[2], z[0], z[1], z[2], p[0][0], p[0][1], p[0][2], 1, 0, 0, 0 });
+            Features.Add(new Feature { Name = "Plane" + (Features.Count + 1), Specific = new RefPlane { Transform = t } });
+            return true;
+        }
+
+        /// <summary>Writes a blank bitmap of the given size: the stand-in draws nothing.</summary>
+        public bool SaveBMP(string fileName, int width, int height)
+        {
+            using (Bitmap b = new Bitmap(width, height))
+            {
+                b.Save(fileName, ImageFormat.Bmp);
+            }
+            return true;
+        }
+    }
+
+    public class ModelDoc2 : IModelDoc2
+    {
+        protected int docType;
+
+        public new int GetType() => docType;
+    }
+
+    public class PartDoc : ModelDoc2
+    {
+        public readonly List<Body2> Bodies = new List<Body2>();
+
+        public event DPartDocEvents_FileSaveNotifyEventHandler FileSaveNotify;
+        public event DPartDocEvents_DragStateChangeNotifyEventHandler DragStateChangeNotify;
+        public event DPartDocEvents_RegenNotifyEventHandler RegenNotify;
+        public event DPartDocEvents_SketchSolveNotifyEventHandler SketchSolveNotify;
+        public event DPartDocEvents_ModifyNotifyEventHandler ModifyNotify;
+        public event DPartDocEvents_DestroyNotifyEventHandler DestroyNotify;
+
+        public PartDoc()
+        {
+            docType = (int)swDocumentTypes_e.swDocPART;
+        }
+
+        public object GetBodies2(int bodyType, bool visibleOnly) => Bodies.ToArray();
+    }
+
+    public class AssemblyDoc : ModelDoc2
+    {
+        public readonly List<Component2> Components = new List<Component2>();
+
+        public event DAssemblyDocEvents_FileSaveNotifyEventHandler FileSaveNotify;
+        public event DAssemblyDocEvents_DragStateChangeNotifyEventHandler DragStateChangeNotify;
+        public event DAssemblyDocEvents_RegenNotifyEventHandler RegenNotify;
+        public event DAssemblyDocEvents_SketchSolveNotifyEventHandler SketchSolveNotify;
+        public event DAssemblyDocEvents_ModifyNotifyEventHandler ModifyNotify;
+        public event DAssemblyDocEvents_DestroyNotifyEventHandler DestroyNotify;
+
+        public AssemblyDoc()
+        {
+            docType = (int)swDocumentTypes_e.swDocASSEMBLY;
+        }
+
+        public object GetComponents(bool topLevelOnly) => Components.ToArray();
+    }
+
+    public class DrawingDoc : ModelDoc2
+    {
+        public event DDrawingDocEvents_FileSaveNotifyEventHandler FileSaveNotify;
+        public event DDrawingDocEvents_DestroyNotifyEventHandler DestroyNotify;
+
+        public DrawingDoc()
+        {
+            docType = (int)swDocumentTypes_e.swDocDRAWING;
+        }
+    }
+
+    public class ModelDocExtension
+    {
+        private MathPoint boxMin;
+        private MathPoint boxMax;
+
+        public Configurations<CustomPropertyManager> CustomPropertyManager { get; } = new Configurations<CustomPropertyManager>();
+
+        public bool GetVisibleBox(out MathPoint min, out MathPoint max)
+        {
+            min = boxMin;
+            max = boxMax;
+            return boxMin != null;
+        }
+
+        public bool SetVisibleBox(MathPoint min, MathPoint max)
+        {
+            boxMin = min;
+            boxMax = max;
+            return true;
+        }
+
+        public void RemoveVisibleBox()
+        {
+            boxMin = boxMax = null;
+        }
+    }
+
+    /// <summary>One object per configuration name ("" is the document's own).</summary>
+    public class Configurations<T> where T : new()
+    {
+        private readonly Dictionary<string, T> items = new Dictionary<string, T>();
+
+        public T this[string configuration]
+        {
+            get
+            {
+                if (!items.TryGetValue(configuration, out T item))
+                {
+                    items[configuration] = item = new T();
+                }
+                return item;
+            }
+        }
+    }
+
+    public class CustomPropertyManager
+    {
+        public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+
+        /// <summary>Option 0 adds only a new name (returns 1 when it exists); any other option replaces the value.</summary>
+        public int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting)
+        {
+            if (overwriteExisting == 0 && Values.ContainsKey(fieldName))
+            {
+                return 1;
+            }
+            Values[fieldName] = fieldValue;
+            return 0;
+        }
+
+        public string Get(string fieldName) => Values.TryGetValue(fieldName, out string v) ? v : "";
+    }
+
+    public class FeatureManager
+    {
+    }
+
+    public class Feature
+    {
+        public string Name;
+        public object Specific;
+
+        public object GetSpecificFeature2() => Specific;
+    }
+
+    public class RefPlane
+    {
+        public MathTransform Transform { get; set; }
+    }
+
+    public class SelectionMgr
+    {
+        private readonly IModelDoc2 doc;
+
+        public SelectionMgr(IModelDoc2 doc)
+        {
+            this.doc = doc;
+        }
+
+        public int GetSelectedObjectCount() => doc.Selection.Count;
+
+        public object GetSelectedObject6(int index, int mark) => index >= 1 && index <= doc.Selection.Count ? doc.Selection[index - 1] : null;
+
+        public object GetSelectedObject5(int index) => GetSelectedObject6(index, -1);
+
+        public int GetSelectedObjectType3(int index, int mark)
+        {
+            object o = GetSelectedObject6(index, mark);
+            swSelectType_e t = o is Feature f && f.Specific is RefPlane ? swSelectType_e.swSelDATUMPLANES
+                : o is SketchPoint ? swSelectType_e.swSelSKETCHPOINTS
+                : o is SketchSegment ? swSelectType_e.swSelSKETCHSEGS
+                : o is IComponent2 ? swSelectType_e.swSelCOMPONENTS
+                : o is Face ? swSelectType_e.swSelFACES
+                : swSelectType_e.swSelNOTHING;
+            return (int)t;
+        }
+    }
+
+    public class IComponent2
+    {
+        public readonly List<Body2> Bodies = new List<Body2>();
+
+        public MathTransform Transform2 { get; set; } = MathTransform.Identity();
+
+        public object GetBodies2(int bodyType) => Bodies.ToArray();
+    }
+
+    public class Component2 : IComponent2
+    {
+    }
+
+    public class Body2
+    {
+        public readonly List<Face> Faces = new List<Face>();
+
+        public Body2(params Face[] faces)
+        {
+            Faces.AddRange(faces);
+        }
+
+        public int GetFaceCount() => Faces.Count;
+
+        public object GetFaces() => Faces.ToArray();
+    }
+
+    /// <summary>A planar convex face given by its corners (x, y, z each), tessellated as a fan from the first corner.</summary>
+    public class Face
+    {
+        public readonly double[] Corners;
+
+        public Face(params double[] corners)
+        {
+            Corners = corners;
+        }
+
+        public int GetTessTriangleCount() => Corners.Length / 3 - 2;
+
+        public object GetTessTriangles(bool noConversion)
+        {
+            int n = GetTessTriangleCount();
+            float[] t = new float[n * 9];
+            for (int i = 0; i < n; i++)
+            {
+                int[] c = { 0, i + 1, i + 2 };
+                for (int k = 0; k < 3; k++)
+                {
+                    for (int d = 0; d < 3; d++)
+                    {
+                        t[i * 9 + k * 3 + d] = (float)Corners[c[k] * 3 + d];
+                    }
+                }
+            }
+            return t;
+        }
+    }
+
+    internal static class Vec
+    {
+        public static double[] sub(double[] a, double[] b) => new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
+        public static double[] cross(double[] a, double[] b) => new[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+        public static double len(double[] a) => Math.Sqrt(a[0] * a[0] + a[1] * a[1] + a[2] * a[2]);
+        public static double[] unit(double[] a) => new[] { a[0] / len(a), a[1] / len(a), a[2] / len(a) };
+    }
+}
