@@ -14,7 +14,7 @@ using System.Windows;
 using AllaRo.api;
 using AllaRo.sdk;
 using AllaRo.plugin;
-using AllaRo.event_handler;
+using Boolean = System.Boolean;
 using AllaRo.ui;
 using AllaRo;
 using OpenTK.Graphics.OpenGL4;
@@ -797,8 +797,8 @@ namespace VelroDex
                              this.pivotPoint[1],
                              this.pivotPoint[2]);
 
-                        double dist = Vector3d.Distance(pivot, outCorner);
-                        dist = Math.Max(dist, Vector3d.Distance(pivot, inCorner));
+                        double dist = (pivot - outCorner).Length;
+                        dist = Math.Max(dist, (pivot - inCorner).Length);
 
                         maxX = Math.Max(maxX, this.pivotPoint[0] + dist);
                         maxY = Math.Max(maxY, this.pivotPoint[1] + dist);

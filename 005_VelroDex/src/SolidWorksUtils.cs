@@ -75,7 +75,7 @@ namespace VelroDex
                 Vector3d minVector = new Vector3d(minPoint.ArrayData[0], minPoint.ArrayData[1], minPoint.ArrayData[2]);
                 Vector3d maxVector = new Vector3d(maxPoint.ArrayData[0], maxPoint.ArrayData[1], maxPoint.ArrayData[2]);
                 // Half the box diagonal: a box from (0,0,0) to (2,4,4) has diagonal 6, giving 3.
-                result = Vector3d.Distance(minVector, maxVector) / 2;
+                result = (minVector - maxVector).Length / 2;
             }
 
             return result;
