@@ -218,7 +218,7 @@ namespace VelroDex
 
                 // The Eto control is turned into a WPF element and wrapped in an ElementHost,
                 // because the task pane takes a Windows Forms window handle.
-                System.Windows.FrameworkElement nativeControl = (System.Windows.FrameworkElement)eto.ToNative(true);
+                System.Windows.FrameworkElement nativeControl = (System.Windows.FrameworkElement)Type.GetType("Eto.Forms.WpfHelpers, Eto.Wpf", true).GetMethod("ToNative", new[] { typeof(Eto.Forms.Control), typeof(bool) }).Invoke(null, new object[] { eto, true });
                 
                 ElementHost eh = new ElementHost
                 {
