@@ -7,6 +7,32 @@ namespace VelroDex
         {
         }
 
+        public override bool AttachEventHandlers()
+        {
+            SolidWorks.Interop.sldworks.AssemblyDoc doc = (SolidWorks.Interop.sldworks.AssemblyDoc)document;
+            doc.FileSaveNotify += Doc_SaveNotify;
+            doc.DragStateChangeNotify += Doc_DragStateChangeNotify;
+            doc.RegenNotify += Doc_RegenNotify;
+            doc.SketchSolveNotify += Doc_SketchSolveNotify;
+            doc.ModifyNotify += Doc_ModifyNotify;
+            doc.DestroyNotify += OnDestroy;
+
+            return base.AttachEventHandlers();
+        }
+
+        public override bool DetachEventHandlers()
+        {
+            SolidWorks.Interop.sldworks.AssemblyDoc doc = (SolidWorks.Interop.sldworks.AssemblyDoc)document;
+            doc.FileSaveNotify -= Doc_SaveNotify;
+            doc.DragStateChangeNotify -= Doc_DragStateChangeNotify;
+            doc.RegenNotify -= Doc_RegenNotify;
+            doc.SketchSolveNotify -= Doc_SketchSolveNotify;
+            doc.ModifyNotify -= Doc_ModifyNotify;
+            doc.DestroyNotify -= OnDestroy;
+
+            return base.DetachEventHandlers();
+        }
+
 
 
 

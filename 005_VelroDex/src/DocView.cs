@@ -700,6 +700,30 @@ namespace VelroDex
             return (0);
         }
 
+        public bool AttachEventHandlers()
+        {
+            mView.BufferSwapNotify += MView_BufferSwapNotify;
+            mView.GraphicsRenderPostNotify += MView_GraphicsRenderPostNotify;
+            mView.DestroyNotify2 += OnDestroy;
+            mView.RepaintNotify += OnRepaint;
+            mouse.MouseLBtnDownNotify += Mouse_MouseLBtnDownNotify;
+            mouse.MouseMoveNotify += DocView_MouseMoveNotify;
+            mouse.MouseLBtnDblClkNotify += Mouse_MouseLBtnDblClkNotify;
+            return true;
+        }
+
+        public bool DetachEventHandlers()
+        {
+            mView.BufferSwapNotify -= MView_BufferSwapNotify;
+            mView.GraphicsRenderPostNotify -= MView_GraphicsRenderPostNotify;
+            mView.DestroyNotify2 -= OnDestroy;
+            mView.RepaintNotify -= OnRepaint;
+            mouse.MouseLBtnDownNotify -= Mouse_MouseLBtnDownNotify;
+            mouse.MouseMoveNotify -= DocView_MouseMoveNotify;
+            mouse.MouseLBtnDblClkNotify -= Mouse_MouseLBtnDblClkNotify;
+            return true;
+        }
+
 
     }
 }

@@ -7,6 +7,24 @@ namespace VelroDex
         {
         }
 
+        public override bool AttachEventHandlers()
+        {
+            SolidWorks.Interop.sldworks.DrawingDoc doc = (SolidWorks.Interop.sldworks.DrawingDoc)document;
+            doc.FileSaveNotify += Doc_SaveNotify;
+            doc.DestroyNotify += OnDestroy;
+
+            return base.AttachEventHandlers();
+        }
+
+        public override bool DetachEventHandlers()
+        {
+            SolidWorks.Interop.sldworks.DrawingDoc doc = (SolidWorks.Interop.sldworks.DrawingDoc)document;
+            doc.FileSaveNotify -= Doc_SaveNotify;
+            doc.DestroyNotify -= OnDestroy;
+
+            return base.DetachEventHandlers();
+        }
+
 
 
         private int Doc_SaveNotify(string FileName)
