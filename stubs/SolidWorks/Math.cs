@@ -11,18 +11,21 @@ namespace SolidWorks.Interop.sldworks
 
     public class MathTransform
     {
-        public double[] ArrayData { get; }
+        private readonly double[] data;
 
         public MathTransform(double[] data)
         {
-            ArrayData = (double[])data.Clone();
+            this.data = (double[])data.Clone();
         }
+
+        /// <summary>A copy, as the interop hands back.</summary>
+        public double[] ArrayData => (double[])data.Clone();
 
         public static MathTransform Identity() => new MathTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 });
 
         public double[] apply(double[] p, bool translate)
         {
-            double[] a = ArrayData;
+            double[] a = data;
             double[] r = new double[3];
             for (int j = 0; j < 3; j++)
             {
@@ -33,7 +36,7 @@ namespace SolidWorks.Interop.sldworks
 
         public MathTransform IInverse()
         {
-            double[] a = ArrayData;
+            double[] a = data;
             double[] t = new double[16];
             for (int i = 0; i < 3; i++)
             {
@@ -55,28 +58,34 @@ namespace SolidWorks.Interop.sldworks
 
     public class MathPoint
     {
-        public double[] ArrayData { get; }
+        private readonly double[] data;
 
         public MathPoint(double[] data)
         {
-            ArrayData = (double[])data.Clone();
+            this.data = (double[])data.Clone();
         }
 
-        public MathPoint IMultiplyTransform(MathTransform t) => new MathPoint(t.apply(ArrayData, true));
+        /// <summary>A copy, as the interop hands back.</summary>
+        public double[] ArrayData => (double[])data.Clone();
+
+        public MathPoint IMultiplyTransform(MathTransform t) => new MathPoint(t.apply(data, true));
 
         public object MultiplyTransform(MathTransform t) => IMultiplyTransform(t);
     }
 
     public class MathVector
     {
-        public double[] ArrayData { get; }
+        private readonly double[] data;
 
         public MathVector(double[] data)
         {
-            ArrayData = (double[])data.Clone();
+            this.data = (double[])data.Clone();
         }
 
-        public MathVector IMultiplyTransform(MathTransform t) => new MathVector(t.apply(ArrayData, false));
+        /// <summary>A copy, as the interop hands back.</summary>
+        public double[] ArrayData => (double[])data.Clone();
+
+        public MathVector IMultiplyTransform(MathTransform t) => new MathVector(t.apply(data, false));
     }
 
     public class Camera
