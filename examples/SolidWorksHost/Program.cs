@@ -31,6 +31,10 @@ namespace SolidWorksHost
             catch (Exception e)
             {
                 Console.WriteLine(name + ": threw " + e.GetType().Name + ": " + e.Message);
+                if (e is System.IO.FileNotFoundException)
+                {
+                    Console.WriteLine("  (its body uses WPF and WindowsFormsIntegration, which Mono lacks; going on)");
+                }
             }
         }
     }
