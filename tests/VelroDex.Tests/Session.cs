@@ -34,11 +34,25 @@ namespace Tests
             Manager = Eto.Forms.Application.Instance.Invoke(() => new SWPluginManager(App));
         }
 
-        /// <summary>The licence check ConnectToSW makes first (refused here), without the sign-in dialog.</summary>
+        /// <summary>The licence check as ConnectToSW makes it, on the Eto thread; it must stay refused.</summary>
         public static void licence()
         {
             DaltarelConstants.setSoftwareType(DaltarelConstants.SOLIDWORKS);
-            LicenseChecker.checkLicense(false);
+            Eto.Forms.Application.Instance.Invoke(() =>
+            {
+                try
+                {
+                    LicenseChecker.checkLicense(true);
+                }
+                catch (TypeLoadException)
+                {
+                    // the sign-in page it opens is a WPF panel here
+                }
+            });
+            if (LicenseChecker.getLicenseLevel())
+            {
+                throw new InvalidOperationException("The licence must stay refused.");
+            }
         }
 
         public string file(string name) => Path.Combine(folder, name);
