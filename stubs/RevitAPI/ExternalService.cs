@@ -1,0 +1,145 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB.ExternalService and .DirectContext3D): servers are kept in lists, buffers hold what is written, nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB.ExternalService
+{
+    public class ExternalServiceId
+    {
+        public ExternalServiceId(Guid guid) { Guid = guid; }
+        public Guid Guid { get; }
+    }
+
+    public static class ExternalServices
+    {
+        public static class BuiltInExternalServices
+        {
+            public static readonly ExternalServiceId DirectContext3DService = new ExternalServiceId(new Guid("{0DB7C1A4-3B7E-4E1A-9A46-6B0F1A1D3D30}"));
+        }
+    }
+
+    public interface IExternalServer
+    {
+        Guid GetServerId();
+        ExternalServiceId GetServiceId();
+        string GetName();
+        string GetVendorId();
+        string GetDescription();
+    }
+
+    public class MultiServerService
+    {
+        private readonly List<IExternalServer> servers = new List<IExternalServer>();
+        private List<Guid> active = new List<Guid>();
+        public void AddServer(IExternalServer server) { lock (servers) servers.Add(server); }
+        public void RemoveServer(Guid serverId) { lock (servers) servers.RemoveAll(s => s.GetServerId() == serverId); }
+        public IList<Guid> GetRegisteredServerIds() { lock (servers) return servers.Select(s => s.GetServerId()).ToList(); }
+        public IList<Guid> GetActiveServerIds() { lock (servers) return new List<Guid>(active); }
+        public void SetActiveServers(IList<Guid> serverIds)
+        {
+            lock (servers)
+            {
+                if (serverIds.Any(id => !servers.Any(s => s.GetServerId() == id))) throw new ArgumentException("A server id is not registered.");
+                active = new List<Guid>(serverIds);
+            }
+        }
+    }
+
+    public static class ExternalServiceRegistry
+    {
+        private static readonly MultiServerService directContext3D = new MultiServerService();
+        public static MultiServerService GetService(ExternalServiceId id) => id == ExternalServices.BuiltInExternalServices.DirectContext3DService ? directContext3D : null;
+    }
+}
+
+namespace Autodesk.Revit.DB.DirectContext3D
+{
+    using Autodesk.Revit.DB.ExternalService;
+
+    public interface IDirectContext3DServer : IExternalServer
+    {
+        string GetApplicationId();
+        string GetSourceId();
+        bool UsesHandles();
+        bool CanExecute(View dBView);
+        Outline GetBoundingBox(View dBView);
+        bool UseInTransparentPass(View dBView);
+        void RenderScene(View dBView, DisplayStyle displayStyle);
+    }
+
+    [Flags]
+    public enum VertexFormatBits { Position = 1, Normal = 2, Color = 4 }
+    public enum PrimitiveType { TriangleList, LineList, PointList }
+
+    public class VertexFormat { public VertexFormat(VertexFormatBits bits) { Bits = bits; } public VertexFormatBits Bits { get; } }
+    public class EffectInstance { public EffectInstance(VertexFormatBits bits) { Bits = bits; } public VertexFormatBits Bits { get; } }
+
+    public class VertexPositionColored
+    {
+        public VertexPositionColored(XYZ position, ColorWithTransparency color) { Position = position; Color = color; }
+        public XYZ Position { get; }
+        public ColorWithTransparency Color { get; }
+    }
+
+    public class IndexTriangle
+    {
+        public IndexTriangle(int index0, int index1, int index2) { Index0 = index0; Index1 = index1; Index2 = index2; }
+        public int Index0 { get; }
+        public int Index1 { get; }
+        public int Index2 { get; }
+    }
+
+    public class VertexStreamPositionColored
+    {
+        internal readonly List<VertexPositionColored> vertices = new List<VertexPositionColored>();
+        public void AddVertices(IList<VertexPositionColored> v) => vertices.AddRange(v);
+    }
+
+    public class IndexStreamTriangle
+    {
+        internal readonly List<IndexTriangle> triangles = new List<IndexTriangle>();
+        public void AddTriangles(IList<IndexTriangle> t) => triangles.AddRange(t);
+    }
+
+    public class VertexBuffer
+    {
+        private readonly VertexStreamPositionColored stream = new VertexStreamPositionColored();
+        public VertexBuffer(int sizeInFloats) { Size = sizeInFloats; }
+        public int Size { get; }
+        public bool IsMapped { get; private set; }
+        public void Map(int mapSizeInFloats) => IsMapped = true;
+        public void Unmap() => IsMapped = false;
+        public VertexStreamPositionColored GetVertexStreamPositionColored() => stream;
+        public IList<VertexPositionColored> Vertices => stream.vertices;
+    }
+
+    public class IndexBuffer
+    {
+        private readonly IndexStreamTriangle stream = new IndexStreamTriangle();
+        public IndexBuffer(int sizeInShorts) { Size = sizeInShorts; }
+        public int Size { get; }
+        public void Map(int mapSizeInShorts) { }
+        public void Unmap() { }
+        public IndexStreamTriangle GetIndexStreamTriangle() => stream;
+    }
+
+    public class Camera
+    {
+        public XYZ EyePosition { get; set; } = new XYZ(0, 0, 10);
+        public XYZ ViewDirection { get; set; } = new XYZ(0, 0, -1);
+        public XYZ UpDirection { get; set; } = new XYZ(0, 1, 0);
+        public double HorizontalExtent { get; set; } = 10;
+        public double VerticalExtent { get; set; } = 10;
+        public double NearDistance { get; set; } = 0.1;
+        public double FarDistance { get; set; } = 100;
+    }
+
+    /// <summary>The camera the host sets before a render pass; flushed buffers are not drawn.</summary>
+    public static class DrawContext
+    {
+        public static Camera Camera { get; set; } = new Camera();
+        public static Camera GetCamera() => Camera;
+        public static void FlushBuffer(VertexBuffer vertexBuffer, int vertexCount, IndexBuffer indexBuffer, int indexCount, VertexFormat vertexFormat, EffectInstance effectInstance, PrimitiveType primitiveType, int start, int primitiveCount) { }
+    }
+}
