@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.PointClouds;
 using AllaRo.api;
 using AllaRo.sdk;
+using View = Autodesk.Revit.DB.View;
 
 namespace SelraLin
 {

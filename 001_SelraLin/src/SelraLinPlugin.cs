@@ -20,10 +20,10 @@ using Eto.Forms;
 using AllaRo.api;
 using AllaRo.license;
 using AllaRo.plugin;
-using AllaRo.sceneGraph.nodes;
 using AllaRo.sdk;
-using AllaRo.settings;
 using AllaRo.ui;
+using View = Autodesk.Revit.DB.View;
+using DockPosition = Autodesk.Revit.UI.DockPosition;
 
 namespace SelraLin
 {
@@ -257,7 +257,7 @@ namespace SelraLin
                 // Wrap the native plugin UI in a dockable page
                 DaltarelUIWrapper dpOld = new DaltarelUIWrapper();
                 dpOld.Background = Brushes.White;
-                dpOld.Content = mainETO.ToNative(true);
+                dpOld.Content = Type.GetType("Eto.Forms.WpfHelpers, Eto.Wpf", true).GetMethod("ToNative", new[] { typeof(Eto.Forms.Control), typeof(bool) }).Invoke(null, new object[] { mainETO, true });
                 // Registration has to happen during startup; the pane is looked up later by dpid.
                 application.RegisterDockablePane(dpid, "Daltarel Point Clouds for Revit", dpOld as IDockablePaneProvider); ;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
+using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using AllaRo.sdk;
 
