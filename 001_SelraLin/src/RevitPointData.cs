@@ -76,6 +76,7 @@ namespace SelraLin
                 }
                 kept[size++] = cp;
             }
+            System.Array.Resize(ref kept, size);
             filteredSize = size;
             points = kept;
         }
