@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.DB.PointClouds;
+using Autodesk.Revit.UI;
+using AllaRo.api;
+using SelraLin;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Revit")]
+    public class RevitTests
+    {
+        private readonly RevitFixture revit;
+
+        public RevitTests(RevitFixture revit)
+        {
+            this.revit = revit;
+        }
+
+        private static List<T> all<T>(UIApplication app) where T : Element
+        {
+            return new FilteredElementCollector(app.ActiveUIDocument.Document).OfClass(typeof(T)).Cast<T>().ToList();
+        }
+
+        private static PointCloudFilter halfSpaceXPositive()
+        {
+            return PointCloudFilterFactory.CreateMultiPlaneFilter(new List<Plane> { Plane.CreateByNormalAndOrigin(XYZ.BasisX, XYZ.Zero) });
+        }
+
+        [Fact]
+        public void LoadLinksTheCloudIntoRevitAndCloseRemovesIt()
+        {
+            UIApplication app = revit.Open();
+            PointCloudObject pco = revit.Manager.loadPointCloud(RevitFixture.Cloud("1 1 1 0 10 20 30", "2 2 2 0 10 20 30"));
+            Assert.Empty(all<PointCloudType>(app));
+
+            revit.Handler.Execute(app);
+            PointCloudType type = Assert.Single(all<PointCloudType>(app));
+            PointCloudInstance instance = Assert.Single(all<PointCloudInstance>(app));
+            Assert.Equal(pco.getLinkID(), type.Name);
+            Assert.Equal(type.Id, instance.GetTypeId());
+            Assert.Equal(GlobalConstants.VPC_ENGINE, type.EngineIdentifier);
+
+            revit.Manager.closePointCloud(pco);
+            Assert.DoesNotContain(pco, revit.Manager.getPointCloudsObjects());
+            revit.Handler.Execute(app);
+            Assert.Empty(all<PointCloudType>(app));
+            Assert.Empty(all<PointCloudInstance>(app));
+        }
+
+        [Fact]
+        public void AnInvalidCloudIsNotLinked()
+        {
+            UIApplication app = revit.Open();
+            PointCloudObject pco = revit.Manager.loadPointCloud(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "missing.pts"));
+            revit.Handler.Execute(app);
+            Assert.False(pco.isValid());
+            Assert.Empty(all<PointCloudType>(app));
+        }
+
+        [Fact]
+        public void LoadDataKeepsThePointsThatPassAndColoursThemByMode()
+        {
+            revit.Open();
+            // intensity 2032 reads as 255, -2048 as 0
+            PointCloudObject pco = revit.Manager.loadPointCloudWithoutRevitRegister(RevitFixture.Cloud("1 0 0 2032 200 100 50", "-1 0 0 -2048 9 9 9", "3 0 0 -2048 0 0 250"));
+            PointCloudFilter filter = halfSpaceXPositive();
+            Func<short, int[]> load = mode =>
+            {
+                RevitPointData data = new RevitPointData();
+                Assert.Null(data.GetCloudPoints());
+                data.LoadData(ref filter, Transform.Identity, 3, pco.getID(), 0, mode, false);
+                Assert.Equal(2, data.GetFilteredSize());
+                Assert.Equal(new float[] { 1, 3 }, data.GetCloudPoints().Select(p => p.X));
+                return data.GetCloudPoints().Select(p => p.Color).ToArray();
+            };
+            Assert.Equal(new[] { Color.White.ToArgb(), Color.Black.ToArgb() }, load(0));
+            Assert.Equal(new[] { Color.FromArgb(200, 100, 50).ToArgb(), Color.FromArgb(0, 0, 250).ToArgb() }, load(1));
+            Assert.Equal(new[] { ColourUtils.HSVtoRGB(255).ToArgb(), ColourUtils.HSVtoRGB(0).ToArgb() }, load(2));
+
+            // The plane shader recolours by distance from its plane: x = 1 lies on it, x = 3 at its full distance.
+            PlaneShader ps = revit.Manager.getPlaneShader();
+            try
+            {
+                ps.Center = new double[] { 1, 0, 0 };
+                ps.Direction = new double[] { 1, 0, 0 };
+                ps.Distance = 2;
+                ps.Blend = 100;
+                ps.Repeat = 0;
+                ps.Hue = 0;
+                revit.Manager.enablePlaneShader(true, false);
+                Assert.Equal(new[] { Color.FromArgb(ps.Color_1.R, ps.Color_1.G, ps.Color_1.B).ToArgb(), Color.FromArgb(ps.Color_3.R, ps.Color_3.G, ps.Color_3.B).ToArgb() }, load(1));
+            }
+            finally
+            {
+                ps.reset();
+            }
+        }
+
+        [Fact]
+        public void SettingsSavedWithTheDocumentAreReadBackWhenItOpens()
+        {
+            UIApplication app = revit.Open();
+            Document doc = app.ActiveUIDocument.Document;
+            string file = RevitFixture.Cloud("1 2 3 0 1 1 1");
+            PointCloudObject pco = revit.Manager.loadPointCloud(file);
+            revit.Handler.Execute(app);
+            pco.setColourMode(2);
+            pco.setEnabled(false);
+            PlaneShader ps = revit.Manager.getPlaneShader();
+            ps.Center = new double[] { 1.5, -2, 3 };
+            ps.Direction = new double[] { 0, 0.6, 0.8 };
+            ps.Distance = 4.25;
+            ps.Offset = 0.5;
+            ps.Blend = 30;
+            ps.Repeat = 2;
+            ps.Hue = 1;
+            ps.Color_2 = Color.FromArgb(10, 20, 30, 40);
+            revit.Manager.enablePlaneShader(true, false);
+            Viewpoint viewpoint = revit.Manager.addViewpoint();
+            Clip clip = revit.Manager.addClip(true, true, false);
+            clip.setName("box");
+            clip.getClipBox()[14] = 7.5;
+            ClipGroup group = revit.Manager.addClipGroup();
+            group.setName("group");
+            group.getClips().Add(clip);
+
+            revit.Raise("ControlledApplication_DocumentSaving", null, new DocumentSavingEventArgs(doc));
+            // the lengths are stored in feet
+            DataStorage ds = (DataStorage)new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).First();
+            Entity stored = ds.GetEntity(RevitSettingsSchema.GetSchema());
+            Assert.Equal(4.25 / 0.3048, stored.Get<double>(RevitSettingsSchema.GetSchema().GetField("ShaderDistance"), UnitTypeId.Feet), 9);
+
+            revit.Manager.getViewpoints().Clear();
+            revit.Manager.getClips().Clear();
+            revit.Manager.getClipGroups().Clear();
+            revit.Manager.getPointCloudsObjects().Clear();
+            ps.reset();
+            revit.Raise("DocumentOpened", null, new DocumentOpenedEventArgs(doc));
+
+            try
+            {
+                Assert.True(ps.isEnabled("0"));
+                Assert.Equal(new[] { 1.5, -2, 3, 0, 0.6, 0.8 }, ps.Center.Concat(ps.Direction).Select(v => Math.Round(v, 9)));
+                Assert.Equal(new[] { 4.25, 0.5, 30 }, new[] { ps.Distance, ps.Offset, ps.Blend }.Select(v => Math.Round(v, 9)));
+                Assert.Equal(new[] { 2, 1 }, new[] { ps.Repeat, ps.Hue });
+                Assert.Equal(Color.FromArgb(10, 20, 30, 40).ToArgb(), ps.Color_2.ToArgb());
+                AllaRo.api.View view = Assert.Single(Assert.Single(revit.Manager.getViewpoints()).getViews());
+                Assert.Equal(viewpoint.getViews()[0].ID, view.ID);
+                Assert.Equal(viewpoint.getViews()[0].Eye, view.Eye);
+                Assert.Equal(new[] { "box" }, revit.Manager.getClips().Select(c => c.getName()));
+                Assert.Equal(7.5, revit.Manager.getClips()[0].getClipBox()[14]);
+                ClipGroup readGroup = Assert.Single(revit.Manager.getClipGroups());
+                Assert.Equal("group", readGroup.getName());
+                Assert.Equal(7.5, Assert.Single(readGroup.getClips()).getClipBox()[14]);
+                PointCloudObject read = Assert.Single(revit.Manager.getPointCloudsObjects());
+                Assert.Equal(new object[] { file, pco.getLinkID(), false, 2 }, new object[] { read.getFileLocation(), read.getLinkID(), read.isEnabled(), read.getColourMode() });
+                // reloaded for the element the document already holds, not linked again
+                revit.Handler.Execute(app);
+                Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(PointCloudType)));
+            }
+            finally
+            {
+                ps.reset();
+            }
+        }
+    }
+}
