@@ -214,11 +214,28 @@ namespace SelraLin
             return clip;
         }
 
+        /// <summary>
+        /// Selects by each clip's box, handed to the engine as its six faces, each an outward
+        /// normal and a point, as activateClipBox takes planes.
+        /// </summary>
         public override void processClips(List<Clip> clips)
         {
             foreach (Clip clip in clips)
             {
-                XStreamEngine.selectPointsByVolume(clip.getClipBox(), clip.getClipBox().Length, !clip.getSelect(), clip.getInvert());
+                double[] box = clip.getClipBox();
+                double[] planes = new double[36];
+                for (int k = 0; k < 6; k++)
+                {
+                    int axis = k % 3;
+                    double side = k < 3 ? 1 : -1;
+                    for (int j = 0; j < 3; j++)
+                    {
+                        double normal = side * box[6 + axis * 3 + j];
+                        planes[k * 6 + j] = normal;
+                        planes[k * 6 + 3 + j] = box[j] + normal * box[3 + axis];
+                    }
+                }
+                XStreamEngine.selectPointsByVolume(planes, 6, !clip.getSelect(), clip.getInvert());
             }
             this.forcePointsReload();
             this.redraw(true);

@@ -66,7 +66,6 @@ namespace Autodesk.Revit.DB
             MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
             MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, p.X), Math.Max(MaximumPoint.Y, p.Y), Math.Max(MaximumPoint.Z, p.Z));
         }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
     }
 
     public class BoundingBoxXYZ
@@ -172,7 +171,7 @@ namespace Autodesk.Revit.DB
             IsModifiable = false;
         }
         public string Title { get; }
-        public bool IsValidObject { get; internal set; } = true;
+        public bool IsValidObject => true;
         public bool IsModifiable { get; internal set; }
         public ProjectInformation ProjectInformation { get; }
         public View ActiveView { get; internal set; }
@@ -203,7 +202,6 @@ namespace Autodesk.Revit.DB
         {
             if (!IsModifiable) throw new InvalidOperationException("Modifying the document outside a transaction.");
         }
-        public void Close() { IsValidObject = false; }
     }
 
     public class Transaction : IDisposable
@@ -212,11 +210,10 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { doc = document; }
         public TransactionStatus Start() { doc.IsModifiable = true; return TransactionStatus.Started; }
         public TransactionStatus Commit() { doc.IsModifiable = false; return TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { doc.IsModifiable = false; return TransactionStatus.RolledBack; }
         public void Dispose() { doc.IsModifiable = false; }
     }
 
-    public enum TransactionStatus { Started, Committed, RolledBack }
+    public enum TransactionStatus { Started, Committed }
 
     public class FilteredElementCollector : IEnumerable<Element>
     {

@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             }
         }
         public Field GetField(string name) => fields.TryGetValue(name, out Field f) ? f : null;
-        public IList<Field> ListFields() => new List<Field>(fields.Values);
     }
 
     public class FieldBuilder

@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB.ExternalService
         private List<Guid> active = new List<Guid>();
         public void AddServer(IExternalServer server) { lock (servers) servers.Add(server); }
         public void RemoveServer(Guid serverId) { lock (servers) servers.RemoveAll(s => s.GetServerId() == serverId); }
-        public IList<Guid> GetRegisteredServerIds() { lock (servers) return servers.Select(s => s.GetServerId()).ToList(); }
         public IList<Guid> GetActiveServerIds() { lock (servers) return new List<Guid>(active); }
         public void SetActiveServers(IList<Guid> serverIds)
         {
@@ -107,11 +106,9 @@ namespace Autodesk.Revit.DB.DirectContext3D
         private readonly VertexStreamPositionColored stream = new VertexStreamPositionColored();
         public VertexBuffer(int sizeInFloats) { Size = sizeInFloats; }
         public int Size { get; }
-        public bool IsMapped { get; private set; }
-        public void Map(int mapSizeInFloats) => IsMapped = true;
-        public void Unmap() => IsMapped = false;
+        public void Map(int mapSizeInFloats) { }
+        public void Unmap() { }
         public VertexStreamPositionColored GetVertexStreamPositionColored() => stream;
-        public IList<VertexPositionColored> Vertices => stream.vertices;
     }
 
     public class IndexBuffer

@@ -145,7 +145,6 @@ namespace Autodesk.Revit.UI
         public string Title { get; internal set; }
         public bool IsShown() => shown;
         public void Show() => shown = true;
-        public void Hide() => shown = false;
         private bool shown;
     }
 
@@ -242,8 +241,7 @@ namespace Autodesk.Revit.UI
             }
         }
         public IList<UIView> GetOpenUIViews() => new List<UIView>(openViews);
-        public int RefreshCount { get; private set; }
-        public void RefreshActiveView() => RefreshCount++;
+        public void RefreshActiveView() { }
     }
 
     public enum TaskDialogResult { Close, Ok }
