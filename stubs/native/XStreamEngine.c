@@ -62,16 +62,17 @@ static void world(const Cloud *c, const double *p, double *w)
 	for (int k = 0; k < 3; k++) w[k] = c->m[k] * s[0] + c->m[4 + k] * s[1] + c->m[8 + k] * s[2] + c->m[12 + k];
 }
 
-/* Inside when on the inner side (dot(normal, p - point) <= 0) of all six planes. */
-static int inClip(const double *w)
+/* Inside when on the inner side (dot(normal, p - point) <= 0) of all the planes. */
+static int inPlanes(const double *planes, int size, const double *w)
 {
-	if (!clipActive) return 1;
-	for (int k = 0; k < 6; k++) {
-		const double *q = clipPlanes + k * 6;
+	for (int k = 0; k < size; k++) {
+		const double *q = planes + k * 6;
 		if (q[0] * (w[0] - q[3]) + q[1] * (w[1] - q[4]) + q[2] * (w[2] - q[5]) > 0) return 0;
 	}
 	return 1;
 }
+
+static int inClip(const double *w) { return !clipActive || inPlanes(clipPlanes, 6, w); }
 
 static int drawn(const Cloud *c, const Point *p, double *w)
 {
@@ -369,6 +370,18 @@ void selectPointsByScreen(const double *view, const double *proj, const int *vie
 			if (inside != !!invert) p->sel = !unselect;
 		}
 	clipActive = 0;
+}
+
+/* The volume is given as planes in activateClipBox's layout (normal xyz, point xyz, outward normals). */
+void selectPointsByVolume(const double *parameters, int size, int unselect, int invert)
+{
+	double w[3];
+	for (int i = 0; i < MAXCLOUDS; i++)
+		for (long j = 0; clouds[i].used && clouds[i].enabled && j < clouds[i].n; j++) {
+			Point *p = &clouds[i].pts[j];
+			world(&clouds[i], p->p, w);
+			if (!p->del && inPlanes(parameters, size, w) != !!invert) p->sel = !unselect;
+		}
 }
 
 /* --- picking and drawing --- */
