@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using AllaRo.api;
+using AllaRo.sdk;
+using Xunit;
+
+namespace Tests
+{
+    public class SDKUtilsTests
+    {
+        [Fact]
+        public void WideStringsRoundTripThroughNativeMemory()
+        {
+            byte[] bytes = SDKUtils.StringToBytes("Zü");
+            Assert.Equal(new byte[] { 0x5A, 0, 0, 0, 0xFC, 0, 0, 0, 0, 0, 0, 0 }, bytes); // UTF-32 on Unix, terminated
+
+            IntPtr native = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, native, bytes.Length);
+            Assert.Equal("Zü", SDKUtils.GetStringFromPtr(native));
+            Marshal.FreeHGlobal(native);
+            Assert.Equal("", SDKUtils.GetStringFromPtr(IntPtr.Zero));
+        }
+
+        [Fact]
+        public void PointToPlaneDistanceIsSignedAlongUnitNormalWithScaledOrigin()
+        {
+            var slice = new Slice(Guid.NewGuid(), "Top", new double[] { 10, 0, 0 }, new double[] { 2, 0, 0 }, 1);
+            Assert.Equal(2, SDKUtils.pointToPlaneDistance(slice, 3, 5, 5, 10), 12);
+            Assert.Equal(-1, SDKUtils.pointToPlaneDistance(slice, 0, 0, 0, 10), 12);
+        }
+
+        [Fact]
+        public void FileCountsAsLockedWhileOpenedElsewhereOrMissing()
+        {
+            var file = new FileInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Assert.True(SDKUtils.IsFileLocked(file));
+            File.WriteAllText(file.FullName, "X,Y,Z\n");
+            Assert.False(SDKUtils.IsFileLocked(file));
+            using (file.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.True(SDKUtils.IsFileLocked(file));
+            }
+            file.Delete();
+        }
+    }
+}
