@@ -23,6 +23,22 @@ namespace Tests
         }
 
         [Fact]
+        public void PlaneGivesInPlaneAxesForAnyNormal()
+        {
+            foreach (var n in new[] { new SimpleVector(0, 0, 2), new SimpleVector(0, 3, 0), new SimpleVector(1, 1, 1) })
+            {
+                var origin = new SimpleVector(1, 2, 3);
+                var plane = new SimplePlane(origin, n);
+                SimpleVector a = plane.pointAt(15, 0), b = plane.pointAt(0, 15);
+                Assert.Equal(0, plane.distanceFromPlane(a), 9);
+                Assert.Equal(0, plane.distanceFromPlane(b), 9);
+                Assert.Equal(15, a.distanceTo(origin), 9);
+                Assert.Equal(15 * Math.Sqrt(2), a.distanceTo(b), 9);
+                Assert.Equal(4, plane.distanceFromPlane(origin.add(n.multiply(4))), 9);
+            }
+        }
+
+        [Fact]
         public void PointToPlaneDistanceIsSignedAlongUnitNormalWithScaledOrigin()
         {
             var slice = new Slice(Guid.NewGuid(), "Top", new double[] { 10, 0, 0 }, new double[] { 2, 0, 0 }, 1);
