@@ -39,6 +39,32 @@ namespace Tests
         }
 
         [Fact]
+        public void ClipBoxAroundSliceSelectsOnlyPointsWithinHalfWidth()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.WriteAllText(path, "5\n0 0 4.8\n1 1 4.95\n2 2 5.05\n3 3 5.2\n1000000 -1000000 5\n");
+            var cloud = new PointCloudObject(path, PointCloudObject.FILE_TYPE);
+            try
+            {
+                var slice = new Slice(Guid.NewGuid(), "Top", new double[] { 0, 0, 5 }, new double[] { 0, 0, 2 }, 0.2);
+                XStreamEngine.clearSelectedPoints();
+                SDKUtils.activateClipBox(slice, 0, true);
+                XStreamEngine.selectAllPoints();
+
+                Assert.Equal(3, XStreamEngine.getSelectedPointsCount());
+                double[] positions = new double[9];
+                XStreamEngine.getSelectedPoints(positions, new byte[15], null, 0, 3);
+                Assert.Equal(new double[] { 1, 2, 1000000 }, new[] { positions[0], positions[3], positions[6] });
+            }
+            finally
+            {
+                XStreamEngine.clearSelectedPoints();
+                cloud.close();
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void PointToPlaneDistanceIsSignedAlongUnitNormalWithScaledOrigin()
         {
             var slice = new Slice(Guid.NewGuid(), "Top", new double[] { 10, 0, 0 }, new double[] { 2, 0, 0 }, 1);
