@@ -31,7 +31,8 @@ namespace Tests
         {
             new EtoFixture();
             DaltarelConstants.setSoftwareType(DaltarelConstants.REVIT);
-            Manager = new RevitPluginManager();
+            // The manager makes a Gtk file dialog: Gtk widgets are made on its own thread only.
+            Manager = Eto.Forms.Application.Instance.Invoke(() => new RevitPluginManager());
             setStatic("handler", Handler);
             setStatic("rvp", Manager);
             try
