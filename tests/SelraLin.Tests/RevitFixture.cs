@@ -35,14 +35,17 @@ namespace Tests
             Manager = Eto.Forms.Application.Instance.Invoke(() => new RevitPluginManager());
             setStatic("handler", Handler);
             setStatic("rvp", Manager);
-            try
+            Eto.Forms.Application.Instance.Invoke(() =>
             {
-                LicenseChecker.checkLicense(true);
-            }
-            catch (TypeLoadException)
-            {
-                // the sign-in page it opens is a WPF panel here
-            }
+                try
+                {
+                    LicenseChecker.checkLicense(true);
+                }
+                catch (TypeLoadException)
+                {
+                    // the sign-in page it opens is a WPF panel here
+                }
+            });
             if (LicenseChecker.getLicenseLevel())
             {
                 throw new InvalidOperationException("The licence must stay refused.");
