@@ -143,7 +143,7 @@ namespace ZalnoRex
                     }
                     else
                     {
-                        int curveId = slice.getCurveID();
+                        Guid curveId = slice.getCurveID();
                         manager.sliceFollowCurve(positive);
                     }
 
