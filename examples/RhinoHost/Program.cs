@@ -1,0 +1,92 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Display;
+using ZalnoRex;
+
+namespace RhinoHost
+{
+    /// <summary>
+    /// Does Rhino's part for the plug-in and no more: Eto on Gtk, a document with a view, the plug-in loaded, one
+    /// command run, the application closed. Each step prints what it did or what it threw, and the next one runs.
+    /// </summary>
+    public static class Program
+    {
+        private static void step(string name, Func<string> action)
+        {
+            try
+            {
+                Console.WriteLine(name + ": " + action());
+            }
+            catch (Exception e)
+            {
+                Exception inner = e.InnerException ?? e;
+                Console.WriteLine(name + ": threw " + inner.GetType().Name + ": " + inner.Message.Split('\n')[0]);
+            }
+        }
+
+        public static int Main(string[] args)
+        {
+            string commandName = args.Length > 0 ? args[0] : "XSTREAM";
+
+            step("Eto", () =>
+            {
+                var ready = new ManualResetEventSlim();
+                var ui = new Thread(() =>
+                {
+                    var app = new Eto.Forms.Application(Eto.Platforms.Gtk);
+                    app.Initialized += (s, e) => ready.Set();
+                    app.Run();
+                });
+                ui.IsBackground = true;
+                ui.Start();
+                return ready.Wait(TimeSpan.FromSeconds(60)) ? "Gtk application running" : "Gtk did not start";
+            });
+
+            RhinoDoc doc = RhinoDoc.Create(null);
+            RhinoDoc.ActiveDoc = doc;
+            step("Document", () =>
+            {
+                RhinoView view = doc.Views.Add("Top", DefinedViewportProjection.Top, new Rectangle(0, 0, 800, 600), false);
+                return "opened with view " + view.ActiveViewport.Name + " (" + view.ActiveViewportID + ")";
+            });
+
+            ZalnoRexPlugIn plugIn = null;
+            Command[] commands = new Command[0];
+            step("Plug-in constructor", () =>
+            {
+                plugIn = new ZalnoRexPlugIn();
+                commands = typeof(ZalnoRexPlugIn).Assembly.GetTypes()
+                    .Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract)
+                    .Select(t => (Command)Activator.CreateInstance(t)).ToArray();
+                return "ZalnoRexPlugIn made, load time " + plugIn.LoadTime + ", commands " + string.Join(" ", commands.Select(c => c.EnglishName));
+            });
+            step("Plug-in OnLoad", () =>
+            {
+                string message = "";
+                return plugIn.Load(ref message) + " " + message;
+            });
+            step("Application initialized", () =>
+            {
+                RhinoApp.RaiseInitialized();
+                return "raised";
+            });
+
+            step("Command " + commandName, () =>
+            {
+                Command command = commands.FirstOrDefault(c => c.EnglishName == commandName);
+                return command == null ? "no such command" : command.Run(doc, RunMode.Interactive).ToString();
+            });
+
+            step("Application closing", () =>
+            {
+                RhinoApp.RaiseClosing();
+                return "raised";
+            });
+            return 0;
+        }
+    }
+}
