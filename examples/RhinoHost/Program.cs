@@ -23,10 +23,13 @@ namespace RhinoHost
             }
             catch (Exception e)
             {
-                Exception inner = e.InnerException ?? e;
-                Console.WriteLine(name + ": threw " + inner.GetType().Name + ": " + inner.Message.Split('\n')[0]);
+                Exception inner = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                string where = (inner.StackTrace ?? "").Split('\n')[0].Trim();
+                Console.WriteLine(name + ": threw " + inner.GetType().Name + ": " + inner.Message.Split('\n')[0] + " " + where);
             }
         }
+
+        private static Thread ui;
 
         public static int Main(string[] args)
         {
@@ -35,7 +38,7 @@ namespace RhinoHost
             step("Eto", () =>
             {
                 var ready = new ManualResetEventSlim();
-                var ui = new Thread(() =>
+                ui = new Thread(() =>
                 {
                     var app = new Eto.Forms.Application(Eto.Platforms.Gtk);
                     app.Initialized += (s, e) => ready.Set();
@@ -78,13 +81,14 @@ namespace RhinoHost
             step("Command " + commandName, () =>
             {
                 Command command = commands.FirstOrDefault(c => c.EnglishName == commandName);
-                return command == null ? "no such command" : command.Run(doc, RunMode.Interactive).ToString();
+                return command == null ? "no such command" : command.Run(doc, RunMode.Interactive) + ", panels registered: " + string.Join(" ", Rhino.UI.Panels.GetCaptions());
             });
 
             step("Application closing", () =>
             {
                 RhinoApp.RaiseClosing();
-                return "raised";
+                Eto.Forms.Application.Instance.AsyncInvoke(() => Eto.Forms.Application.Instance.Quit());
+                return "raised" + (ui.Join(TimeSpan.FromSeconds(30)) ? ", Gtk application quit" : "");
             });
             return 0;
         }
