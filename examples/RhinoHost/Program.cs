@@ -15,18 +15,33 @@ namespace RhinoHost
     /// </summary>
     public static class Program
     {
+        /// <summary>Runs one step on the UI thread once there is one, as Rhino runs plug-ins on its own.</summary>
         private static void step(string name, Func<string> action)
         {
-            try
+            string line = null;
+            Action run = () =>
             {
-                Console.WriteLine(name + ": " + action());
-            }
-            catch (Exception e)
+                try
+                {
+                    line = action();
+                }
+                catch (Exception e)
+                {
+                    Exception inner = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                    string where = (inner.StackTrace ?? "").Split('\n')[0].Trim();
+                    line = "threw " + inner.GetType().Name + ": " + inner.Message.Split('\n')[0] + " " + where;
+                }
+            };
+            // Eto is not looked at before it runs: it keeps the platform it finds on a thread's first look.
+            if (ui != null && ui.IsAlive)
             {
-                Exception inner = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                string where = (inner.StackTrace ?? "").Split('\n')[0].Trim();
-                Console.WriteLine(name + ": threw " + inner.GetType().Name + ": " + inner.Message.Split('\n')[0] + " " + where);
+                Eto.Forms.Application.Instance.Invoke(run);
             }
+            else
+            {
+                run();
+            }
+            Console.WriteLine(name + ": " + line);
         }
 
         private static Thread ui;
@@ -87,9 +102,11 @@ namespace RhinoHost
             step("Application closing", () =>
             {
                 RhinoApp.RaiseClosing();
-                Eto.Forms.Application.Instance.AsyncInvoke(() => Eto.Forms.Application.Instance.Quit());
-                return "raised" + (ui.Join(TimeSpan.FromSeconds(30)) ? ", Gtk application quit" : "");
+                return "raised";
             });
+
+            Eto.Forms.Application.Instance.AsyncInvoke(() => Eto.Forms.Application.Instance.Quit());
+            Console.WriteLine(ui.Join(TimeSpan.FromSeconds(30)) ? "Gtk application quit" : "Gtk application still running");
             return 0;
         }
     }
