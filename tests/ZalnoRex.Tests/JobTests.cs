@@ -5,6 +5,11 @@ using System.Linq;
 using System.Threading;
 using AllaRo.api;
 using AllaRo.sdk;
+using Rhino;
+using Rhino.ApplicationSettings;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.UI;
@@ -98,6 +103,236 @@ namespace Tests
             PointCloud cloud = RhinoHost.Doc.Objects.Select(o => o.Geometry).OfType<PointCloud>().Single();
             Assert.Equal(new Point3d(-20, 15, 0), cloud.GetPoints()[2]);
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), cloud.GetColors()[0].ToArgb());
+        }
+   
+        private static void near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
+            Assert.True(expected.DistanceTo(actual) <= tolerance, "expected " + expected + ", got " + actual);
+
+        private static Slice topSlice(RhinoPluginManager manager, double[] origin, double[] normal)
+        {
+            Slice slice = manager.addSlice(false);
+            slice.setOrigin(origin);
+            slice.setNormal(normal);
+            manager.setSelectedSlice(slice);
+            return slice;
+        }
+
+        [Fact]
+        public void CopyPointsReportPlanesAndVector()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.loadPointCloud(RhinoHost.cloud(new[] { 0.0, 0, 2 }, new[] { 10.0, 0, 2 }, new[] { 10.0, 10, 2 }, new[] { 0.0, 10, 2 }, new[] { 5.0, 5, 9 }));
+            Slice slice = topSlice(manager, new double[] { 0, 0, 2 }, new double[] { 0, 0, -1 });
+            slice.setWidth(1);
+            string csv = Path.GetTempFileName();
+            manager.generateReport(csv);
+            string[] rows = File.ReadAllLines(csv);
+            Assert.Equal(5, rows.Length);
+            Assert.Equal("10,10,2,0,0,0,128,0,0", rows[3]);
+
+            XStreamEngine.clearSelectedPoints();
+            manager.activateSliceForClipping();
+            XStreamEngine.selectAllPoints();
+            Assert.True(manager.planeThroughPoints());
+            string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".vpc");
+            manager.copyPoints(copy);
+            Assert.Equal(4, manager.loadPointCloud(copy).getPointCount());
+            manager.planeFromSlice();
+            Plane through = RhinoHost.Doc.NamedConstructionPlanes[0].Plane, fromSlice = RhinoHost.Doc.NamedConstructionPlanes[1].Plane;
+            near(new Point3d(0, 0, 2), through.Origin);
+            Assert.Equal(1, Math.Abs(through.Normal.Z), 9);
+            near(new Point3d(0, 0, 2), fromSlice.Origin);
+            near(new Point3d(0, 0, -1), new Point3d(fromSlice.Normal.X, fromSlice.Normal.Y, fromSlice.Normal.Z));
+
+            manager.sliceFromPlane();
+            Slice fromPlane = manager.getSlices().Last();
+            Assert.Equal("Top", fromPlane.getName());
+            Assert.Equal(new double[] { 0, 0, 1 }, fromPlane.getNormal());
+            Assert.False(slice.isEnabled());
+
+            // The vector outline: the convex hull of what the Top view drew, laid on its construction plane.
+            DisplayConduit.DrawFrame(RhinoHost.Top);
+            manager.generateVector(false);
+            var curve = (PolylineCurve)RhinoHost.Doc.Objects.Single(o => o.Geometry is Curve).Geometry;
+            Assert.True(curve.IsClosed);
+            Assert.Equal(5, curve.PointCount);
+            foreach (var corner in new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0) })
+            {
+                Assert.Contains(Enumerable.Range(0, 4).Select(curve.Point), p => p.DistanceTo(corner) < 0.1);
+            }
+        }
+
+        [Fact]
+        public void MoveAlignFlipFocusAndFollowCurve()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            PointCloudObject cloud = manager.loadPointCloud(RhinoHost.cloud(three));
+            var clouds = new System.Collections.Generic.List<PointCloudObject> { cloud };
+            RhinoDoc doc = RhinoHost.Doc;
+            double[] before = (double[])cloud.getLocation().Clone();
+            doc.Objects.Select(doc.Objects.AddPoint(4, 2, 0));
+            manager.movePointClouds(clouds);
+            Assert.Equal(new[] { before[0] - 4, before[1] - 2, before[2] }, cloud.getLocation());
+
+            doc.Objects.UnselectAll();
+            doc.Objects.Select(doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0, 0, 1) })));
+            doc.Objects.Select(doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0) })));
+            double[] moved = (double[])cloud.getModelMatrix().Clone();
+            manager.alignPointClouds(clouds);
+            Assert.NotEqual(moved, cloud.getModelMatrix());
+
+            cloud.setModelMatrix(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+            manager.flipPointCloud(2, 90, clouds);
+            XStreamEngine.selectAllPoints();
+            double[] xyz = new double[9];
+            XStreamEngine.getSelectedPoints(xyz, new byte[15], new byte[168], 0, 3);
+            near(new Point3d(0, 10, 0), new Point3d(xyz[3], xyz[4], xyz[5]));
+
+            // Focus: every view looks at the cloud's box centre from twice its diagonal.
+            manager.focusPointCloud(cloud);
+            RhinoViewport top = RhinoHost.Top.ActiveViewport;
+            near(new Point3d(-5, 7.5, 0), top.CameraTarget);
+            Assert.Equal(2 * Math.Sqrt(30 * 30 + 15 * 15), top.CameraLocation.DistanceTo(top.CameraTarget), 9);
+
+            // A curve slice in the Top view: aligning turns the camera to look along the slice normal.
+            Slice slice = topSlice(manager, new double[] { 0, 0, 5 }, new double[] { 1, 0, 0 });
+            slice.setCurveSlice(true);
+            manager.alignToSlice(slice);
+            near(new Point3d(1, 0, 0), top.CameraDirection);
+
+            Guid curveId = doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0) }));
+            GetObject.Picks.Enqueue(new ObjRef(doc.Objects.Find(curveId), new Point3d(5, 0, 0)));
+            manager.alignViewToCurve();
+            Assert.Equal(curveId, slice.getCurveID());
+            Assert.Equal(new double[] { 5, 0, 0 }, slice.getOrigin());
+            slice.setStep(1);
+            slice.setOrigin(new double[] { 9.5, 0, 0 });
+            manager.sliceFollowCurve(false);
+            Assert.Equal(new double[] { 10.5, 0, 0 }, slice.getOrigin());
+            Assert.Equal(new double[] { 0, 1, 0 }, slice.getNormal());
+        }
+
+        [Fact]
+        public void ClashWithMeshInDocument()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.loadPointCloud(RhinoHost.cloud(three));
+            manager.setClashMode(true);
+            var mesh = new Mesh();
+            mesh.Vertices.Add(-1, -1, 0);
+            mesh.Vertices.Add(1, -1, 0);
+            mesh.Vertices.Add(1, 1, 0);
+            mesh.Vertices.Add(-1, 1, 0);
+            mesh.Faces.AddFace(0, 1, 2, 3);
+            RhinoDoc doc = RhinoHost.Doc;
+            RhinoDoc.RaiseAddRhinoObject(doc.Objects.Find(doc.Objects.AddMesh(mesh)));
+            Assert.Equal(1, manager.getClashCount());
+            manager.copyClashPoints();
+            var point = (Rhino.Geometry.Point)doc.Objects.Single(o => o.Geometry is Rhino.Geometry.Point).Geometry;
+            near(Point3d.Origin, point.Location);
+        }
+
+        [Fact]
+        public void PlaneShaderPerViewAndViewpoints()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            PlaneShader shader = manager.getPlaneShader();
+            manager.enablePlaneShader(true, false);
+            Assert.True(shader.isEnabled(RhinoHost.Top.ActiveViewportID.ToString()));
+            Assert.False(shader.isEnabled(RhinoHost.Perspective.ActiveViewportID.ToString()));
+            manager.enablePlaneShader(true, true);
+            Assert.True(shader.isEnabled(RhinoHost.Perspective.ActiveViewportID.ToString()));
+            RhinoHost.Top.ActiveViewport.SetConstructionPlane(new Plane(new Point3d(1, 2, 3), Vector3d.ZAxis));
+            manager.configurePlaneShader();
+            Assert.Equal(new double[] { 0, 0, -1 }, shader.Direction);
+            Assert.Equal(new double[] { 1, 2, 3 }, shader.Center);
+
+            RhinoViewport top = RhinoHost.Top.ActiveViewport;
+            Viewpoint viewpoint = manager.addViewpoint();
+            top.SetCameraLocations(new Point3d(5, 5, 0), new Point3d(5, 5, 40));
+            manager.processViewpoint(viewpoint);
+            near(Point3d.Origin, top.CameraTarget);
+            near(new Point3d(0, 0, 100), top.CameraLocation);
+            manager.removeViewpoint(viewpoint);
+            Assert.Empty(manager.getViewpoints());
+        }
+
+        [Fact]
+        public void SettingsCopyPasteAndDocumentRoundTrip()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            string path = RhinoHost.cloud(three);
+            manager.loadPointCloud(path).setPointSize(4);
+            topSlice(manager, new double[] { 1, 2, 3 }, new double[] { 0, 0, -1 });
+            Clip clip = manager.addClip(true, true, false);
+            clip.setViewID(RhinoHost.Top.ActiveViewportID);
+            clip.setScreenPoints(new System.Collections.Generic.List<System.Drawing.Point> { new System.Drawing.Point(1, 2), new System.Drawing.Point(3, 4) });
+            ClipGroup group = manager.addClipGroup();
+            group.getClips().Add(manager.addClip(true, false, true));
+            manager.removeClip(group.getClips()[0]);
+            manager.addViewpoint().Name = "north";
+            manager.getPlaneShader().Hue = 1;
+            manager.enablePlaneShader(true, false);
+
+            Action restored = () =>
+            {
+                Assert.Equal(4, manager.getPointCloudsObjects().Single(c => c.getFileLocation() == path).getPointSize());
+                Assert.Equal(new double[] { 1, 2, 3 }, manager.getSlices().Single().getOrigin());
+                Assert.Equal(new[] { new System.Drawing.Point(1, 2), new System.Drawing.Point(3, 4) }, manager.getClips().Single().getScreenPoints());
+                Assert.True(manager.getClipGroups().Single().getClips().Single().getInvert());
+                Assert.Contains(manager.getViewpoints(), v => v.Name == "north");
+                Assert.Equal(1, manager.getPlaneShader().Hue);
+                Assert.Single(manager.getPlaneShader().getEnableList(), e => e.Value);
+            };
+
+            // Saved with history, then read back on a normal open, which resets first.
+            string file = Path.GetTempFileName();
+            var writing = new BinaryArchiveFile(file, BinaryArchiveMode.Write);
+            writing.Open();
+            Assert.True(RhinoHost.PlugIn.Write(RhinoHost.Doc, writing.Writer, new FileWriteOptions { IncludeHistory = true }));
+            writing.Close();
+            // copySettings writes to the user's application data folder: pointed at a temporary one here.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetTempPath());
+            manager.copySettings();
+            var reading = new BinaryArchiveFile(file, BinaryArchiveMode.Read);
+            reading.Open();
+            RhinoHost.PlugIn.Read(RhinoHost.Doc, reading.Reader, new FileReadOptions());
+            reading.Close();
+            restored();
+
+            manager.reset();
+            manager.pasteSettings();
+            restored();
+        }
+
+        [Fact]
+        public void ConduitHandsEngineCameraAndSliceAndMouseSnaps()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.loadPointCloud(RhinoHost.cloud(new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 0.2 }, new[] { -20.0, 15, 3 }));
+            BoundingBox box = DisplayConduit.ZoomExtents(RhinoHost.Top.ActiveViewport);
+            double half = Math.Sqrt(30 * 30 + 15 * 15 + 3 * 3) / 2;
+            near(new Point3d(-5 - half, 7.5 - half, 1.5 - half), box.Min);
+
+            // The Top view's slice keeps the two points within half a unit of z = 0.
+            Slice slice = topSlice(manager, new double[] { 0, 0, 0 }, new double[] { 0, 0, -1 });
+            slice.setWidth(1);
+            DisplayConduit.DrawFrame(RhinoHost.Top);
+            Assert.Equal(2, XStreamEngine.getWindowPointCount(XStreamEngine.addWindow(RhinoHost.Top.ActiveViewportID)));
+            // The render camera handed over is the Top view's: the origin is drawn at its centre pixel.
+            XStreamEngine.vectoriseDisplay(false);
+            int[] hull = new int[2 * XStreamEngine.getVectorLineSize(0)];
+            XStreamEngine.getVectorLine(0, hull);
+            Assert.Contains(Enumerable.Range(0, hull.Length / 2), i => hull[i * 2] == 400 && hull[i * 2 + 1] == 300);
+
+            // Snapping: the mouse over (10,0,0)'s pixel puts the snap point on it at the next frame.
+            slice.setEnabled(false);
+            manager.setSnap(true);
+            ModelAidSettings.OsnapModes = OsnapModes.Point;
+            MouseCallback.RaiseMouseMove(new MouseCallbackEventArgs(RhinoHost.Top, new System.Drawing.Point(516, 300), MouseButton.None));
+            DisplayConduit.DrawFrame(RhinoHost.Top);
+            var snap = (Rhino.Geometry.Point)RhinoHost.Doc.Objects.Single(o => o.Geometry is Rhino.Geometry.Point).Geometry;
+            near(new Point3d(10, 0, 0.2), snap.Location);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using Rhino;
+using AllaRo.sdk;
 using Rhino.Display;
 using ZalnoRex;
 
@@ -39,9 +40,15 @@ namespace Tests
                 });
                 Xunit.Assert.NotNull(refused);
             }
-            // A new document resets the plug-in, as Rhino's new-document event does.
+            // A new document resets the plug-in, as Rhino's new-document event does; what a reset keeps is set back here.
             RhinoDoc.RaiseNewDocument(Doc);
-            return RhinoPluginManager.getInstance();
+            RhinoPluginManager manager = RhinoPluginManager.getInstance();
+            manager.setPointCloudsVisible(true);
+            manager.setSnap(false);
+            manager.setClashMode(false);
+            manager.setSelectedSlice(null);
+            XStreamEngine.clearSelectedPoints();
+            return manager;
         }
 
         /// <summary>A cloud file in the engine's text layout: count, then "x y z intensity r g b" a point.</summary>
