@@ -166,7 +166,6 @@ namespace Rhino.Geometry
         public int C { get; set; }
         public int D { get; set; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
     }
 
     public class Mesh : GeometryBase
@@ -179,7 +178,6 @@ namespace Rhino.Geometry
     public class MeshVertexList
     {
         private readonly List<Point3d> vertices = new List<Point3d>();
-        public int Count => vertices.Count;
 
         public int Add(double x, double y, double z)
         {
@@ -194,8 +192,6 @@ namespace Rhino.Geometry
     {
         private readonly List<MeshFace> faces = new List<MeshFace>();
         public int Count => faces.Count;
-        public int QuadCount => faces.Count(f => f.IsQuad);
-        public MeshFace this[int index] => faces[index];
 
         public int AddFace(int a, int b, int c) => AddFace(a, b, c, c);
 

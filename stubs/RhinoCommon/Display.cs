@@ -34,17 +34,12 @@ namespace Rhino.Display
 
         public static event EventHandler<ViewEventArgs> SetActive;
 
-        // Host's part: raise the view activation event.
-        public static void RaiseSetActive(RhinoView view) => SetActive?.Invoke(null, new ViewEventArgs(view));
-
         public RhinoDoc Document { get; }
         public RhinoViewport ActiveViewport { get; }
-        public RhinoViewport MainViewport => ActiveViewport;
         public Guid ActiveViewportID => ActiveViewport.Id;
         public DisplayPipeline DisplayPipeline { get; }
-        public int RedrawCount { get; private set; }
 
-        public void Redraw() => RedrawCount++;
+        public void Redraw() { }
 
         public Bitmap CaptureToBitmap(bool grid, bool worldAxes, bool cplaneAxes) =>
             new Bitmap(ActiveViewport.Size.Width, ActiveViewport.Size.Height);
@@ -90,7 +85,7 @@ namespace Rhino.Display
         public Size Size { get; set; }
         public Rectangle Bounds => new Rectangle(0, 0, Size.Width, Size.Height);
         public int ChangeCounter { get; private set; }
-        public bool IsParallelProjection { get; private set; }
+        public bool IsParallelProjection { get; }
         public bool IsPerspectiveProjection => !IsParallelProjection;
         public double Camera35mmLensLength { get; set; } = 50;
         public Point3d CameraLocation => location;
@@ -122,21 +117,6 @@ namespace Rhino.Display
 
         public Vector3d CameraY => Vector3d.CrossProduct(CameraX, CameraDirection);
         public Vector3d CameraUp => CameraY;
-
-        public bool ChangeToParallelProjection(bool symmetricFrustum)
-        {
-            IsParallelProjection = true;
-            ChangeCounter++;
-            return true;
-        }
-
-        public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength)
-        {
-            IsParallelProjection = false;
-            Camera35mmLensLength = lensLength;
-            ChangeCounter++;
-            return true;
-        }
 
         public bool SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)
         {

@@ -96,7 +96,6 @@ namespace Rhino
 
         // Host's part: raise the document events.
         public static void RaiseNewDocument(RhinoDoc doc) => NewDocument?.Invoke(null, new DocumentEventArgs(doc));
-        public static void RaiseCloseDocument(RhinoDoc doc) => CloseDocument?.Invoke(null, new DocumentEventArgs(doc));
         public static void RaiseAddRhinoObject(RhinoObject obj) => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(obj));
     }
 
@@ -152,7 +151,6 @@ namespace Rhino.DocObjects
         public ObjRef(RhinoObject rhinoObject, Point3d selectionPoint) { obj = rhinoObject; this.selectionPoint = selectionPoint; }
 
         public Guid ObjectId => obj.Id;
-        public RhinoObject Object() => obj;
         public GeometryBase Geometry() => obj.Geometry;
         public Rhino.Geometry.Point Point() => obj.Geometry as Rhino.Geometry.Point;
         public Curve Curve() => obj.Geometry as Curve;
@@ -161,7 +159,6 @@ namespace Rhino.DocObjects
 
     public class ConstructionPlane
     {
-        public ConstructionPlane() { }
         public ConstructionPlane(string name, Plane plane) { Name = name; Plane = plane; }
         public string Name { get; set; } = "";
         public Plane Plane { get; set; }

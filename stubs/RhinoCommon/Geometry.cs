@@ -39,8 +39,6 @@ namespace Rhino.Geometry
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator -(Point3d a, Vector3d b) => new Point3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator *(Point3d a, double d) => new Point3d(a.X * d, a.Y * d, a.Z * d);
-        public static implicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
@@ -55,7 +53,6 @@ namespace Rhino.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
 
         /// <summary>Scales to length 1; a zero vector is left as it is and false returned.</summary>
         public bool Unitize()
@@ -120,10 +117,8 @@ namespace Rhino.Geometry
         public double OriginX => Origin.X;
         public double OriginY => Origin.Y;
         public double OriginZ => Origin.Z;
-        public bool IsValid => ZAxis.Length > 0;
 
         public Point3d ClosestPoint(Point3d p) => p - ZAxis * ((p - Origin) * ZAxis);
-        public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
     }
 
     public struct Transform
@@ -227,8 +222,6 @@ namespace Rhino.Geometry
             Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
             Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
         }
-
-        public bool Contains(Point3d p) => IsValid && p.X >= Min.X && p.Y >= Min.Y && p.Z >= Min.Z && p.X <= Max.X && p.Y <= Max.Y && p.Z <= Max.Z;
     }
 
     public struct Line
@@ -245,7 +238,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Vector3d Direction => To - From;
-        public double Length => Direction.Length;
 
         public Point3d PointAt(double t) => From + Direction * t;
 

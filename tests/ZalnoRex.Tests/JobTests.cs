@@ -142,7 +142,7 @@ namespace Tests
             near(new Point3d(0, 0, 2), through.Origin);
             Assert.Equal(1, Math.Abs(through.Normal.Z), 9);
             near(new Point3d(0, 0, 2), fromSlice.Origin);
-            near(new Point3d(0, 0, -1), new Point3d(fromSlice.Normal.X, fromSlice.Normal.Y, fromSlice.Normal.Z));
+            near(new Point3d(0, 0, -1), Point3d.Origin + fromSlice.Normal);
 
             manager.sliceFromPlane();
             Slice fromPlane = manager.getSlices().Last();
@@ -198,7 +198,7 @@ namespace Tests
             Slice slice = topSlice(manager, new double[] { 0, 0, 5 }, new double[] { 1, 0, 0 });
             slice.setCurveSlice(true);
             manager.alignToSlice(slice);
-            near(new Point3d(1, 0, 0), top.CameraDirection);
+            near(new Point3d(1, 0, 0), Point3d.Origin + top.CameraDirection);
 
             Guid curveId = doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0) }));
             GetObject.Picks.Enqueue(new ObjRef(doc.Objects.Find(curveId), new Point3d(5, 0, 0)));
