@@ -177,14 +177,19 @@ namespace Tests
             doc.Objects.UnselectAll();
             doc.Objects.Select(doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0, 0, 1) })));
             doc.Objects.Select(doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0) })));
-            double[] moved = (double[])cloud.getModelMatrix().Clone();
+            // The first curve gives the up reference (Z), the second the direction (X): the cloud's Y (forward) turns to
+            // -Y and its X (up) stays, a half turn about X.
+            double[] identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            cloud.setModelMatrix((double[])identity.Clone());
             manager.alignPointClouds(clouds);
-            Assert.NotEqual(moved, cloud.getModelMatrix());
-
-            cloud.setModelMatrix(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-            manager.flipPointCloud(2, 90, clouds);
             XStreamEngine.selectAllPoints();
             double[] xyz = new double[9];
+            XStreamEngine.getSelectedPoints(xyz, new byte[15], new byte[168], 0, 3);
+            near(new Point3d(10, 0, 0), new Point3d(xyz[3], xyz[4], xyz[5]), 1e-4);
+            near(new Point3d(-20, -15, 0), new Point3d(xyz[6], xyz[7], xyz[8]), 1e-4);
+
+            cloud.setModelMatrix((double[])identity.Clone());
+            manager.flipPointCloud(2, 90, clouds);
             XStreamEngine.getSelectedPoints(xyz, new byte[15], new byte[168], 0, 3);
             near(new Point3d(0, 10, 0), new Point3d(xyz[3], xyz[4], xyz[5]));
 
