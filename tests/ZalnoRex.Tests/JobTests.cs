@@ -103,6 +103,11 @@ namespace Tests
             PointCloud cloud = RhinoHost.Doc.Objects.Select(o => o.Geometry).OfType<PointCloud>().Single();
             Assert.Equal(new Point3d(-20, 15, 0), cloud.GetPoints()[2]);
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), cloud.GetColors()[0].ToArgb());
+            // With an enabled cloud in colour mode 0 every point goes in grey, from its intensity.
+            manager.getPointCloudsObjects()[0].setColourMode(0);
+            manager.exportPointCloud(null);
+            cloud = RhinoHost.Doc.Objects.Select(o => o.Geometry).OfType<PointCloud>().Last();
+            Assert.Equal(Color.FromArgb(128, 128, 128).ToArgb(), cloud.GetColors()[0].ToArgb());
         }
    
         private static void near(Point3d expected, Point3d actual, double tolerance = 1e-9) =>
@@ -282,15 +287,18 @@ namespace Tests
             Action restored = () =>
             {
                 Assert.Equal(4, manager.getPointCloudsObjects().Single(c => c.getFileLocation() == path).getPointSize());
+                // Slices go back to the view of the same name, stored viewpoints to the open views in order.
                 Assert.Equal(new double[] { 1, 2, 3 }, manager.getSlices().Single().getOrigin());
+                Assert.Equal(RhinoHost.Top.ActiveViewportID, manager.getSlices().Single().getViewID());
+                Assert.All(manager.getViewpoints().Single(v => v.Name == "north").getViews(),
+                    v => Assert.Contains(RhinoHost.Doc.Views, rv => rv.ActiveViewportID.ToString() == v.ID));
                 Assert.Equal(new[] { new System.Drawing.Point(1, 2), new System.Drawing.Point(3, 4) }, manager.getClips().Single().getScreenPoints());
                 Assert.True(manager.getClipGroups().Single().getClips().Single().getInvert());
-                Assert.Contains(manager.getViewpoints(), v => v.Name == "north");
                 Assert.Equal(1, manager.getPlaneShader().Hue);
                 Assert.Single(manager.getPlaneShader().getEnableList(), e => e.Value);
             };
 
-            // Saved with history, then read back on a normal open, which resets first.
+            // Saved with history, then read back into a newly opened document.
             string file = Path.GetTempFileName();
             var writing = new BinaryArchiveFile(file, BinaryArchiveMode.Write);
             writing.Open();
@@ -299,6 +307,7 @@ namespace Tests
             // copySettings writes to the user's application data folder: pointed at a temporary one here.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetTempPath());
             manager.copySettings();
+            RhinoHost.open();
             var reading = new BinaryArchiveFile(file, BinaryArchiveMode.Read);
             reading.Open();
             RhinoHost.PlugIn.Read(RhinoHost.Doc, reading.Reader, new FileReadOptions());
@@ -308,6 +317,24 @@ namespace Tests
             manager.reset();
             manager.pasteSettings();
             restored();
+        }
+
+        [Fact]
+        public void DocumentSavedWithoutHistoryOrImportedKeepsSettings()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.addViewpoint();
+            string file = Path.GetTempFileName();
+            var writing = new BinaryArchiveFile(file, BinaryArchiveMode.Write);
+            writing.Open();
+            RhinoHost.PlugIn.Write(RhinoHost.Doc, writing.Writer, new FileWriteOptions());
+            writing.Close();
+            Assert.Equal(0, new FileInfo(file).Length);
+            var reading = new BinaryArchiveFile(file, BinaryArchiveMode.Read);
+            reading.Open();
+            RhinoHost.PlugIn.Read(RhinoHost.Doc, reading.Reader, new FileReadOptions { ImportMode = true });
+            reading.Close();
+            Assert.Single(manager.getViewpoints());
         }
 
         [Fact]
