@@ -42,6 +42,11 @@ namespace Tests
             script.OpenPointCloud(path, 3, 100, 1);
             Assert.Equal(new object[] { path }, (object[])script.ListPointClouds());
 
+            // Slices are made only in parallel views.
+            RhinoHost.Doc.Views.ActiveView = RhinoHost.Perspective;
+            script.AddSlice(0, 0, 255, 0.5, 2, false, true, false);
+            Assert.Empty(manager.getSlices());
+            RhinoHost.Doc.Views.ActiveView = RhinoHost.Top;
             script.AddSlice(0, 0, 255, 0.5, 2, false, true, false);
             Slice slice = manager.getSelectedSlice();
             Assert.Equal(RhinoHost.Top.ActiveViewportID, slice.getViewID());
@@ -67,6 +72,7 @@ namespace Tests
             click(450, 350, MouseButton.Left);
             click(350, 350, MouseButton.Right);
             waitFor(() => XStreamEngine.getSelectedPointsCount() > 0);
+            Assert.Equal(new System.Drawing.Point(350, 250), manager.getClips().Single().getScreenPoints()[4]);
             Assert.Equal(new object[] { 0.0, 0.0, 0.0 }, (object[])script.GetSelectedPoints());
             script.SelectAllPoints();
             Assert.Equal(9, ((object[])script.GetSelectedPoints()).Length);
