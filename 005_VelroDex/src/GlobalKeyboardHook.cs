@@ -7,7 +7,7 @@ namespace VelroDex
 {
     /// <summary>
     /// Low-level keyboard hook for the whole session: raises KeyUp for the hooked keys only.
-    /// One hook is kept however often hook() is called. The hook exists on Windows only.
+    /// One hook is kept however often hook() is called.
     /// </summary>
     public class GlobalKeyboardHook
     {
@@ -37,7 +37,7 @@ namespace VelroDex
 
         public void hook()
         {
-            if (hhook != IntPtr.Zero || Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (hhook != IntPtr.Zero)
             {
                 return;
             }
