@@ -39,6 +39,28 @@ namespace Tests
                 }
             }
         }
+
+        /// <summary>
+        /// The licence check as the hosts' starts make it, on the Eto thread; it must stay refused.
+        /// </summary>
+        public static void checkLicenceRefused()
+        {
+            Eto.Forms.Application.Instance.Invoke(() =>
+            {
+                try
+                {
+                    AllaRo.license.LicenseChecker.checkLicense(true);
+                }
+                catch (TypeLoadException)
+                {
+                    // the sign-in page it opens is a WPF panel here
+                }
+            });
+            if (AllaRo.license.LicenseChecker.getLicenseLevel())
+            {
+                throw new InvalidOperationException("The licence must stay refused.");
+            }
+        }
     }
 
     [CollectionDefinition("Eto")]

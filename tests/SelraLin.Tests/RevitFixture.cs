@@ -6,7 +6,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using AllaRo.license;
 using AllaRo.plugin;
 using AllaRo.sdk;
 using SelraLin;
@@ -35,21 +34,7 @@ namespace Tests
             Manager = Eto.Forms.Application.Instance.Invoke(() => new RevitPluginManager());
             setStatic("handler", Handler);
             setStatic("rvp", Manager);
-            Eto.Forms.Application.Instance.Invoke(() =>
-            {
-                try
-                {
-                    LicenseChecker.checkLicense(true);
-                }
-                catch (TypeLoadException)
-                {
-                    // the sign-in page it opens is a WPF panel here
-                }
-            });
-            if (LicenseChecker.getLicenseLevel())
-            {
-                throw new InvalidOperationException("The licence must stay refused.");
-            }
+            EtoFixture.checkLicenceRefused();
             XStreamEngine.initEngine("7500E2DC-66D1-4B77-823D-07649D368466");
             engine = new VPCPointCloudEngine();
             PointCloudEngineRegistry.RegisterPointCloudEngine(GlobalConstants.VPC_ENGINE, engine, false);

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using AllaRo.api;
-using AllaRo.license;
 using AllaRo.plugin;
 using AllaRo.sdk;
 using SolidWorks.Interop.sldworks;
@@ -38,21 +37,7 @@ namespace Tests
         public static void licence()
         {
             DaltarelConstants.setSoftwareType(DaltarelConstants.SOLIDWORKS);
-            Eto.Forms.Application.Instance.Invoke(() =>
-            {
-                try
-                {
-                    LicenseChecker.checkLicense(true);
-                }
-                catch (TypeLoadException)
-                {
-                    // the sign-in page it opens is a WPF panel here
-                }
-            });
-            if (LicenseChecker.getLicenseLevel())
-            {
-                throw new InvalidOperationException("The licence must stay refused.");
-            }
+            EtoFixture.checkLicenceRefused();
         }
 
         public string file(string name) => Path.Combine(folder, name);
