@@ -25,7 +25,6 @@ namespace Rhino.Geometry
         private readonly List<Point3d> points = new List<Point3d>();
         private readonly List<Color> colors = new List<Color>();
         public override ObjectType ObjectType => ObjectType.PointSet;
-        public int Count => points.Count;
 
         public void Add(Point3d point, Color color)
         {
@@ -48,7 +47,7 @@ namespace Rhino.Geometry
         public Point3d PointAtStart => points[0];
         public Point3d PointAtEnd => points[points.Count - 1];
         public bool IsClosed => points.Count > 2 && PointAtStart.DistanceTo(PointAtEnd) < 1e-9;
-        public int SpanCount => points.Count - 1;
+        private int SpanCount => points.Count - 1;
 
         private Line span(double t, out double f)
         {
@@ -57,9 +56,9 @@ namespace Rhino.Geometry
             return new Line(points[i], points[i + 1]);
         }
 
-        public Point3d PointAt(double t) => span(t, out double f).PointAt(f);
+        private Point3d PointAt(double t) => span(t, out double f).PointAt(f);
 
-        public Vector3d TangentAt(double t)
+        private Vector3d TangentAt(double t)
         {
             Vector3d d = span(t, out double f).Direction;
             d.Unitize();
@@ -152,20 +151,20 @@ namespace Rhino.Geometry
     public class ClippingPlaneSurface : PlaneSurface
     {
         public ClippingPlaneSurface(Plane plane) : base(plane) { }
-        public List<Guid> ViewportIds { get; } = new List<Guid>();
+        internal List<Guid> ViewportIds { get; } = new List<Guid>();
         public override ObjectType ObjectType => ObjectType.ClipPlane;
     }
 
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+    public enum MeshType { Any = 4 }
 
     public struct MeshFace
     {
-        public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
-        public int A { get; set; }
-        public int B { get; set; }
-        public int C { get; set; }
-        public int D { get; set; }
-        public bool IsQuad => C != D;
+        internal MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+        public int A { get; }
+        public int B { get; }
+        public int C { get; }
+        internal int D { get; }
+        internal bool IsQuad => C != D;
     }
 
     public class Mesh : GeometryBase
@@ -192,8 +191,6 @@ namespace Rhino.Geometry
     {
         private readonly List<MeshFace> faces = new List<MeshFace>();
         public int Count => faces.Count;
-
-        public int AddFace(int a, int b, int c) => AddFace(a, b, c, c);
 
         public int AddFace(int a, int b, int c, int d)
         {

@@ -8,11 +8,11 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum DefinedViewportProjection { None = 0, Top = 1, Bottom = 2, Left = 3, Right = 4, Front = 5, Back = 6, Perspective = 7 }
+    public enum DefinedViewportProjection { Top = 1, Perspective = 7 }
 
     public enum ViewportType { StandardModelingViewport = 0, PageViewMainViewport = 1, DetailViewport = 2 }
 
-    public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2 }
+    public enum PointStyle { ActivePoint = 2 }
 
     /// <summary>Named by an alias in the plug-in; not used further.</summary>
     public class ViewportInfo { }
@@ -54,27 +54,19 @@ namespace Rhino.Display
     {
         private Point3d location, target;
         private Vector3d up;
-        private Plane cplane;
+        private Plane cplane = new Plane(Point3d.Origin, Vector3d.ZAxis);
 
         public RhinoViewport(RhinoView parent, string name, DefinedViewportProjection projection, Size size)
         {
             ParentView = parent;
             Name = name;
             Size = size;
-            Vector3d dir = new Vector3d(-1, 1, -1), upDir = Vector3d.ZAxis;
-            cplane = Plane.WorldXY;
-            switch (projection)
-            {
-                case DefinedViewportProjection.Top: dir = -Vector3d.ZAxis; upDir = Vector3d.YAxis; break;
-                case DefinedViewportProjection.Bottom: dir = Vector3d.ZAxis; upDir = Vector3d.YAxis; break;
-                case DefinedViewportProjection.Front: dir = Vector3d.YAxis; cplane = new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis); break;
-                case DefinedViewportProjection.Back: dir = -Vector3d.YAxis; cplane = new Plane(Point3d.Origin, -Vector3d.XAxis, Vector3d.ZAxis); break;
-                case DefinedViewportProjection.Right: dir = -Vector3d.XAxis; cplane = new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis); break;
-                case DefinedViewportProjection.Left: dir = Vector3d.XAxis; cplane = new Plane(Point3d.Origin, -Vector3d.YAxis, Vector3d.ZAxis); break;
-            }
-            IsParallelProjection = projection != DefinedViewportProjection.Perspective;
+            // Top looks straight down with Y up the screen; Perspective looks down at the origin from the south-east.
+            bool top = projection == DefinedViewportProjection.Top;
+            Vector3d dir = top ? new Vector3d(0, 0, -1) : new Vector3d(-1, 1, -1);
+            IsParallelProjection = top;
             dir.Unitize();
-            up = upDir;
+            up = top ? Vector3d.YAxis : Vector3d.ZAxis;
             SetCameraLocations(Point3d.Origin, Point3d.Origin - dir * 100);
         }
 
@@ -290,7 +282,7 @@ namespace Rhino.Display
         public CalculateBoundingBoxEventArgs(RhinoViewport viewport) { Viewport = viewport; }
 
         public RhinoViewport Viewport { get; }
-        public BoundingBox BoundingBox => box;
+        internal BoundingBox BoundingBox => box;
 
         public void IncludeBoundingBox(BoundingBox box) => this.box.Union(box);
     }

@@ -11,24 +11,11 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9, Miles = 10 }
+    public enum UnitSystem { Millimeters = 2, Meters = 4 }
 
     public static class RhinoMath
     {
-        private static double meters(UnitSystem u)
-        {
-            switch (u)
-            {
-                case UnitSystem.Microns: return 1e-6;
-                case UnitSystem.Millimeters: return 0.001;
-                case UnitSystem.Centimeters: return 0.01;
-                case UnitSystem.Kilometers: return 1000;
-                case UnitSystem.Inches: return 0.0254;
-                case UnitSystem.Feet: return 0.3048;
-                case UnitSystem.Miles: return 1609.344;
-                default: return 1;
-            }
-        }
+        private static double meters(UnitSystem u) => u == UnitSystem.Millimeters ? 0.001 : 1;
 
         /// <summary>The factor that turns a length in one unit into the other, e.g. metres to millimetres gives 1000.</summary>
         public static double UnitScale(UnitSystem from, UnitSystem to) => meters(from) / meters(to);
@@ -60,7 +47,7 @@ namespace Rhino
         public RhinoDoc()
         {
             RuntimeSerialNumber = ++serials;
-            Objects = new ObjectTable(this);
+            Objects = new ObjectTable();
             Views = new ViewTable(this);
         }
 
@@ -69,7 +56,7 @@ namespace Rhino
 
         public static RhinoDoc Create(string modelTemplateFileName) => new RhinoDoc();
 
-        public uint RuntimeSerialNumber { get; }
+        internal uint RuntimeSerialNumber { get; }
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public ObjectTable Objects { get; }
         public ViewTable Views { get; }
@@ -96,7 +83,7 @@ namespace Rhino
 
         // Host's part: raise the document events.
         public static void RaiseNewDocument(RhinoDoc doc) => NewDocument?.Invoke(null, new DocumentEventArgs(doc));
-        public static void RaiseAddRhinoObject(RhinoObject obj) => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(obj));
+        public static void RaiseAddRhinoObject() => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs());
     }
 
     public static class RhinoApp
@@ -121,17 +108,17 @@ namespace Rhino
 namespace Rhino.DocObjects
 {
     [Flags]
-    public enum ObjectType : uint { None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 16, Mesh = 32, ClipPlane = 0x20000000, AnyObject = 0xFFFFFFFF }
+    public enum ObjectType : uint { Point = 1, PointSet = 2, Curve = 4, Surface = 8, Mesh = 32, ClipPlane = 0x20000000, AnyObject = 0xFFFFFFFF }
 
     public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
 
     public class RhinoObject
     {
         public RhinoObject(GeometryBase geometry) { Geometry = geometry; }
-        public Guid Id { get; } = Guid.NewGuid();
+        internal Guid Id { get; } = Guid.NewGuid();
         public GeometryBase Geometry { get; }
-        public bool IsSelected { get; internal set; }
-        public bool IsLocked { get; internal set; }
+        internal bool IsSelected { get; set; }
+        internal bool IsLocked { get; set; }
 
         public Mesh[] GetMeshes(MeshType meshType) => Geometry is Mesh m ? new[] { m } : new Mesh[0];
     }
@@ -151,7 +138,7 @@ namespace Rhino.DocObjects
         public ObjRef(RhinoObject rhinoObject, Point3d selectionPoint) { obj = rhinoObject; this.selectionPoint = selectionPoint; }
 
         public Guid ObjectId => obj.Id;
-        public GeometryBase Geometry() => obj.Geometry;
+        internal GeometryBase Geometry() => obj.Geometry;
         public Rhino.Geometry.Point Point() => obj.Geometry as Rhino.Geometry.Point;
         public Curve Curve() => obj.Geometry as Curve;
         public Point3d SelectionPoint() => selectionPoint;
@@ -164,11 +151,7 @@ namespace Rhino.DocObjects
         public Plane Plane { get; set; }
     }
 
-    public class RhinoObjectEventArgs : EventArgs
-    {
-        public RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
-        public RhinoObject TheObject { get; }
-    }
+    public class RhinoObjectEventArgs : EventArgs { }
 
     public class RhinoModifyObjectAttributesEventArgs : EventArgs { }
 
@@ -181,11 +164,6 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<RhinoObject> objects = new List<RhinoObject>();
 
-        internal ObjectTable(RhinoDoc doc) { Document = doc; }
-
-        public RhinoDoc Document { get; }
-        public int Count => objects.Count;
-
         private Guid add(RhinoObject obj)
         {
             objects.Add(obj);
@@ -197,13 +175,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPointCloud(PointCloud cloud) => add(new RhinoObject(cloud));
         public Guid AddCurve(Curve curve) => add(new RhinoObject(curve));
         public Guid AddMesh(Mesh mesh) => add(new RhinoObject(mesh));
-
-        public Guid AddClippingPlane(Plane plane, double uMagnitude, double vMagnitude, Guid clippedViewportId)
-        {
-            var surface = new ClippingPlaneSurface(plane);
-            surface.ViewportIds.Add(clippedViewportId);
-            return add(new ClippingPlaneObject(surface));
-        }
 
         public RhinoObject Find(Guid id) => objects.FirstOrDefault(o => o.Id == id);
 
@@ -254,15 +225,16 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<RhinoView> views = new List<RhinoView>();
 
-        internal ViewTable(RhinoDoc doc) { Document = doc; }
+        private readonly RhinoDoc document;
 
-        public RhinoDoc Document { get; }
+        internal ViewTable(RhinoDoc doc) { document = doc; }
+
         public RhinoView ActiveView { get; set; }
 
         /// <summary>Opens a view looking along the given standard direction; the first one opened becomes active.</summary>
         public RhinoView Add(string title, DefinedViewportProjection projection, Rectangle position, bool floating)
         {
-            var view = new RhinoView(Document, title, projection, position.Size);
+            var view = new RhinoView(document, title, projection, position.Size);
             views.Add(view);
             if (ActiveView == null) ActiveView = view;
             return view;
@@ -280,10 +252,9 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class NamedConstructionPlaneTable : IEnumerable<ConstructionPlane>
+    public class NamedConstructionPlaneTable
     {
         private readonly List<ConstructionPlane> planes = new List<ConstructionPlane>();
-        public int Count => planes.Count;
         public ConstructionPlane this[int index] => planes[index];
 
         public int Add(string name, Plane plane)
@@ -291,8 +262,5 @@ namespace Rhino.DocObjects.Tables
             planes.Add(new ConstructionPlane(name, plane));
             return planes.Count - 1;
         }
-
-        public IEnumerator<ConstructionPlane> GetEnumerator() => planes.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

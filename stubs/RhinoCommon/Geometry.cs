@@ -17,7 +17,7 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public double Z { get; set; }
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
+        internal static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public bool IsValid => !double.IsNaN(X + Y + Z) && !double.IsInfinity(X + Y + Z) && X > -1e300;
 
         public double DistanceTo(Point3d other) => (this - other).Length;
@@ -49,10 +49,9 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public double Z { get; set; }
         public static Vector3d Zero => new Vector3d(0, 0, 0);
-        public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
+        internal static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+        internal double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
         /// <summary>Scales to length 1; a zero vector is left as it is and false returned.</summary>
         public bool Unitize()
@@ -67,7 +66,6 @@ namespace Rhino.Geometry
         public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
         public static Vector3d Multiply(Vector3d v, double d) => v * d;
         public static Vector3d Multiply(double d, Vector3d v) => v * d;
-        public static double Multiply(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -75,50 +73,32 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
         public static Vector3d operator *(double d, Vector3d v) => v * d;
-        public static double operator *(Vector3d a, Vector3d b) => Multiply(a, b);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
+        public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     }
 
     public struct Plane
     {
         public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
-        {
-            Origin = origin;
-            xDirection.Unitize();
-            Vector3d z = Vector3d.CrossProduct(xDirection, yDirection);
-            z.Unitize();
-            XAxis = xDirection;
-            YAxis = Vector3d.CrossProduct(z, xDirection);
-            ZAxis = z;
-        }
+            : this(origin, Vector3d.CrossProduct(xDirection, yDirection)) { }
 
         public Plane(Point3d origin, Vector3d normal)
         {
             normal.Unitize();
-            // Any unit vector perpendicular to the normal serves as the X axis.
-            Vector3d x = Math.Abs(normal.Z) < 0.9 ? Vector3d.CrossProduct(Vector3d.ZAxis, normal) : Vector3d.CrossProduct(normal, Vector3d.XAxis);
-            x.Unitize();
             Origin = origin;
-            XAxis = x;
-            YAxis = Vector3d.CrossProduct(normal, x);
-            ZAxis = normal;
+            Normal = normal;
         }
 
         /// <summary>The plane a*x + b*y + c*z + d = 0, with its origin the point closest to the world origin.</summary>
         public Plane(double a, double b, double c, double d)
             : this(new Point3d(0, 0, 0) + new Vector3d(a, b, c) * (-d / (a * a + b * b + c * c)), new Vector3d(a, b, c)) { }
 
-        public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public Point3d Origin { get; set; }
-        public Vector3d XAxis { get; set; }
-        public Vector3d YAxis { get; set; }
-        public Vector3d ZAxis { get; set; }
-        public Vector3d Normal => ZAxis;
+        public Vector3d Normal { get; }
         public double OriginX => Origin.X;
         public double OriginY => Origin.Y;
         public double OriginZ => Origin.Z;
 
-        public Point3d ClosestPoint(Point3d p) => p - ZAxis * ((p - Origin) * ZAxis);
+        public Point3d ClosestPoint(Point3d p) => p - Normal * ((p - Origin) * Normal);
     }
 
     public struct Transform
@@ -154,7 +134,7 @@ namespace Rhino.Geometry
             }
         }
 
-        public static Transform Identity => new Transform { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
+        internal static Transform Identity => new Transform { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
 
         public static Transform operator *(Transform a, Transform b)
         {
@@ -170,7 +150,7 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Gauss-Jordan inversion with partial pivoting.</summary>
-        public bool TryGetInverse(out Transform inverse)
+        internal bool TryGetInverse(out Transform inverse)
         {
             double[,] a = new double[4, 8];
             for (int i = 0; i < 4; i++)
@@ -200,14 +180,14 @@ namespace Rhino.Geometry
     public struct BoundingBox
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
+        internal static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
         public Point3d Min { get; set; }
-        public Point3d Max { get; set; }
-        public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+        internal Point3d Max { get; set; }
+        internal bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => Point3d.Divide(Point3d.Add(Min, Max), 2);
-        public Vector3d Diagonal => Max - Min;
+        internal Vector3d Diagonal => Max - Min;
 
-        public Point3d[] GetCorners()
+        internal Point3d[] GetCorners()
         {
             var c = new Point3d[8];
             for (int i = 0; i < 8; i++)
@@ -215,7 +195,7 @@ namespace Rhino.Geometry
             return c;
         }
 
-        public void Union(BoundingBox other)
+        internal void Union(BoundingBox other)
         {
             if (!other.IsValid) return;
             if (!IsValid) { this = other; return; }
@@ -235,13 +215,13 @@ namespace Rhino.Geometry
             To = start + direction * length;
         }
 
-        public Point3d From { get; set; }
-        public Point3d To { get; set; }
-        public Vector3d Direction => To - From;
+        internal Point3d From { get; set; }
+        internal Point3d To { get; set; }
+        internal Vector3d Direction => To - From;
 
         public Point3d PointAt(double t) => From + Direction * t;
 
-        public double ClosestParameter(Point3d p)
+        internal double ClosestParameter(Point3d p)
         {
             double l2 = Direction * Direction;
             return l2 == 0 ? 0 : ((p - From) * Direction) / l2;
@@ -274,13 +254,13 @@ namespace Rhino.Geometry.Intersect
         /// <summary>Parameter on the line where it meets the plane; false when the line runs parallel to it.</summary>
         public static bool LinePlane(Line line, Plane plane, out double lineParameter)
         {
-            double denominator = line.Direction * plane.ZAxis;
+            double denominator = line.Direction * plane.Normal;
             if (Math.Abs(denominator) < 1e-12)
             {
                 lineParameter = 0;
                 return false;
             }
-            lineParameter = ((plane.Origin - line.From) * plane.ZAxis) / denominator;
+            lineParameter = ((plane.Origin - line.From) * plane.Normal) / denominator;
             return true;
         }
     }

@@ -11,14 +11,14 @@ using Rhino.Geometry;
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
+    public enum PlugInLoadTime { AtStartup = 1 }
 
-    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+    public enum LoadReturnCode { Success = 1 }
 
     public abstract class PlugIn
     {
         public virtual object GetPlugInObject() => null;
-        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
+        public abstract PlugInLoadTime LoadTime { get; }
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         protected virtual bool ShouldCallWriteDocument(FileWriteOptions options) => false;
         protected virtual void WriteDocument(RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options) { }
@@ -40,9 +40,9 @@ namespace Rhino.PlugIns
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
+    public enum Result { Success = 0, Cancel = 1 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract class Command
     {
@@ -66,7 +66,7 @@ namespace Rhino.FileIO
         public bool ImportMode { get; set; }
     }
 
-    public enum BinaryArchiveMode { Unknown = 0, Read = 1, Write = 2, ReadWrite = 3 }
+    public enum BinaryArchiveMode { Read = 1, Write = 2, ReadWrite = 3 }
 
     public class BinaryArchiveWriter
     {
@@ -141,56 +141,39 @@ namespace Rhino.FileIO
 
 namespace Rhino.UI
 {
-    public enum PanelType { PerDoc = 0, System = 1 }
+    public enum PanelType { PerDoc = 0 }
 
     /// <summary>Records the registered panel types; opening one builds it for the active document.</summary>
     public static class Panels
     {
-        private class Registered
-        {
-            public Type Type;
-            public string Caption;
-            public byte[] Icon;
-        }
-
-        private static readonly List<Registered> registered = new List<Registered>();
+        private static readonly List<KeyValuePair<Type, string>> registered = new List<KeyValuePair<Type, string>>();
 
         public static void RegisterPanel(Rhino.PlugIns.PlugIn plugIn, Type panelType, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelBehavior)
         {
-            registered.Add(new Registered { Type = panelType, Caption = caption, Icon = readIcon(iconAssembly, iconResourceId) });
+            checkIcon(iconAssembly, iconResourceId);
+            registered.Add(new KeyValuePair<Type, string>(panelType, caption));
         }
 
-        public static void ChangePanelIcon(Type panelType, string iconResourceId)
+        public static void ChangePanelIcon(Type panelType, string iconResourceId) => checkIcon(panelType.Assembly, iconResourceId);
+
+        /// <summary>Nothing is drawn, but an icon that is not embedded under that name fails as it would in the host.</summary>
+        private static void checkIcon(Assembly assembly, string resourceId)
         {
-            foreach (Registered r in registered.Where(r => r.Type == panelType))
-            {
-                r.Icon = readIcon(panelType.Assembly, iconResourceId);
-            }
+            if (assembly.GetManifestResourceInfo(resourceId) == null) throw new ArgumentException("no embedded resource " + resourceId);
         }
 
-        private static byte[] readIcon(Assembly assembly, string resourceId)
-        {
-            using (Stream s = assembly.GetManifestResourceStream(resourceId))
-            {
-                if (s == null) throw new ArgumentException("no embedded resource " + resourceId);
-                var m = new MemoryStream();
-                s.CopyTo(m);
-                return m.ToArray();
-            }
-        }
-
-        public static string[] GetCaptions() => registered.Select(r => r.Caption).ToArray();
+        public static string[] GetCaptions() => registered.Select(r => r.Value).ToArray();
 
         /// <summary>Builds the panel whose type carries this id, for the active document.</summary>
         public static object OpenPanel(Guid panelId)
         {
-            Registered r = registered.FirstOrDefault(p => p.Type.GUID == panelId);
-            if (r == null) return null;
-            return Activator.CreateInstance(r.Type, RhinoDoc.ActiveDoc.RuntimeSerialNumber);
+            Type type = registered.Select(p => p.Key).FirstOrDefault(t => t.GUID == panelId);
+            if (type == null) return null;
+            return Activator.CreateInstance(type, RhinoDoc.ActiveDoc.RuntimeSerialNumber);
         }
     }
 
-    public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4 }
+    public enum MouseButton { None = 0, Left = 1, Right = 2 }
 
     public class MouseCallbackEventArgs : EventArgs
     {
@@ -232,7 +215,6 @@ namespace Rhino.UI
         // Host's part: a button pressed or released, or the mouse moved, in a view.
         public static void RaiseMouseDown(MouseCallbackEventArgs e) => raise(c => c.OnMouseDown(e));
         public static void RaiseMouseMove(MouseCallbackEventArgs e) => raise(c => c.OnMouseMove(e));
-        public static void RaiseMouseUp(MouseCallbackEventArgs e) => raise(c => c.OnMouseUp(e));
 
         private static void raise(Action<MouseCallback> call)
         {
@@ -272,12 +254,12 @@ namespace Rhino.Render.ChangeQueue
 namespace Rhino.ApplicationSettings
 {
     [Flags]
-    public enum OsnapModes { None = 0, Near = 2, Focus = 8, Center = 32, Vertex = 64, Knot = 128, Quadrant = 512, Midpoint = 2048, Intersection = 8192, End = 131072, Perpendicular = 524288, Tangent = 2097152, Point = 134217728 }
+    public enum OsnapModes { Point = 134217728 }
 
     public static class AppearanceSettings
     {
-        public static bool DefaultDarkMode { get; set; }
-        public static bool UsingDefaultDarkModeColors() => DefaultDarkMode;
+        /// <summary>The host's part runs in the light theme.</summary>
+        public static bool UsingDefaultDarkModeColors() => false;
     }
 
     public static class ModelAidSettings
@@ -287,37 +269,24 @@ namespace Rhino.ApplicationSettings
     }
 }
 
-namespace Rhino.Input
-{
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Point = 4, Object = 12 }
-}
-
 namespace Rhino.Input.Custom
 {
     using Rhino.Commands;
-    using Rhino.Input;
 
     /// <summary>Takes the next point the host's part queued in Picks; with none queued the pick is cancelled.</summary>
     public class GetPoint
     {
         public static readonly Queue<Point3d> Picks = new Queue<Point3d>();
         private Point3d point = Point3d.Unset;
-        private Result result = Result.Nothing;
+        private Result result = Result.Cancel;
 
-        public string Prompt { get; private set; }
+        /// <summary>No prompt is shown.</summary>
+        public void SetCommandPrompt(string prompt) { }
 
-        public void SetCommandPrompt(string prompt) => Prompt = prompt;
-
-        public GetResult Get()
+        public void Get()
         {
-            if (Picks.Count == 0)
-            {
-                result = Result.Cancel;
-                return GetResult.Cancel;
-            }
-            point = Picks.Dequeue();
-            result = Result.Success;
-            return GetResult.Point;
+            result = Picks.Count == 0 ? Result.Cancel : Result.Success;
+            if (result == Result.Success) point = Picks.Dequeue();
         }
 
         public Result CommandResult() => result;
@@ -329,22 +298,16 @@ namespace Rhino.Input.Custom
     {
         public static readonly Queue<ObjRef> Picks = new Queue<ObjRef>();
         private readonly List<ObjRef> picked = new List<ObjRef>();
-        private Result result = Result.Nothing;
+        private Result result = Result.Cancel;
 
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
 
-        public GetResult Get()
+        public void Get()
         {
             picked.Clear();
             ObjRef pick = Picks.Count > 0 ? Picks.Dequeue() : null;
-            if (pick == null || (pick.Geometry().ObjectType & GeometryFilter) == 0)
-            {
-                result = Result.Cancel;
-                return GetResult.Cancel;
-            }
-            picked.Add(pick);
-            result = Result.Success;
-            return GetResult.Object;
+            result = pick == null || (pick.Geometry().ObjectType & GeometryFilter) == 0 ? Result.Cancel : Result.Success;
+            if (result == Result.Success) picked.Add(pick);
         }
 
         public Result CommandResult() => result;

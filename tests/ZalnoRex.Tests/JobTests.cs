@@ -241,7 +241,8 @@ namespace Tests
             mesh.Vertices.Add(-1, 1, 0);
             mesh.Faces.AddFace(0, 1, 2, 3);
             RhinoDoc doc = RhinoHost.Doc;
-            RhinoDoc.RaiseAddRhinoObject(doc.Objects.Find(doc.Objects.AddMesh(mesh)));
+            doc.Objects.AddMesh(mesh);
+            RhinoDoc.RaiseAddRhinoObject();
             Assert.Equal(1, manager.getClashCount());
             manager.copyClashPoints();
             var point = (Rhino.Geometry.Point)doc.Objects.Single(o => o.Geometry is Rhino.Geometry.Point).Geometry;
