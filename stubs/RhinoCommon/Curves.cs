@@ -16,7 +16,7 @@ namespace Rhino.Geometry
     public class Point : GeometryBase
     {
         public Point(Point3d location) { Location = location; }
-        public Point3d Location { get; set; }
+        public Point3d Location { get; }
         public override ObjectType ObjectType => ObjectType.Point;
     }
 
@@ -144,7 +144,7 @@ namespace Rhino.Geometry
     public class PlaneSurface : GeometryBase
     {
         public PlaneSurface(Plane plane) { Plane = plane; }
-        public Plane Plane { get; set; }
+        public Plane Plane { get; }
         public override ObjectType ObjectType => ObjectType.Surface;
     }
 

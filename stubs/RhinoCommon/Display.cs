@@ -71,10 +71,10 @@ namespace Rhino.Display
         }
 
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; set; }
+        public string Name { get; }
         public RhinoView ParentView { get; }
-        public ViewportType ViewportType { get; set; } = ViewportType.StandardModelingViewport;
-        public Size Size { get; set; }
+        public ViewportType ViewportType { get; } = ViewportType.StandardModelingViewport;
+        public Size Size { get; }
         public Rectangle Bounds => new Rectangle(0, 0, Size.Width, Size.Height);
         public int ChangeCounter { get; private set; }
         public bool IsParallelProjection { get; }
@@ -244,8 +244,8 @@ namespace Rhino.Display
         public DisplayPipeline(RhinoViewport viewport) { Viewport = viewport; }
 
         public RhinoViewport Viewport { get; }
-        public bool IsPrinting { get; set; }
-        public bool IsInViewCapture { get; set; }
+        public bool IsPrinting { get; }
+        public bool IsInViewCapture { get; }
         public bool IsOpenGL => true;
         public Size FrameSize => Viewport.Size;
 

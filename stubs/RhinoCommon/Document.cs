@@ -147,8 +147,8 @@ namespace Rhino.DocObjects
     public class ConstructionPlane
     {
         public ConstructionPlane(string name, Plane plane) { Name = name; Plane = plane; }
-        public string Name { get; set; } = "";
-        public Plane Plane { get; set; }
+        public string Name { get; }
+        public Plane Plane { get; }
     }
 
     public class RhinoObjectEventArgs : EventArgs { }

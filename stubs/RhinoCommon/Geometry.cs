@@ -92,7 +92,7 @@ namespace Rhino.Geometry
         public Plane(double a, double b, double c, double d)
             : this(new Point3d(0, 0, 0) + new Vector3d(a, b, c) * (-d / (a * a + b * b + c * c)), new Vector3d(a, b, c)) { }
 
-        public Point3d Origin { get; set; }
+        public Point3d Origin { get; }
         public Vector3d Normal { get; }
         public double OriginX => Origin.X;
         public double OriginY => Origin.Y;
@@ -103,10 +103,10 @@ namespace Rhino.Geometry
 
     public struct Transform
     {
-        public double M00 { get; set; } public double M01 { get; set; } public double M02 { get; set; } public double M03 { get; set; }
-        public double M10 { get; set; } public double M11 { get; set; } public double M12 { get; set; } public double M13 { get; set; }
-        public double M20 { get; set; } public double M21 { get; set; } public double M22 { get; set; } public double M23 { get; set; }
-        public double M30 { get; set; } public double M31 { get; set; } public double M32 { get; set; } public double M33 { get; set; }
+        public double M00 { get; private set; } public double M01 { get; private set; } public double M02 { get; private set; } public double M03 { get; private set; }
+        public double M10 { get; private set; } public double M11 { get; private set; } public double M12 { get; private set; } public double M13 { get; private set; }
+        public double M20 { get; private set; } public double M21 { get; private set; } public double M22 { get; private set; } public double M23 { get; private set; }
+        public double M30 { get; private set; } public double M31 { get; private set; } public double M32 { get; private set; } public double M33 { get; private set; }
 
         public double this[int row, int column]
         {
@@ -121,7 +121,7 @@ namespace Rhino.Geometry
                 }
                 throw new IndexOutOfRangeException();
             }
-            set
+            internal set
             {
                 switch (row * 4 + column)
                 {
@@ -181,8 +181,8 @@ namespace Rhino.Geometry
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
         internal static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
-        public Point3d Min { get; set; }
-        internal Point3d Max { get; set; }
+        public Point3d Min { get; private set; }
+        internal Point3d Max { get; private set; }
         internal bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => Point3d.Divide(Point3d.Add(Min, Max), 2);
         internal Vector3d Diagonal => Max - Min;
