@@ -21,7 +21,7 @@ typedef struct { int used, enabled, hide; long n; Point *pts; double scale, m[16
 static Cloud clouds[MAXCLOUDS];
 static double clipPlanes[36];
 static int clipActive;
-static double renderView[16], renderProj[16], cameraView[16], cameraProj[16], swView[16], swProj[16];
+static double renderView[16], renderProj[16];
 static int renderViewport[4], renderWindow, vectorMode = -1;
 static int windowCounts[MAXWINDOWS];
 static char windowRendered[MAXWINDOWS];
@@ -187,7 +187,6 @@ static double distanceToTriangle(const double *p, const double *a, const double 
 
 int initEngine(const char *licenseKey) { return 0; }
 void shutdownEngine(void) {}
-int setActiveEngine(int uid) { return 1; }
 void unregisterWindow(int window) { if (window >= 0 && window < MAXWINDOWS) windowRendered[window] = 0; }
 
 void reset(void)
@@ -276,7 +275,6 @@ long getNodeCount(int id) { return cloudAt(id) ? 1 : 0; }
 long getReserved(int id) { return 0; }
 void getTreeStructure(int id, unsigned char *structure) { if (cloudAt(id)) memset(structure, 0, 3); }
 int getNodePointCount(int id, int node) { return node == 0 ? (int)getPointCount(id) : 0; }
-void getNodeBounds(double *bounds, int id, int node) { if (node == 0) getBoundingBox(id, bounds); }
 
 int getNodePoints(double *positions, unsigned char *colours, int id, int node, int applyTransforms)
 {
@@ -409,12 +407,9 @@ int findClosestPoint(const double *view, const double *proj, const int *viewport
 	return found;
 }
 
+/* Nothing here reads the camera: picking and selecting take their own matrices. */
 void setCamera(int window, const double *view, const double *proj, const double *eye, double scaleToMeters, int viewSize,
-	int waitForCache, int forceLoad)
-{
-	memcpy(cameraView, view, sizeof cameraView);
-	memcpy(cameraProj, proj, sizeof cameraProj);
-}
+	int waitForCache, int forceLoad) {}
 
 void setRenderCamera(int window, const double *view, const double *proj, const int *viewportOffscreen, const int *viewportOnscreen,
 	int lightState, const float *lightDirection, int rebuildGPU)
@@ -425,11 +420,7 @@ void setRenderCamera(int window, const double *view, const double *proj, const i
 	renderWindow = window;
 }
 
-void setSolidWorksProjectionMatrix(const double *view, const double *proj)
-{
-	memcpy(swView, view, sizeof swView);
-	memcpy(swProj, proj, sizeof swProj);
-}
+void setSolidWorksProjectionMatrix(const double *view, const double *proj) {}
 
 void activateShader(const double *planeNormal, const double *pointOnPlane, float blend, float offset, float distance, int repeat,
 	int hue, const float *colour1, const float *colour2, const float *colour3) {}
@@ -491,7 +482,6 @@ void indexVPC(double noiseFilter, double resolution, double minSpacing, double s
 }
 
 long getVPCProgress(int type) { return vpcFile ? vpcCount : 0; }
-void cancelVPC(void) { indexVPC(0, 0, 0, 0); }
 
 /* --- clash: points of the cloud within CLASH_DISTANCE; the count, and up to limit positions --- */
 
