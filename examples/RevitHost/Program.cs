@@ -32,7 +32,7 @@ namespace RevitHost
             SelraLinPlugin plugin = new SelraLinPlugin();
             Step("OnStartup", () => plugin.OnStartup(controlled));
 
-            Document doc = new Document("Project1");
+            Document doc = new Document();
             Transaction t = new Transaction(doc, "Default 3D view");
             t.Start();
             View3D view = View3D.CreateIsometric(doc, "{3D}");
@@ -41,17 +41,17 @@ namespace RevitHost
             uiDoc.ActiveView = view;
             UIApplication uiApp = new UIApplication();
 
-            Step("DocumentOpening", () => controlled.ControlledApplication.Raise(new DocumentOpeningEventArgs("Project1.rvt")) + " handler(s) ran");
+            Step("DocumentOpening", () => controlled.ControlledApplication.Raise(new DocumentOpeningEventArgs()) + " handler(s) ran");
             uiApp.ActiveUIDocument = uiDoc;
             Step("DocumentOpened", () => controlled.ControlledApplication.Raise(new DocumentOpenedEventArgs(doc)) + " handler(s) ran");
-            Step("ViewActivated", () => controlled.Raise(uiApp, new ViewActivatedEventArgs(doc, null, view)) + " handler(s) ran");
+            Step("ViewActivated", () => controlled.Raise(uiApp, new ViewActivatedEventArgs(doc)) + " handler(s) ran");
             Step("Idling", () => controlled.Raise(uiApp, new IdlingEventArgs()) + " handler(s) ran");
             Step("External events", () => ExternalEvent.RunPending(uiApp) + " ran");
 
             string message = "";
             Step("AddPredefinedInstanceCommand", () => new AddPredefinedInstanceCommand().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
             Step("DocumentSaving", () => controlled.ControlledApplication.Raise(new DocumentSavingEventArgs(doc)) + " handler(s) ran");
-            Step("DocumentClosing", () => controlled.ControlledApplication.Raise(new DocumentClosingEventArgs(doc)) + " handler(s) ran");
+            Step("DocumentClosing", () => controlled.ControlledApplication.Raise(new DocumentClosingEventArgs()) + " handler(s) ran");
             Step("OnShutdown", () => plugin.OnShutdown(controlled));
         }
     }

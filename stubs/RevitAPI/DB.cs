@@ -9,7 +9,8 @@ namespace Autodesk.Revit.DB
     public class XYZ
     {
         public static readonly XYZ Zero = new XYZ();
-        public static readonly XYZ BasisX = new XYZ(1, 0, 0), BasisY = new XYZ(0, 1, 0), BasisZ = new XYZ(0, 0, 1);
+        public static readonly XYZ BasisX = new XYZ(1, 0, 0), BasisZ = new XYZ(0, 0, 1);
+        internal static readonly XYZ BasisY = new XYZ(0, 1, 0);
         public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -22,12 +23,10 @@ namespace Autodesk.Revit.DB
         public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public double GetLength() => Math.Sqrt(DotProduct(this));
-        public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public XYZ Normalize() => GetLength() == 0 ? this : this / GetLength();
+        private double length => Math.Sqrt(DotProduct(this));
+        public double DistanceTo(XYZ o) => (this - o).length;
+        public XYZ Normalize() => length == 0 ? this : this / length;
         public XYZ Negate() => this * -1;
-        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
-        public override string ToString() => "(" + X + ", " + Y + ", " + Z + ")";
     }
 
     public class Transform
@@ -35,8 +34,8 @@ namespace Autodesk.Revit.DB
         public Transform(Transform t) { BasisX = t.BasisX; BasisY = t.BasisY; BasisZ = t.BasisZ; Origin = t.Origin; }
         private Transform() { }
         public static Transform Identity => new Transform { BasisX = XYZ.BasisX, BasisY = XYZ.BasisY, BasisZ = XYZ.BasisZ, Origin = XYZ.Zero };
-        public static Transform CreateTranslation(XYZ v) { Transform t = Identity; t.Origin = v; return t; }
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
+        internal static Transform CreateTranslation(XYZ v) { Transform t = Identity; t.Origin = v; return t; }
+        internal static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
         {
             XYZ a = axis.Normalize();
             Func<XYZ, XYZ> rot = v => v * Math.Cos(angle) + a.CrossProduct(v) * Math.Sin(angle) + a * (a.DotProduct(v) * (1 - Math.Cos(angle)));
@@ -44,14 +43,14 @@ namespace Autodesk.Revit.DB
             t.Origin = point - t.OfVector(point);
             return t;
         }
-        public XYZ BasisX { get; set; }
-        public XYZ BasisY { get; set; }
-        public XYZ BasisZ { get; set; }
-        public XYZ Origin { get; set; }
-        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public XYZ BasisX { get; private set; }
+        public XYZ BasisY { get; private set; }
+        public XYZ BasisZ { get; private set; }
+        public XYZ Origin { get; private set; }
+        internal XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => OfVector(p) + Origin;
-        public Transform Multiply(Transform r) => new Transform { BasisX = OfVector(r.BasisX), BasisY = OfVector(r.BasisY), BasisZ = OfVector(r.BasisZ), Origin = OfPoint(r.Origin) };
-        public bool AlmostEqual(Transform t) => BasisX.IsAlmostEqualTo(t.BasisX) && BasisY.IsAlmostEqualTo(t.BasisY) && BasisZ.IsAlmostEqualTo(t.BasisZ) && Origin.IsAlmostEqualTo(t.Origin);
+        internal Transform Multiply(Transform r) => new Transform { BasisX = OfVector(r.BasisX), BasisY = OfVector(r.BasisY), BasisZ = OfVector(r.BasisZ), Origin = OfPoint(r.Origin) };
+        public bool AlmostEqual(Transform t) => BasisX.DistanceTo(t.BasisX) < 1e-9 && BasisY.DistanceTo(t.BasisY) < 1e-9 && BasisZ.DistanceTo(t.BasisZ) < 1e-9 && Origin.DistanceTo(t.Origin) < 1e-9;
     }
 
     public class Outline
@@ -92,56 +91,52 @@ namespace Autodesk.Revit.DB
         private XYZ p0, p1;
         public static Line CreateBound(XYZ a, XYZ b) => new Line { p0 = a, p1 = b };
         public override XYZ GetEndPoint(int index) => index == 0 ? p0 : p1;
-        public XYZ Direction => (p1 - p0).Normalize();
+        internal XYZ Direction => (p1 - p0).Normalize();
     }
 
     public class ForgeTypeId
     {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
-        public override bool Equals(object o) => o is ForgeTypeId f && f.TypeId == TypeId;
-        public override int GetHashCode() => TypeId.GetHashCode();
+        internal ForgeTypeId() { }
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters");
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet");
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId();
+        public static ForgeTypeId Feet { get; } = new ForgeTypeId();
     }
 
     public static class SpecTypeId
     {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length");
+        public static ForgeTypeId Length { get; } = new ForgeTypeId();
     }
 
     /// <summary>Internal units are feet; 1 ft = 0.3048 m.</summary>
     public static class UnitUtils
     {
-        private static double unitsPerFoot(ForgeTypeId unit) => unit.Equals(UnitTypeId.Meters) ? 0.3048 : unit.Equals(UnitTypeId.Feet) ? 1.0 : throw new ArgumentException("unit");
+        private static double unitsPerFoot(ForgeTypeId unit) => unit == UnitTypeId.Meters ? 0.3048 : unit == UnitTypeId.Feet ? 1.0 : throw new ArgumentException("unit");
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unit) => value * unitsPerFoot(unit);
         public static double ConvertToInternalUnits(double value, ForgeTypeId unit) => value / unitsPerFoot(unit);
     }
 
     public class ElementId : IEquatable<ElementId>
     {
-        public static readonly ElementId InvalidElementId = new ElementId(-1L);
-        public ElementId(long id) { Value = id; }
-        public long Value { get; }
-        public bool Equals(ElementId o) => o != null && o.Value == Value;
+        private readonly long value;
+        internal ElementId(long id) { value = id; }
+        public bool Equals(ElementId o) => o != null && o.value == value;
         public override bool Equals(object o) => Equals(o as ElementId);
-        public override int GetHashCode() => Value.GetHashCode();
+        public override int GetHashCode() => value.GetHashCode();
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public override string ToString() => Value.ToString();
+        public override string ToString() => value.ToString();
     }
 
     public class Element
     {
         public ElementId Id { get; internal set; }
-        public Document Document { get; internal set; }
-        public virtual string Name { get; set; } = "";
+        internal Document Document { get; set; }
+        public string Name { get; internal set; } = "";
+        /// <summary>Host side: where the user placed the element.</summary>
         public Location Location { get; set; }
-        public bool IsValidObject => Document != null;
     }
 
     public class Location { }
@@ -150,33 +145,24 @@ namespace Autodesk.Revit.DB
 
     public class ProjectInformation : Element { }
 
-    public class ElementSet : IEnumerable<Element>
-    {
-        private readonly List<Element> items = new List<Element>();
-        public void Insert(Element e) => items.Add(e);
-        public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
+    public class ElementSet { }
 
     /// <summary>Holds its elements in a list; changes need a started transaction.</summary>
     public class Document
     {
         private readonly List<Element> elements = new List<Element>();
         private long nextId = 1;
-        public Document(string title)
+        public Document()
         {
-            Title = title;
             IsModifiable = true;
             ProjectInformation = Add(new ProjectInformation());
             IsModifiable = false;
         }
-        public string Title { get; }
         public bool IsValidObject => true;
-        public bool IsModifiable { get; internal set; }
+        internal bool IsModifiable { get; set; }
         public ProjectInformation ProjectInformation { get; }
-        public View ActiveView { get; internal set; }
         internal IEnumerable<Element> Elements => elements.ToList();
-        public T Add<T>(T e) where T : Element
+        internal T Add<T>(T e) where T : Element
         {
             checkModifiable();
             e.Id = new ElementId(nextId++);
@@ -186,7 +172,7 @@ namespace Autodesk.Revit.DB
         }
         public Element GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id == id);
         /// <summary>Deleting a point cloud type deletes its instances; their access is freed.</summary>
-        public ICollection<ElementId> Delete(ElementId id)
+        public void Delete(ElementId id)
         {
             checkModifiable();
             List<Element> gone = elements.Where(e => e.Id == id || (e is PointCloudInstance i && i.GetTypeId() == id)).ToList();
@@ -196,7 +182,6 @@ namespace Autodesk.Revit.DB
                 e.Document = null;
                 (e as PointCloudInstance)?.Access?.Free();
             }
-            return gone.Select(e => e.Id).ToList();
         }
         internal void checkModifiable()
         {
@@ -204,16 +189,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Transaction : IDisposable
+    public class Transaction
     {
         private readonly Document doc;
         public Transaction(Document document, string name) { doc = document; }
-        public TransactionStatus Start() { doc.IsModifiable = true; return TransactionStatus.Started; }
-        public TransactionStatus Commit() { doc.IsModifiable = false; return TransactionStatus.Committed; }
-        public void Dispose() { doc.IsModifiable = false; }
+        public void Start() => doc.IsModifiable = true;
+        public void Commit() => doc.IsModifiable = false;
     }
-
-    public enum TransactionStatus { Started, Committed }
 
     public class FilteredElementCollector : IEnumerable<Element>
     {
@@ -254,8 +236,9 @@ namespace Autodesk.Revit.DB
         public static View3D CreateIsometric(Document document, string name) => document.Add(new View3D { Name = name });
         public ViewOrientation3D GetOrientation() => orientation;
         public void SetOrientation(ViewOrientation3D o) { Document.checkModifiable(); orientation = o; }
-        public bool IsSectionBoxActive { get; set; }
+        public bool IsSectionBoxActive { get; private set; }
         public BoundingBoxXYZ GetSectionBox() => sectionBox;
+        /// <summary>Host side: the section box the user draws.</summary>
         public void SetSectionBox(BoundingBoxXYZ box) { Document.checkModifiable(); sectionBox = box; IsSectionBoxActive = true; }
         private BoundingBoxXYZ sectionBox = new BoundingBoxXYZ { Min = new XYZ(-100, -100, -100), Max = new XYZ(100, 100, 100) };
     }
@@ -287,7 +270,7 @@ namespace Autodesk.Revit.DB
     {
         private ElementId typeId;
         internal Transform transform;
-        public PointClouds.IPointCloudAccess Access { get; private set; }
+        internal PointClouds.IPointCloudAccess Access { get; private set; }
         public static PointCloudInstance Create(Document document, ElementId typeId, Transform transform)
         {
             PointCloudType type = (PointCloudType)document.GetElement(typeId);
@@ -310,12 +293,8 @@ namespace Autodesk.Revit.DB
 
     public class ColorWithTransparency
     {
-        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency) { Red = red; Green = green; Blue = blue; Transparency = transparency; }
-        public uint Red { get; }
-        public uint Green { get; }
-        public uint Blue { get; }
-        public uint Transparency { get; }
+        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency) { }
     }
 
-    public enum DisplayStyle { Wireframe, Shading, Realistic }
+    public enum DisplayStyle { Wireframe }
 }

@@ -7,18 +7,17 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class Field
     {
         internal Field(string name, Type type, ForgeTypeId spec) { FieldName = name; ValueType = type; Spec = spec; }
-        public string FieldName { get; }
-        public Type ValueType { get; }
-        public ForgeTypeId Spec { get; }
+        internal string FieldName { get; }
+        internal Type ValueType { get; }
+        internal ForgeTypeId Spec { get; }
     }
 
     public class Schema
     {
         private static readonly Dictionary<Guid, Schema> schemas = new Dictionary<Guid, Schema>();
         internal readonly Dictionary<string, Field> fields = new Dictionary<string, Field>();
-        internal Schema(Guid guid, string name) { GUID = guid; SchemaName = name; }
-        public Guid GUID { get; }
-        public string SchemaName { get; }
+        internal Schema(Guid guid) { GUID = guid; }
+        internal Guid GUID { get; }
         public static Schema Lookup(Guid guid) { lock (schemas) return schemas.TryGetValue(guid, out Schema s) ? s : null; }
         internal static void register(Schema s)
         {
@@ -42,10 +41,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class SchemaBuilder
     {
         private readonly Guid guid;
-        private string name = "";
         private readonly List<FieldBuilder> fields = new List<FieldBuilder>();
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetSchemaName(string schemaName) => this;
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
             FieldBuilder f = new FieldBuilder { name = fieldName, type = fieldType };
@@ -54,7 +52,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
         public Schema Finish()
         {
-            Schema s = new Schema(guid, name);
+            Schema s = new Schema(guid);
             foreach (FieldBuilder f in fields) s.fields.Add(f.name, new Field(f.name, f.type, f.spec));
             Schema.register(s);
             return s;
@@ -65,9 +63,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class Entity
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public Entity() { }
+        internal Entity() { }
         public Entity(Schema schema) { Schema = schema; }
-        public Schema Schema { get; }
+        internal Schema Schema { get; }
         public bool IsValid() => Schema != null;
         internal Entity copy()
         {

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB.ExternalService and .DirectContext3D): servers are kept in lists, buffers hold what is written, nothing is drawn.
+// Stand-in for the Revit API (Autodesk.Revit.DB.ExternalService and .DirectContext3D): servers are kept in lists, nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,15 +7,14 @@ namespace Autodesk.Revit.DB.ExternalService
 {
     public class ExternalServiceId
     {
-        public ExternalServiceId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
+        internal ExternalServiceId() { }
     }
 
     public static class ExternalServices
     {
         public static class BuiltInExternalServices
         {
-            public static readonly ExternalServiceId DirectContext3DService = new ExternalServiceId(new Guid("{0DB7C1A4-3B7E-4E1A-9A46-6B0F1A1D3D30}"));
+            public static readonly ExternalServiceId DirectContext3DService = new ExternalServiceId();
         }
     }
 
@@ -68,44 +67,21 @@ namespace Autodesk.Revit.DB.DirectContext3D
     }
 
     [Flags]
-    public enum VertexFormatBits { Position = 1, Normal = 2, Color = 4 }
-    public enum PrimitiveType { TriangleList, LineList, PointList }
+    public enum VertexFormatBits { Position = 1, Color = 4 }
+    public enum PrimitiveType { TriangleList, LineList }
 
-    public class VertexFormat { public VertexFormat(VertexFormatBits bits) { Bits = bits; } public VertexFormatBits Bits { get; } }
-    public class EffectInstance { public EffectInstance(VertexFormatBits bits) { Bits = bits; } public VertexFormatBits Bits { get; } }
+    public class VertexFormat { public VertexFormat(VertexFormatBits bits) { } }
+    public class EffectInstance { public EffectInstance(VertexFormatBits bits) { } }
+    public class VertexPositionColored { public VertexPositionColored(XYZ position, ColorWithTransparency color) { } }
+    public class IndexTriangle { public IndexTriangle(int index0, int index1, int index2) { } }
 
-    public class VertexPositionColored
-    {
-        public VertexPositionColored(XYZ position, ColorWithTransparency color) { Position = position; Color = color; }
-        public XYZ Position { get; }
-        public ColorWithTransparency Color { get; }
-    }
-
-    public class IndexTriangle
-    {
-        public IndexTriangle(int index0, int index1, int index2) { Index0 = index0; Index1 = index1; Index2 = index2; }
-        public int Index0 { get; }
-        public int Index1 { get; }
-        public int Index2 { get; }
-    }
-
-    public class VertexStreamPositionColored
-    {
-        internal readonly List<VertexPositionColored> vertices = new List<VertexPositionColored>();
-        public void AddVertices(IList<VertexPositionColored> v) => vertices.AddRange(v);
-    }
-
-    public class IndexStreamTriangle
-    {
-        internal readonly List<IndexTriangle> triangles = new List<IndexTriangle>();
-        public void AddTriangles(IList<IndexTriangle> t) => triangles.AddRange(t);
-    }
+    public class VertexStreamPositionColored { public void AddVertices(IList<VertexPositionColored> v) { } }
+    public class IndexStreamTriangle { public void AddTriangles(IList<IndexTriangle> t) { } }
 
     public class VertexBuffer
     {
         private readonly VertexStreamPositionColored stream = new VertexStreamPositionColored();
-        public VertexBuffer(int sizeInFloats) { Size = sizeInFloats; }
-        public int Size { get; }
+        public VertexBuffer(int sizeInFloats) { }
         public void Map(int mapSizeInFloats) { }
         public void Unmap() { }
         public VertexStreamPositionColored GetVertexStreamPositionColored() => stream;
@@ -114,8 +90,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     public class IndexBuffer
     {
         private readonly IndexStreamTriangle stream = new IndexStreamTriangle();
-        public IndexBuffer(int sizeInShorts) { Size = sizeInShorts; }
-        public int Size { get; }
+        public IndexBuffer(int sizeInShorts) { }
         public void Map(int mapSizeInShorts) { }
         public void Unmap() { }
         public IndexStreamTriangle GetIndexStreamTriangle() => stream;
@@ -128,7 +103,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public XYZ UpDirection { get; set; } = new XYZ(0, 1, 0);
         public double HorizontalExtent { get; set; } = 10;
         public double VerticalExtent { get; set; } = 10;
-        public double NearDistance { get; set; } = 0.1;
         public double FarDistance { get; set; } = 100;
     }
 

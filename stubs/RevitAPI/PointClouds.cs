@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB.PointClouds
         public CloudPoint(double x, double y, double z, int color) { X = (float)x; Y = (float)y; Z = (float)z; Color = color; }
     }
 
-    public enum PointCloudColorEncoding { ARGB, ABGR }
+    public enum PointCloudColorEncoding { ARGB }
 
     public interface IPointSetIterator
     {

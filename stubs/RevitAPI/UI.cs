@@ -7,22 +7,22 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.Attributes
 {
     public enum RegenerationOption { Manual }
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { Manual }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class RegenerationAttribute : Attribute { public RegenerationAttribute(RegenerationOption option) { Option = option; } public RegenerationOption Option { get; } }
+    public class RegenerationAttribute : Attribute { public RegenerationAttribute(RegenerationOption option) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { Mode = mode; } public TransactionMode Mode { get; } }
+    public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { } }
 }
 
 namespace Autodesk.Revit.DB.Events
 {
-    public class DocumentOpeningEventArgs : EventArgs { public DocumentOpeningEventArgs(string pathName) { PathName = pathName; } public string PathName { get; } }
+    public class DocumentOpeningEventArgs : EventArgs { }
     public class DocumentOpenedEventArgs : EventArgs { public DocumentOpenedEventArgs(Document document) { Document = document; } public Document Document { get; } }
-    public class DocumentClosingEventArgs : EventArgs { public DocumentClosingEventArgs(Document document) { Document = document; } public Document Document { get; } }
+    public class DocumentClosingEventArgs : EventArgs { }
     public class DocumentSavingEventArgs : EventArgs { public DocumentSavingEventArgs(Document document) { Document = document; } public Document Document { get; } }
-    public class DocumentSavingAsEventArgs : EventArgs { public DocumentSavingAsEventArgs(Document document, string pathName) { Document = document; PathName = pathName; } public Document Document { get; } public string PathName { get; } }
+    public class DocumentSavingAsEventArgs : EventArgs { public DocumentSavingAsEventArgs(Document document) { Document = document; } public Document Document { get; } }
 }
 
 namespace Autodesk.Revit.ApplicationServices
@@ -52,10 +52,8 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : EventArgs
     {
-        public ViewActivatedEventArgs(Document document, View previousActiveView, View currentActiveView) { Document = document; PreviousActiveView = previousActiveView; CurrentActiveView = currentActiveView; }
+        public ViewActivatedEventArgs(Document document) { Document = document; }
         public Document Document { get; }
-        public View PreviousActiveView { get; }
-        public View CurrentActiveView { get; }
     }
 
     public class IdlingEventArgs : EventArgs { }
@@ -66,9 +64,8 @@ namespace Autodesk.Revit.UI
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.UI.Events;
 
-    public enum Result { Succeeded, Failed, Cancelled }
-    public enum DockPosition { Top, Bottom, Left, Right, Floating, Tabbed }
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum Result { Succeeded }
+    public enum DockPosition { Right }
 
     public interface IExternalApplication
     {
@@ -105,10 +102,9 @@ namespace Autodesk.Revit.UI
         private readonly IExternalEventHandler handler;
         private ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-        public ExternalEventRequest Raise()
+        public void Raise()
         {
             lock (pending) { if (!pending.Contains(this)) pending.Add(this); }
-            return ExternalEventRequest.Accepted;
         }
         public static int RunPending(UIApplication app)
         {
@@ -121,10 +117,10 @@ namespace Autodesk.Revit.UI
 
     public class DockablePaneId
     {
-        public DockablePaneId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
-        public override bool Equals(object o) => o is DockablePaneId d && d.Guid == Guid;
-        public override int GetHashCode() => Guid.GetHashCode();
+        private readonly Guid guid;
+        public DockablePaneId(Guid guid) { this.guid = guid; }
+        public override bool Equals(object o) => o is DockablePaneId d && d.guid == guid;
+        public override int GetHashCode() => guid.GetHashCode();
     }
 
     public class DockablePaneState
@@ -139,35 +135,22 @@ namespace Autodesk.Revit.UI
         public DockablePaneState InitialState { get; set; }
     }
 
+    /// <summary>Show puts the pane on screen: nothing to draw here.</summary>
     public class DockablePane
     {
         internal static readonly Dictionary<DockablePaneId, DockablePane> registered = new Dictionary<DockablePaneId, DockablePane>();
-        public string Title { get; internal set; }
-        public bool IsShown() => shown;
-        public void Show() => shown = true;
-        private bool shown;
+        public void Show() { }
     }
 
-    public abstract class RibbonItemData { protected RibbonItemData(string name) { Name = name; } public string Name { get; } }
-    public abstract class ButtonData : RibbonItemData
+    public class PushButtonData
     {
-        protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; }
+        public PushButtonData(string name, string text, string assemblyName, string className) { }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
     }
-    public class PushButtonData : ButtonData
-    {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { AssemblyName = assemblyName; ClassName = className; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
-    }
-    public class RibbonItem { internal RibbonItem(RibbonItemData data) { Name = data.Name; } public string Name { get; } }
     public class RibbonPanel
     {
-        internal RibbonPanel(string name) { Name = name; }
-        public string Name { get; }
-        public IList<RibbonItemData> Items { get; } = new List<RibbonItemData>();
-        public RibbonItem AddItem(RibbonItemData item) { Items.Add(item); return new RibbonItem(item); }
+        internal RibbonPanel() { }
+        public void AddItem(PushButtonData item) { }
     }
 
     public class UIControlledApplication
@@ -175,20 +158,17 @@ namespace Autodesk.Revit.UI
         public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<IdlingEventArgs> Idling;
-        public IList<string> RibbonTabs { get; } = new List<string>();
-        public IList<RibbonPanel> RibbonPanels { get; } = new List<RibbonPanel>();
-        public void CreateRibbonTab(string tabName) => RibbonTabs.Add(tabName);
+        private readonly List<string> ribbonTabs = new List<string>();
+        public void CreateRibbonTab(string tabName) => ribbonTabs.Add(tabName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            if (!RibbonTabs.Contains(tabName)) throw new ArgumentException("No ribbon tab " + tabName);
-            RibbonPanel p = new RibbonPanel(panelName);
-            RibbonPanels.Add(p);
-            return p;
+            if (!ribbonTabs.Contains(tabName)) throw new ArgumentException("No ribbon tab " + tabName);
+            return new RibbonPanel();
         }
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
             provider.SetupDockablePane(new DockablePaneProviderData());
-            DockablePane.registered[id] = new DockablePane { Title = title };
+            DockablePane.registered[id] = new DockablePane();
         }
         /// <summary>Host side: raises ViewActivated, or Idling with the UIApplication as sender; returns how many handlers ran.</summary>
         public int Raise(object sender, EventArgs e)
@@ -206,6 +186,7 @@ namespace Autodesk.Revit.UI
             DockablePane.registered.TryGetValue(id, out DockablePane p) ? p : throw new InvalidOperationException("The dockable pane has not been registered.");
     }
 
+    /// <summary>Host side: SetElementIds is what the user picks.</summary>
     public class Selection
     {
         private ICollection<ElementId> ids = new List<ElementId>();
@@ -215,12 +196,10 @@ namespace Autodesk.Revit.UI
 
     public class UIView
     {
-        private IList<XYZ> zoomCorners = new List<XYZ>();
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
         public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 800, 600);
-        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) => zoomCorners = new List<XYZ> { viewCorner1, viewCorner2 };
-        public IList<XYZ> GetZoomCorners() => new List<XYZ>(zoomCorners);
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
     }
 
     /// <summary>Each view made active is opened in a UIView of its own.</summary>
@@ -230,13 +209,13 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public Selection Selection { get; } = new Selection();
-        public View ActiveGraphicalView => ActiveView;
+        public View ActiveGraphicalView { get; private set; }
+        /// <summary>Host side: the view the user makes active.</summary>
         public View ActiveView
         {
-            get { return Document.ActiveView; }
             set
             {
-                Document.ActiveView = value;
+                ActiveGraphicalView = value;
                 if (!openViews.Any(v => v.ViewId == value.Id)) openViews.Add(new UIView(value.Id));
             }
         }
@@ -244,14 +223,8 @@ namespace Autodesk.Revit.UI
         public void RefreshActiveView() { }
     }
 
-    public enum TaskDialogResult { Close, Ok }
-
     public static class TaskDialog
     {
-        public static TaskDialogResult Show(string title, string mainInstruction)
-        {
-            Console.WriteLine(title + ": " + mainInstruction);
-            return TaskDialogResult.Close;
-        }
+        public static void Show(string title, string mainInstruction) => Console.WriteLine(title + ": " + mainInstruction);
     }
 }

@@ -55,8 +55,8 @@ namespace Tests
         /// </summary>
         public UIApplication Open()
         {
-            Raise("DocumentOpening", null, new DocumentOpeningEventArgs("test.rvt"));
-            Document doc = new Document("test");
+            Raise("DocumentOpening", null, new DocumentOpeningEventArgs());
+            Document doc = new Document();
             Transaction t = new Transaction(doc, "view");
             t.Start();
             View3D view = View3D.CreateIsometric(doc, "{3D}");
