@@ -36,18 +36,11 @@ namespace SolidWorks.Interop.sldworks
 
     public static class StandIn
     {
-        /// <summary>Raises the named event of a stand-in object as SolidWorks would; returns the last handler's answer, or null with none.</summary>
-        public static object Raise(object source, string eventName, params object[] args)
+        /// <summary>Raises the named event (declared on the object's own class) as SolidWorks would.</summary>
+        public static void Raise(object source, string eventName, params object[] args)
         {
-            for (Type t = source.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
-                {
-                    return ((Delegate)f.GetValue(source))?.DynamicInvoke(args);
-                }
-            }
-            throw new ArgumentException("no event " + eventName);
+            FieldInfo f = source.GetType().GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic);
+            ((Delegate)f.GetValue(source))?.DynamicInvoke(args);
         }
     }
 }

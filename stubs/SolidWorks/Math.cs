@@ -6,7 +6,6 @@ namespace SolidWorks.Interop.sldworks
     {
         public object CreatePoint(object arrayData) => new MathPoint((double[])arrayData);
         public object CreateVector(object arrayData) => new MathVector((double[])arrayData);
-        public object CreateTransform(object arrayData) => new MathTransform((double[])arrayData);
     }
 
     public class MathTransform
@@ -21,9 +20,9 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>A copy, as the interop hands back.</summary>
         public double[] ArrayData => (double[])data.Clone();
 
-        public static MathTransform Identity() => new MathTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 });
+        internal static MathTransform Identity() => new MathTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 });
 
-        public double[] apply(double[] p, bool translate)
+        internal double[] apply(double[] p, bool translate)
         {
             double[] a = data;
             double[] r = new double[3];
@@ -77,7 +76,7 @@ namespace SolidWorks.Interop.sldworks
     {
         private readonly double[] data;
 
-        public MathVector(double[] data)
+        internal MathVector(double[] data)
         {
             this.data = (double[])data.Clone();
         }

@@ -1,4 +1,4 @@
-// Stand-in for SolidWorks' documents (SolidWorks.Interop.sldworks): views, sketches, features, bodies, selections and custom properties held in lists.
+// Stand-in for SolidWorks' documents (SolidWorks.Interop.sldworks): views, features, bodies, selections and custom properties held in lists.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -9,13 +9,9 @@ namespace SolidWorks.Interop.sldworks
 {
     public class IModelDoc2
     {
-        public readonly List<ModelView> Views = new List<ModelView>();
-        public readonly List<Sketch> Sketches = new List<Sketch>();
+        internal readonly List<ModelView> Views = new List<ModelView>();
         public readonly List<Feature> Features = new List<Feature>();
         public readonly List<object> Selection = new List<object>();
-        public bool AddToDB;
-        public bool DisplayWhenAdded;
-        public bool SaveFlag;
         public bool EditingSelf = true;
 
         public ModelDocExtension Extension { get; } = new ModelDocExtension();
@@ -38,25 +34,21 @@ namespace SolidWorks.Interop.sldworks
 
         public bool IsEditingSelf() => EditingSelf;
 
+        // Flags and redraws the stand-in has no use for.
         public void SetSaveFlag()
         {
-            SaveFlag = true;
         }
 
         public void SetAddToDB(bool addToDB)
         {
-            AddToDB = addToDB;
         }
 
         public void SetDisplayWhenAdded(bool display)
         {
-            DisplayWhenAdded = display;
         }
 
         public void GraphicsRedraw2()
         {
-            int rect = 0;
-            IActiveView?.IGraphicsRedraw(ref rect);
         }
 
         public void ViewZoomTo2(double x1, double y1, double z1, double x2, double y2, double z2)
@@ -76,7 +68,7 @@ namespace SolidWorks.Interop.sldworks
             Selection.Clear();
         }
 
-        /// <summary>Adds a reference plane through the three selected sketch points: origin at the first, X towards the second.</summary>
+        /// <summary>Adds a reference plane through the three selected (3D sketch, so model) points: origin at the first, X towards the second.</summary>
         public bool CreatePlaneThru3Points3(bool useSelection)
         {
             List<double[]> p = new List<double[]>();
@@ -84,7 +76,7 @@ namespace SolidWorks.Interop.sldworks
             {
                 if (o is SketchPoint sp)
                 {
-                    p.Add(new MathPoint(new[] { sp.X, sp.Y, sp.Z }).IMultiplyTransform(sp.GetSketch().ModelToSketchTransform.IInverse()).ArrayData);
+                    p.Add(new[] { sp.X, sp.Y, sp.Z });
                 }
             }
             if (p.Count != 3)
@@ -101,26 +93,26 @@ namespace SolidWorks.Interop.sldworks
             z = Vec.unit(z);
             double[] y = Vec.cross(z, x);
             MathTransform t = new MathTransform(new[] { x[0], x[1], x[2], y[0], y[1], y[2], z[0], z[1], z[2], p[0][0], p[0][1], p[0][2], 1, 0, 0, 0 });
-            Features.Add(new Feature { Name = "Plane" + (Features.Count + 1), Specific = new RefPlane { Transform = t } });
+            Features.Add(new Feature { Specific = new RefPlane { Transform = t } });
             return true;
         }
 
         /// <summary>Writes a blank bitmap of the given size: the stand-in draws nothing.</summary>
-        public bool SaveBMP(string fileName, int width, int height)
+        public void SaveBMP(string fileName, int width, int height)
         {
             using (Bitmap b = new Bitmap(width, height))
             {
                 b.Save(fileName, ImageFormat.Bmp);
             }
-            return true;
         }
     }
 
     public class ModelDoc2 : IModelDoc2
     {
-        protected int docType;
-
-        public new int GetType() => docType;
+        public new int GetType() => (int)(this is PartDoc ? swDocumentTypes_e.swDocPART
+            : this is AssemblyDoc ? swDocumentTypes_e.swDocASSEMBLY
+            : this is DrawingDoc ? swDocumentTypes_e.swDocDRAWING
+            : swDocumentTypes_e.swDocNONE);
     }
 
     public class PartDoc : ModelDoc2
@@ -133,11 +125,6 @@ namespace SolidWorks.Interop.sldworks
         public event DPartDocEvents_SketchSolveNotifyEventHandler SketchSolveNotify;
         public event DPartDocEvents_ModifyNotifyEventHandler ModifyNotify;
         public event DPartDocEvents_DestroyNotifyEventHandler DestroyNotify;
-
-        public PartDoc()
-        {
-            docType = (int)swDocumentTypes_e.swDocPART;
-        }
 
         public object GetBodies2(int bodyType, bool visibleOnly) => Bodies.ToArray();
     }
@@ -153,11 +140,6 @@ namespace SolidWorks.Interop.sldworks
         public event DAssemblyDocEvents_ModifyNotifyEventHandler ModifyNotify;
         public event DAssemblyDocEvents_DestroyNotifyEventHandler DestroyNotify;
 
-        public AssemblyDoc()
-        {
-            docType = (int)swDocumentTypes_e.swDocASSEMBLY;
-        }
-
         public object GetComponents(bool topLevelOnly) => Components.ToArray();
     }
 
@@ -165,11 +147,6 @@ namespace SolidWorks.Interop.sldworks
     {
         public event DDrawingDocEvents_FileSaveNotifyEventHandler FileSaveNotify;
         public event DDrawingDocEvents_DestroyNotifyEventHandler DestroyNotify;
-
-        public DrawingDoc()
-        {
-            docType = (int)swDocumentTypes_e.swDocDRAWING;
-        }
     }
 
     public class ModelDocExtension
@@ -186,11 +163,10 @@ namespace SolidWorks.Interop.sldworks
             return boxMin != null;
         }
 
-        public bool SetVisibleBox(MathPoint min, MathPoint max)
+        public void SetVisibleBox(MathPoint min, MathPoint max)
         {
             boxMin = min;
             boxMax = max;
-            return true;
         }
 
         public void RemoveVisibleBox()
@@ -219,20 +195,15 @@ namespace SolidWorks.Interop.sldworks
 
     public class CustomPropertyManager
     {
-        public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
-        /// <summary>Option 0 adds only a new name (returns 1 when it exists); any other option replaces the value.</summary>
-        public int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting)
+        /// <summary>Sets the value (the add-in always asks to overwrite).</summary>
+        public void Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting)
         {
-            if (overwriteExisting == 0 && Values.ContainsKey(fieldName))
-            {
-                return 1;
-            }
-            Values[fieldName] = fieldValue;
-            return 0;
+            values[fieldName] = fieldValue;
         }
 
-        public string Get(string fieldName) => Values.TryGetValue(fieldName, out string v) ? v : "";
+        public string Get(string fieldName) => values.TryGetValue(fieldName, out string v) ? v : "";
     }
 
     public class FeatureManager
@@ -241,22 +212,21 @@ namespace SolidWorks.Interop.sldworks
 
     public class Feature
     {
-        public string Name;
-        public object Specific;
+        internal object Specific;
 
         public object GetSpecificFeature2() => Specific;
     }
 
     public class RefPlane
     {
-        public MathTransform Transform { get; set; }
+        public MathTransform Transform { get; internal set; }
     }
 
     public class SelectionMgr
     {
         private readonly IModelDoc2 doc;
 
-        public SelectionMgr(IModelDoc2 doc)
+        internal SelectionMgr(IModelDoc2 doc)
         {
             this.doc = doc;
         }
@@ -267,17 +237,9 @@ namespace SolidWorks.Interop.sldworks
 
         public object GetSelectedObject5(int index) => GetSelectedObject6(index, -1);
 
-        public int GetSelectedObjectType3(int index, int mark)
-        {
-            object o = GetSelectedObject6(index, mark);
-            swSelectType_e t = o is Feature f && f.Specific is RefPlane ? swSelectType_e.swSelDATUMPLANES
-                : o is SketchPoint ? swSelectType_e.swSelSKETCHPOINTS
-                : o is SketchSegment ? swSelectType_e.swSelSKETCHSEGS
-                : o is IComponent2 ? swSelectType_e.swSelCOMPONENTS
-                : o is Face ? swSelectType_e.swSelFACES
-                : swSelectType_e.swSelNOTHING;
-            return (int)t;
-        }
+        /// <summary>The add-in tells only reference planes apart.</summary>
+        public int GetSelectedObjectType3(int index, int mark) => (int)(GetSelectedObject6(index, mark) is Feature f && f.Specific is RefPlane
+            ? swSelectType_e.swSelDATUMPLANES : swSelectType_e.swSelNOTHING);
     }
 
     public class IComponent2
@@ -295,29 +257,29 @@ namespace SolidWorks.Interop.sldworks
 
     public class Body2
     {
-        public readonly List<Face> Faces = new List<Face>();
+        private readonly Face[] faces;
 
         public Body2(params Face[] faces)
         {
-            Faces.AddRange(faces);
+            this.faces = faces;
         }
 
-        public int GetFaceCount() => Faces.Count;
+        public int GetFaceCount() => faces.Length;
 
-        public object GetFaces() => Faces.ToArray();
+        public object GetFaces() => faces;
     }
 
     /// <summary>A planar convex face given by its corners (x, y, z each), tessellated as a fan from the first corner.</summary>
     public class Face
     {
-        public readonly double[] Corners;
+        private readonly double[] corners;
 
         public Face(params double[] corners)
         {
-            Corners = corners;
+            this.corners = corners;
         }
 
-        public int GetTessTriangleCount() => Corners.Length / 3 - 2;
+        public int GetTessTriangleCount() => corners.Length / 3 - 2;
 
         public object GetTessTriangles(bool noConversion)
         {
@@ -330,7 +292,7 @@ namespace SolidWorks.Interop.sldworks
                 {
                     for (int d = 0; d < 3; d++)
                     {
-                        t[i * 9 + k * 3 + d] = (float)Corners[c[k] * 3 + d];
+                        t[i * 9 + k * 3 + d] = (float)corners[c[k] * 3 + d];
                     }
                 }
             }

@@ -8,7 +8,7 @@ namespace SolidWorks.Interop.sldworks
     {
         private readonly IModelDoc2 doc;
 
-        public ISketchManager(IModelDoc2 doc)
+        internal ISketchManager(IModelDoc2 doc)
         {
             this.doc = doc;
         }
@@ -21,7 +21,6 @@ namespace SolidWorks.Interop.sldworks
             if (ActiveSketch == null)
             {
                 ActiveSketch = new Sketch(doc);
-                doc.Sketches.Add(ActiveSketch);
             }
             else
             {
@@ -55,31 +54,31 @@ namespace SolidWorks.Interop.sldworks
 
     public class SketchManager : ISketchManager
     {
-        public SketchManager(IModelDoc2 doc) : base(doc)
+        internal SketchManager(IModelDoc2 doc) : base(doc)
         {
         }
     }
 
     public class Sketch
     {
-        public readonly IModelDoc2 Document;
+        internal readonly IModelDoc2 Document;
         public readonly List<SketchPoint> Points = new List<SketchPoint>();
         public readonly List<SketchSegment> Segments = new List<SketchSegment>();
 
-        public Sketch(IModelDoc2 doc)
+        internal Sketch(IModelDoc2 doc)
         {
             Document = doc;
         }
 
         /// <summary>A 3D sketch works in model coordinates.</summary>
-        public MathTransform ModelToSketchTransform { get; set; } = MathTransform.Identity();
+        public MathTransform ModelToSketchTransform { get; } = MathTransform.Identity();
     }
 
     public class SketchPoint
     {
         private readonly Sketch sketch;
 
-        public SketchPoint(Sketch sketch, double x, double y, double z)
+        internal SketchPoint(Sketch sketch, double x, double y, double z)
         {
             this.sketch = sketch;
             X = x;
@@ -87,20 +86,16 @@ namespace SolidWorks.Interop.sldworks
             Z = z;
         }
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
 
         public Sketch GetSketch() => sketch;
 
-        public bool Select(bool append)
+        /// <summary>Adds the point to its document's selection (the add-in always appends).</summary>
+        public void Select(bool append)
         {
-            if (!append)
-            {
-                sketch.Document.Selection.Clear();
-            }
             sketch.Document.Selection.Add(this);
-            return true;
         }
     }
 
@@ -109,9 +104,9 @@ namespace SolidWorks.Interop.sldworks
     {
         private readonly Sketch sketch;
         public readonly double[] Points;
-        public readonly bool IsLine;
+        internal readonly bool IsLine;
 
-        public SketchSegment(Sketch sketch, double[] points, bool isLine)
+        internal SketchSegment(Sketch sketch, double[] points, bool isLine)
         {
             this.sketch = sketch;
             Points = (double[])points.Clone();
@@ -127,7 +122,7 @@ namespace SolidWorks.Interop.sldworks
     {
         private readonly SketchSegment segment;
 
-        public Curve(SketchSegment segment)
+        internal Curve(SketchSegment segment)
         {
             this.segment = segment;
         }

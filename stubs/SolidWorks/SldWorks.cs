@@ -1,14 +1,10 @@
-// Stand-in for the SolidWorks application, its task pane, views and mouse (SolidWorks.Interop.sldworks): plain objects held in lists.
-using System.Collections.Generic;
+// Stand-in for the SolidWorks application, its task pane, views and mouse (SolidWorks.Interop.sldworks): plain objects.
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks
 {
     public class ISldWorks
     {
-        public readonly List<ModelDoc2> Documents = new List<ModelDoc2>();
-        public readonly Dictionary<int, object> Callbacks = new Dictionary<int, object>();
-        public readonly List<TaskpaneView> TaskpaneViews = new List<TaskpaneView>();
         private readonly IMathUtility math = new IMathUtility();
 
         public ModelDoc2 ActiveDoc { get; set; }
@@ -19,20 +15,15 @@ namespace SolidWorks.Interop.sldworks
 
         public string RevisionNumber() => "32.3.0";
 
-        public bool SetAddinCallbackInfo(int moduleHandle, object handler, int cookie)
+        public void SetAddinCallbackInfo(int moduleHandle, object handler, int cookie)
         {
-            Callbacks[cookie] = handler;
-            return true;
         }
 
-        public bool RemoveCallback(int cookie) => Callbacks.Remove(cookie);
-
-        public TaskpaneView CreateTaskpaneView3(object bitmaps, string toolTip)
+        public void RemoveCallback(int cookie)
         {
-            TaskpaneView view = new TaskpaneView { Bitmaps = (string[])bitmaps, Title = toolTip };
-            TaskpaneViews.Add(view);
-            return view;
         }
+
+        public TaskpaneView CreateTaskpaneView3(object bitmaps, string toolTip) => new TaskpaneView();
     }
 
     public class SldWorks : ISldWorks
@@ -45,7 +36,6 @@ namespace SolidWorks.Interop.sldworks
         public PartDoc NewPart()
         {
             PartDoc part = new PartDoc();
-            Documents.Add(part);
             ActiveDoc = part;
             FileNewNotify2?.Invoke(part, (int)swDocumentTypes_e.swDocPART, "");
             ActiveDocChangeNotify?.Invoke();
@@ -53,23 +43,15 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
+    /// <summary>The add-in's pane: the stand-in shows nothing.</summary>
     public class TaskpaneView
     {
-        public string[] Bitmaps;
-        public string Title;
-        public long Handle;
-        public bool Deleted;
-
-        public bool DisplayWindowFromHandlex64(long handle)
+        public void DisplayWindowFromHandlex64(long handle)
         {
-            Handle = handle;
-            return true;
         }
 
-        public bool DeleteView()
+        public void DeleteView()
         {
-            Deleted = true;
-            return true;
         }
     }
 
@@ -83,17 +65,15 @@ namespace SolidWorks.Interop.sldworks
         private readonly Mouse mouse = new Mouse();
 
         public Camera Camera { get; set; }
-        public MathTransform Orientation3 { get; set; } = MathTransform.Identity();
+        public MathTransform Orientation3 { get; } = MathTransform.Identity();
         /// <summary>Model to screen transform.</summary>
-        public MathTransform Transform { get; set; } = MathTransform.Identity();
-        public int FrameWidth { get; set; } = 800;
-        public int FrameHeight { get; set; } = 600;
+        public MathTransform Transform { get; } = MathTransform.Identity();
+        public int FrameWidth { get; } = 800;
+        public int FrameHeight { get; } = 600;
         public bool UpdateAllGraphicsLayers { get; set; }
-        public bool Perspective { get; set; }
-        public double[] ZoomBox { get; set; }
-        public int Redraws { get; private set; }
+        public double[] ZoomBox { get; internal set; }
 
-        public IModelView(IModelDoc2 doc)
+        internal IModelView(IModelDoc2 doc)
         {
             this.doc = doc;
         }
@@ -108,14 +88,13 @@ namespace SolidWorks.Interop.sldworks
             return i < doc.Views.Count ? doc.Views[i] : null;
         }
 
+        /// <summary>The stand-in's view has no perspective and draws nothing.</summary>
         public void RemovePerspective()
         {
-            Perspective = false;
         }
 
         public void IGraphicsRedraw(ref int rect)
         {
-            Redraws++;
         }
 
         public void ProjectModelPoint(double x, double y, double z, out double sx, out double sy, out double sz)
@@ -134,7 +113,7 @@ namespace SolidWorks.Interop.sldworks
         public event DModelViewEvents_DestroyNotify2EventHandler DestroyNotify2;
         public event DModelViewEvents_RepaintNotifyEventHandler RepaintNotify;
 
-        public ModelView(IModelDoc2 doc) : base(doc)
+        internal ModelView(IModelDoc2 doc) : base(doc)
         {
         }
     }

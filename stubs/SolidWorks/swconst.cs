@@ -3,9 +3,9 @@ namespace SolidWorks.Interop.swconst
 {
     public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
 
-    public enum swDestroyNotifyType_e { swDestroyNotifyDestroy = 0, swDestroyNotifyHidden = 1 }
+    public enum swDestroyNotifyType_e { swDestroyNotifyDestroy = 0 }
 
-    public enum swSelectType_e { swSelNOTHING = 0, swSelFACES = 2, swSelDATUMPLANES = 4, swSelSKETCHSEGS = 9, swSelSKETCHPOINTS = 11, swSelCOMPONENTS = 20 }
+    public enum swSelectType_e { swSelNOTHING = 0, swSelDATUMPLANES = 4 }
 
     public enum swBodyType_e { swSolidBody = 0 }
 
