@@ -12,7 +12,7 @@ namespace Tests
         public void LauncherStartsJavaWithArgumentsAndVariables()
         {
             string stub = Path.Combine("stubs", "java", "jre", "bin", "java.exe");
-            string root = AppDomain.CurrentDomain.BaseDirectory;
+            string root = Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location);
             while (!File.Exists(Path.Combine(root, stub)))
             {
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
