@@ -508,9 +508,8 @@ namespace ZalnoRex
 				Rhino.Display.RhinoView[] views = RhinoDoc.ActiveDoc.Views.GetViewList(true, false);
 				for (int j = 0; j < i; j++)
 				{
-					// addViewpoint already captures every current view, and the archived views are
-					// appended after those captured ones.
-					Viewpoint viewPoint = this.addViewpoint();
+					Viewpoint viewPoint = new Viewpoint();
+					this.viewpoints.Add(viewPoint);
 					viewPoint.Name = archive.ReadString();
 					int vCount = archive.ReadInt();
 					for (int k = 0; k < vCount; k++)
@@ -888,7 +887,6 @@ namespace ZalnoRex
 		}
 		/// <summary>
 		/// Captures every current view's camera and adds the viewpoint to the list.
-		/// viewpointsFromArchive relies on this add as well.
 		/// </summary>
 		public override Viewpoint addViewpoint()
 		{
@@ -1046,9 +1044,8 @@ namespace ZalnoRex
 				if (Rhino.RhinoDoc.ActiveDoc != null)
 				{
 					Guid curveID = this.selectedSlice.getCurveID();
-					// Find returns null for a deleted curve, so reading Geometry would throw here.
-					// The cast throws for non-curve geometry.
-					Curve curve = (Rhino.Geometry.Curve)RhinoDoc.ActiveDoc.Objects.Find(this.selectedSlice.getCurveID()).Geometry;
+					// Find returns null for a deleted curve. The cast throws for non-curve geometry.
+					Curve curve = (Rhino.Geometry.Curve)RhinoDoc.ActiveDoc.Objects.Find(this.selectedSlice.getCurveID())?.Geometry;
 					if (curve != null)
 					{
 

@@ -39,7 +39,8 @@ namespace Rhino.Display
         public Guid ActiveViewportID => ActiveViewport.Id;
         public DisplayPipeline DisplayPipeline { get; }
 
-        public void Redraw() { }
+        // Rhino's redraw runs the conduits' drawing passes for a frame of this view.
+        public void Redraw() => DisplayConduit.DrawFrame(this);
 
         public Bitmap CaptureToBitmap(bool grid, bool worldAxes, bool cplaneAxes) =>
             new Bitmap(ActiveViewport.Size.Width, ActiveViewport.Size.Height);

@@ -132,7 +132,7 @@ namespace Tests
         public void CopyPointsReportPlanesAndVector()
         {
             RhinoPluginManager manager = RhinoHost.open();
-            manager.loadPointCloud(RhinoHost.cloud(new[] { 0.0, 0, 2 }, new[] { 10.0, 0, 2 }, new[] { 10.0, 10, 2 }, new[] { 0.0, 10, 2 }, new[] { 5.0, 5, 9 }));
+            manager.loadPointCloud(RhinoHost.cloud(new[] { 0.0, 0, 2 }, new[] { 10.0, 0, 2 }, new[] { 10.0, 10, 2 }, new[] { 0.0, 10, 2 }, new[] { 20.0, 5, 9 }));
             Slice slice = topSlice(manager, new double[] { 0, 0, 2 }, new double[] { 0, 0, -1 });
             slice.setWidth(1);
             string csv = Path.GetTempFileName();
@@ -148,6 +148,19 @@ namespace Tests
             string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".vpc");
             manager.copyPoints(copy);
             Assert.Equal(4, manager.loadPointCloud(copy).getPointCount());
+
+            // The vector outline: the convex hull of what the Top view's redraw drew inside the slice, laid on its
+            // construction plane; (20,5,9) lies outside the slice.
+            manager.generateVector(false);
+            var curve = (PolylineCurve)RhinoHost.Doc.Objects.Single(o => o.Geometry is Curve).Geometry;
+            Assert.True(curve.IsClosed);
+            Assert.Equal(5, curve.PointCount);
+            foreach (var corner in new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0) })
+            {
+                Assert.Contains(Enumerable.Range(0, 4).Select(curve.Point), p => p.DistanceTo(corner) < 0.1);
+            }
+            Assert.DoesNotContain(Enumerable.Range(0, 4).Select(curve.Point), p => p.DistanceTo(new Point3d(20, 5, 0)) < 0.1);
+
             manager.planeFromSlice();
             Plane through = RhinoHost.Doc.NamedConstructionPlanes[0].Plane, fromSlice = RhinoHost.Doc.NamedConstructionPlanes[1].Plane;
             near(new Point3d(0, 0, 2), through.Origin);
@@ -160,17 +173,18 @@ namespace Tests
             Assert.Equal("Top", fromPlane.getName());
             Assert.Equal(new double[] { 0, 0, 1 }, fromPlane.getNormal());
             Assert.False(slice.isEnabled());
+        }
 
-            // The vector outline: the convex hull of what the Top view drew, laid on its construction plane.
-            DisplayConduit.DrawFrame(RhinoHost.Top);
-            manager.generateVector(false);
-            var curve = (PolylineCurve)RhinoHost.Doc.Objects.Single(o => o.Geometry is Curve).Geometry;
-            Assert.True(curve.IsClosed);
-            Assert.Equal(5, curve.PointCount);
-            foreach (var corner in new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0) })
-            {
-                Assert.Contains(Enumerable.Range(0, 4).Select(curve.Point), p => p.DistanceTo(corner) < 0.1);
-            }
+        [Fact]
+        public void ReportDistanceInMetresInMillimetreDocument()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            RhinoHost.Doc.ModelUnitSystem = UnitSystem.Millimeters;
+            manager.loadPointCloud(RhinoHost.cloud(new[] { 0.0, 0, 2 }));
+            topSlice(manager, new double[] { 0, 0, 1800 }, new double[] { 0, 0, -1 }).setWidth(1000);
+            string csv = Path.GetTempFileName();
+            manager.generateReport(csv);
+            Assert.Equal(-0.2, double.Parse(File.ReadAllLines(csv)[1].Split(',')[8]), 9);
         }
 
         [Fact]
@@ -226,6 +240,10 @@ namespace Tests
             manager.sliceFollowCurve(false);
             Assert.Equal(new double[] { 10.5, 0, 0 }, slice.getOrigin());
             Assert.Equal(new double[] { 0, 1, 0 }, slice.getNormal());
+            // Once its curve is deleted, following it does nothing.
+            doc.Objects.Delete(curveId, true);
+            manager.sliceFollowCurve(false);
+            Assert.Equal(new double[] { 10.5, 0, 0 }, slice.getOrigin());
         }
 
         [Fact]
@@ -297,8 +315,9 @@ namespace Tests
                 // Slices go back to the view of the same name, stored viewpoints to the open views in order.
                 Assert.Equal(new double[] { 1, 2, 3 }, manager.getSlices().Single().getOrigin());
                 Assert.Equal(RhinoHost.Top.ActiveViewportID, manager.getSlices().Single().getViewID());
-                Assert.All(manager.getViewpoints().Single(v => v.Name == "north").getViews(),
-                    v => Assert.Contains(RhinoHost.Doc.Views, rv => rv.ActiveViewportID.ToString() == v.ID));
+                var views = manager.getViewpoints().Single(v => v.Name == "north").getViews();
+                Assert.Equal(2, views.Count);
+                Assert.All(views, v => Assert.Contains(RhinoHost.Doc.Views, rv => rv.ActiveViewportID.ToString() == v.ID));
                 Assert.Equal(new[] { new System.Drawing.Point(1, 2), new System.Drawing.Point(3, 4) }, manager.getClips().Single().getScreenPoints());
                 Assert.True(manager.getClipGroups().Single().getClips().Single().getInvert());
                 Assert.Equal(1, manager.getPlaneShader().Hue);
@@ -315,6 +334,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetTempPath());
             manager.copySettings();
             RhinoHost.open();
+            // The new document has no slice: none stays selected for a plane from slice or a move.
+            Assert.Null(manager.getSelectedSlice());
             var reading = new BinaryArchiveFile(file, BinaryArchiveMode.Read);
             reading.Open();
             RhinoHost.PlugIn.Read(RhinoHost.Doc, reading.Reader, new FileReadOptions());

@@ -46,7 +46,6 @@ namespace Tests
             manager.setPointCloudsVisible(true);
             manager.setSnap(false);
             manager.setClashMode(false);
-            manager.setSelectedSlice(null);
             XStreamEngine.clearSelectedPoints();
             return manager;
         }

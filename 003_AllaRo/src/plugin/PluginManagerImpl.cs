@@ -151,6 +151,7 @@ namespace AllaRo.plugin
 			removeAllViewpoints ();
 			closeAllPointClouds ();
 			planeShader.reset ();
+			selectedSlice = null;
 			XStreamEngine.resetWindows ();
 			MainETO.refreshUI ();
 			redraw (false);
@@ -788,7 +789,7 @@ namespace AllaRo.plugin
 							double x = position[j * 3];
 							double y = position[j * 3 + 1];
 							double z = position[j * 3 + 2];
-							double dist = SDKUtils.pointToPlaneDistance(slice, x, y, z, scale);
+							double dist = SDKUtils.pointToPlaneDistance(slice, x / scale, y / scale, z / scale, scale);
 							// Numbers are written with ToString(), so the decimal separator
 							// follows the current culture.
 							stringBuilder.AppendLine(x.ToString() + "," + y.ToString() + "," + z.ToString() + "," + rgbi[j * 5].ToString() + "," + rgbi[j * 5 + 1].ToString() + "," + rgbi[j * 5 + 2].ToString() + "," + rgbi[j * 5 + 3].ToString() + "," + rgbi[j * 5 + 4].ToString() + "," + dist.ToString());
