@@ -44,6 +44,8 @@ namespace VelroDex
         {
             this.swApp = swApp;
             this.m_MathUtils = swApp.IGetMathUtility();
+            // The plane shader's state is kept under "0", as the saved part keeps it.
+            this.currentViewID = "0";
 
             XStreamEngine.initEngine("XSTREAM-ENGINE-KEY-PLACEHOLDER");
         }
@@ -364,12 +366,13 @@ namespace VelroDex
 
         /// <summary>
         /// A null position only ends positioning mode. cancelFeedbackMode uses this to cancel.
+        /// The slice gets its own copy: DocView keeps snapping into the array it hands over.
         /// </summary>
         public void setSlicePosition(double[] position)
         {
             if (position != null)
             {
-                this.getSelectedSlice().setOrigin(position);
+                this.getSelectedSlice().setOrigin((double[])position.Clone());
             }
             this.slicePosition = false;
         }

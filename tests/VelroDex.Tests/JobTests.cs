@@ -135,8 +135,11 @@ namespace Tests
                 s.Manager.setSelectedSlice(slice);
                 s.Manager.positionSlice(false);
                 Assert.True(s.Manager.isFeedbackMode());
-                // DocView hands over the cloud point picked by the next click.
-                s.Manager.setSlicePosition(new double[] { 0.5, 0.5, 0 });
+                // DocView hands over its cursor buffer with the cloud point picked by the next click, then snaps into
+                // it again: the slice keeps the click's position.
+                double[] cursor = { 0.5, 0.5, 0, 0 };
+                s.Manager.setSlicePosition(cursor);
+                cursor[0] = 9;
                 near(new double[] { 0.5, 0.5, 0 }, slice.getOrigin());
                 Assert.False(s.Manager.isFeedbackMode());
 
@@ -276,6 +279,8 @@ namespace Tests
                 near(new double[] { 0, 0, -1 }, shader.Direction);
                 s.Manager.enablePlaneShader(true, false);
                 Assert.True(shader.isEnabled("0"));
+                // The shader page reads the state under the current view id.
+                Assert.True(shader.isEnabled(s.Manager.getCurrentViewID()));
 
                 bool done = false;
                 s.Manager.GrabScreen(() => done = true);
