@@ -301,7 +301,8 @@ namespace SelraLin
         unsafe protected int ReadSomePoints(PointCloudFilter rFilter, IntPtr buffer, int nBufferSize, int startIndex)
         {
             // This copies min(nBufferSize, pointIndex - startIndex) points, and nothing once
-            // startIndex reaches pointIndex. The return is always nBufferSize.
+            // startIndex reaches pointIndex. The return is the number copied.
+            int count = 0;
             if (this.m_pco.isEnabled())
             {
 
@@ -313,12 +314,12 @@ namespace SelraLin
                     this.myFilter = rFilter.Clone();
                 }
 
-                for (int i = 0; i < Math.Min(nBufferSize, (this.pointIndex - startIndex)); i++)
+                for (; count < Math.Min(nBufferSize, (this.pointIndex - startIndex)); count++)
                 {
-                    pBufferPts[i] = this.bufferPoints[startIndex + i];
+                    pBufferPts[count] = this.bufferPoints[startIndex + count];
                 }
             }
-            return nBufferSize;
+            return count;
         }
 
         #region transform

@@ -25,6 +25,8 @@ namespace SelraLin
 
         public RevitPluginManager()
         {
+            // Revit keeps one shader state, under "0": the current view id is that key.
+            this.currentViewID = "0";
         }
 
         /// <summary>
@@ -51,14 +53,18 @@ namespace SelraLin
 
         /// <summary>
         /// Revit frees the cloud's access when its element goes, and VPCPointCloud.Free calls back
-        /// here: by then the cloud has left the list, so nothing more is asked.
+        /// here: by then the cloud has left the list, so nothing more is asked. A closing document
+        /// (DocumentClosing leaves no current one) frees its clouds too: its elements stay.
         /// </summary>
         public override void closePointCloud(PointCloudObject pointCloud)
         {
             if (pointCloud != null && this.pointClouds.Contains(pointCloud))
             {
                 base.closePointCloud(pointCloud);
-                SelraLinPlugin.RaiseRevitRequest(new RevitRequest(GlobalConstants.DELETE_POINTCLOUD, pointCloud));
+                if (VPCRevitDocument.GetCurrentDocument() != null)
+                {
+                    SelraLinPlugin.RaiseRevitRequest(new RevitRequest(GlobalConstants.DELETE_POINTCLOUD, pointCloud));
+                }
             }
         }
 
@@ -140,7 +146,7 @@ namespace SelraLin
             }
             ViewOrientation3D o = view3D.GetOrientation();
             XYZ eye = o.EyePosition;
-            XYZ centre = eye + o.ForwardDirection.Normalize() / SelraLinPlugin.M_SCALE;
+            XYZ centre = eye + o.ForwardDirection.Normalize() * SelraLinPlugin.M_SCALE;
             View view = new View();
             view.ID = view3D.Id.ToString();
             view.Eye = new double[] { toMetres(eye.X), toMetres(eye.Y), toMetres(eye.Z) };

@@ -124,7 +124,7 @@ namespace SelraLin
                 // Activating another view of the document that is already current changes nothing,
                 // so its settings are not backed up and restored.
                 if (e != null && e.Document != null && VPCRevitDocument.GetCurrentDocument() != null &&
-                            e.Document.ProjectInformation.Id == VPCRevitDocument.GetCurrentDocument().ProjectInformation.Id)
+                            e.Document == VPCRevitDocument.GetCurrentDocument())
                 {
                     return;
                 }
@@ -314,19 +314,18 @@ namespace SelraLin
                             // Column-major 4x4 matrix: basis X, Y and Z fill columns 0 to 2 and
                             // the origin fills column 3, with the bottom row set to 0,0,0,1.
                             double[] modelMat = new double[16];
-                            // Converting to meters scales the basis vectors as well as the origin,
-                            // so the matrix carries that uniform scale.
-                            modelMat[0] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisX.X, UnitTypeId.Meters);
-                            modelMat[1] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisX.Y, UnitTypeId.Meters);
-                            modelMat[2] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisX.Z, UnitTypeId.Meters);
+                            // The basis is a direction and has no unit: only the origin converts to metres.
+                            modelMat[0] = trans.BasisX.X;
+                            modelMat[1] = trans.BasisX.Y;
+                            modelMat[2] = trans.BasisX.Z;
                             modelMat[3] = 0;
-                            modelMat[4] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisY.X, UnitTypeId.Meters);
-                            modelMat[5] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisY.Y, UnitTypeId.Meters);
-                            modelMat[6] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisY.Z, UnitTypeId.Meters);
+                            modelMat[4] = trans.BasisY.X;
+                            modelMat[5] = trans.BasisY.Y;
+                            modelMat[6] = trans.BasisY.Z;
                             modelMat[7] = 0;
-                            modelMat[8] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisZ.X, UnitTypeId.Meters);
-                            modelMat[9] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisZ.Y, UnitTypeId.Meters);
-                            modelMat[10] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.BasisZ.Z, UnitTypeId.Meters);
+                            modelMat[8] = trans.BasisZ.X;
+                            modelMat[9] = trans.BasisZ.Y;
+                            modelMat[10] = trans.BasisZ.Z;
                             modelMat[11] = 0;
                             modelMat[12] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.Origin.X, UnitTypeId.Meters);
                             modelMat[13] = Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(trans.Origin.Y, UnitTypeId.Meters);

@@ -52,6 +52,7 @@ namespace RevitHost
             Step("AddPredefinedInstanceCommand", () => new AddPredefinedInstanceCommand().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
             Step("DocumentSaving", () => controlled.ControlledApplication.Raise(new DocumentSavingEventArgs(doc)) + " handler(s) ran");
             Step("DocumentClosing", () => controlled.ControlledApplication.Raise(new DocumentClosingEventArgs()) + " handler(s) ran");
+            Step("Document closed", () => { doc.Close(); return "the accesses of its point cloud instances freed"; });
             Step("OnShutdown", () => plugin.OnShutdown(controlled));
         }
     }

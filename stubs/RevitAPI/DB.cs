@@ -183,6 +183,11 @@ namespace Autodesk.Revit.DB
                 (e as PointCloudInstance)?.Access?.Free();
             }
         }
+        /// <summary>Host side: closing the document frees the access of each of its point cloud instances.</summary>
+        public void Close()
+        {
+            foreach (PointCloudInstance i in elements.OfType<PointCloudInstance>()) i.Access?.Free();
+        }
         internal void checkModifiable()
         {
             if (!IsModifiable) throw new InvalidOperationException("Modifying the document outside a transaction.");

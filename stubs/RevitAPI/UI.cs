@@ -199,7 +199,9 @@ namespace Autodesk.Revit.UI
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
         public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 800, 600);
-        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
+        private IList<XYZ> zoomCorners = new List<XYZ>();
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) => zoomCorners = new List<XYZ> { viewCorner1, viewCorner2 };
+        public IList<XYZ> GetZoomCorners() => new List<XYZ>(zoomCorners);
     }
 
     /// <summary>Each view made active is opened in a UIView of its own.</summary>

@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using AllaRo.api;
 using AllaRo.plugin;
 using AllaRo.sdk;
 using SelraLin;
@@ -51,21 +53,44 @@ namespace Tests
         }
 
         /// <summary>
-        /// Opens a new document with a 3D view the way Revit does: opening, opened, then idling.
+        /// Opens a document (a new one with a 3D view when none is given) the way Revit does:
+        /// opening, opened, then idling.
         /// </summary>
-        public UIApplication Open()
+        public UIApplication Open(Document doc = null)
         {
             Raise("DocumentOpening", null, new DocumentOpeningEventArgs());
-            Document doc = new Document();
-            Transaction t = new Transaction(doc, "view");
-            t.Start();
-            View3D view = View3D.CreateIsometric(doc, "{3D}");
-            t.Commit();
+            if (doc == null)
+            {
+                doc = new Document();
+                Transaction t = new Transaction(doc, "view");
+                t.Start();
+                View3D.CreateIsometric(doc, "{3D}");
+                t.Commit();
+            }
             UIApplication app = new UIApplication { ActiveUIDocument = new UIDocument(doc) };
-            app.ActiveUIDocument.ActiveView = view;
+            app.ActiveUIDocument.ActiveView = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().First();
             Raise("DocumentOpened", null, new DocumentOpenedEventArgs(doc));
             Idle(app);
             return app;
+        }
+
+        /// <summary>Closes a document the way Revit does: closing, then the accesses of its clouds freed.</summary>
+        public void Close(Document doc)
+        {
+            Raise("DocumentClosing", null, new DocumentClosingEventArgs());
+            doc.Close();
+        }
+
+        /// <summary>
+        /// What VPCPointCloudEngine.CreatePointCloudAccess makes for a cloud, less PointCloudAccessBase.init, whose
+        /// body uses WPF, which Mono lacks.
+        /// </summary>
+        internal static VPCPointCloud Access(PointCloudObject pco)
+        {
+            VPCPointCloud access = new VPCPointCloud(null);
+            typeof(VPCPointCloud).GetField("m_pco", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(access, pco);
+            typeof(PointCloudAccessBase).GetField("m_pco", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(access, pco);
+            return access;
         }
 
         public void Idle(UIApplication app)

@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 using AllaRo.api;
+using AllaRo.sdk;
 using SelraLin;
 using Xunit;
 
@@ -169,6 +173,121 @@ namespace Tests
             {
                 ps.reset();
             }
+        }
+
+        [Fact]
+        public void RevitReadsTheServedPointsUntilNoneAreLeft()
+        {
+            VPCPointCloud access = RevitFixture.Access(new PointCloudObject("", 0));
+            // The points the visibility check leaves to serve.
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            CloudPoint[] served = (CloudPoint[])typeof(PointCloudAccessBase).GetField("bufferPoints", flags).GetValue(access);
+            for (int i = 0; i < 3; i++)
+            {
+                served[i] = new CloudPoint(i, 0, 0, 0);
+            }
+            typeof(PointCloudAccessBase).GetField("pointIndex", flags).SetValue(access, 3);
+
+            CloudPoint[] buffer = new CloudPoint[1000];
+            GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            try
+            {
+                IntPtr p = pinned.AddrOfPinnedObject();
+                Assert.Equal(3, access.ReadPoints(halfSpaceXPositive(), null, p, 1000));
+                IPointSetIterator iterator = access.CreatePointSetIterator(halfSpaceXPositive(), null);
+                Assert.Equal(3, iterator.ReadPoints(p, 1000));
+                Assert.Equal(2, buffer[2].X);
+                Assert.Equal(0, iterator.ReadPoints(p, 1000));
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        [Fact]
+        public void SectionBoxSelectsByTheInstancePlacedCloudAtFullSize()
+        {
+            UIApplication app = revit.Open();
+            // Away from the other tests' clouds, which the engine keeps: a box of 5 x 10 x 10 ft holding the first point.
+            revit.Manager.loadPointCloud(RevitFixture.Cloud("101 101 101 0 1 1 1", "103 101 101 0 1 1 1"));
+            revit.Handler.Execute(app);
+            // Idling carries the instance's transform into the cloud.
+            revit.Idle(app);
+            View3D view = (View3D)app.ActiveUIDocument.ActiveGraphicalView;
+            Transaction t = new Transaction(app.ActiveUIDocument.Document, "section box");
+            t.Start();
+            view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(330, 330, 330), Max = new XYZ(335, 340, 340) });
+            t.Commit();
+            XStreamEngine.clearSelectedPoints();
+            revit.Manager.processClips(new List<Clip> { revit.Manager.addClip(false, true, false) });
+            Assert.Equal(1, XStreamEngine.getSelectedPointsCount());
+            XStreamEngine.clearSelectedPoints();
+        }
+
+        [Fact]
+        public void ClosingADocumentLeavesItsCloudsForWhenItOpensAgain()
+        {
+            UIApplication app = revit.Open();
+            Document doc = app.ActiveUIDocument.Document;
+            PointCloudObject pco = revit.Manager.loadPointCloud(RevitFixture.Cloud("1 1 1 0 1 1 1"));
+            revit.Handler.Execute(app);
+            typeof(PointCloudInstance).GetProperty("Access", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(Assert.Single(all<PointCloudInstance>(app)), RevitFixture.Access(pco));
+            revit.Raise("ControlledApplication_DocumentSaving", null, new DocumentSavingEventArgs(doc));
+
+            revit.Close(doc);
+            app = revit.Open(doc);
+            revit.Handler.Execute(app);
+            Assert.Equal(pco.getLinkID(), Assert.Single(all<PointCloudType>(app)).Name);
+            Assert.Equal(pco.getLinkID(), Assert.Single(revit.Manager.getPointCloudsObjects()).getLinkID());
+        }
+
+        [Fact]
+        public void SwitchingBackToAnotherOpenDocumentRestoresItsClouds()
+        {
+            UIApplication first = revit.Open();
+            PointCloudObject pco = revit.Manager.loadPointCloud(RevitFixture.Cloud("1 1 1 0 1 1 1"));
+            revit.Raise("onViewActivated", null, new ViewActivatedEventArgs(first.ActiveUIDocument.Document));
+            UIApplication second = revit.Open();
+            revit.Manager.loadPointCloud(RevitFixture.Cloud("2 2 2 0 1 1 1"));
+            revit.Raise("onViewActivated", null, new ViewActivatedEventArgs(second.ActiveUIDocument.Document));
+
+            revit.Raise("onViewActivated", null, new ViewActivatedEventArgs(first.ActiveUIDocument.Document));
+            Assert.Same(pco, Assert.Single(revit.Manager.getPointCloudsObjects()));
+        }
+
+        [Fact]
+        public void ViewpointCentreIsOneMetreAheadAndTheShaderIsReadUnderTheCurrentView()
+        {
+            revit.Open();
+            AllaRo.api.View view = Assert.Single(revit.Manager.addViewpoint().getViews());
+            Assert.Equal(1, Math.Sqrt(Enumerable.Range(0, 3).Sum(i => Math.Pow(view.Center[i] - view.Eye[i], 2))), 5);
+
+            PlaneShader ps = revit.Manager.getPlaneShader();
+            try
+            {
+                revit.Manager.enablePlaneShader(true, false);
+                // as the shader page reads it
+                Assert.True(ps.isEnabled(revit.Manager.getCurrentViewID()));
+            }
+            finally
+            {
+                ps.reset();
+            }
+        }
+
+        [Fact]
+        public void ZoomCentresTheActiveViewOnTheCloudsBoxInFeet()
+        {
+            UIApplication app = revit.Open();
+            PointCloudObject pco = revit.Manager.loadPointCloud(RevitFixture.Cloud("1 2 3 0 1 1 1", "2 4 5 0 1 1 1"));
+            revit.Handler.Execute(app);
+            revit.Manager.focusPointCloud(pco);
+            revit.Handler.Execute(app);
+            IList<XYZ> corners = Assert.Single(app.ActiveUIDocument.GetOpenUIViews()).GetZoomCorners();
+            Assert.Equal(new[] { 1.0, 2, 3, 2, 4, 5 }.Select(v => Math.Round(v * SelraLinPlugin.M_SCALE, 9)),
+                corners.SelectMany(c => new[] { c.X, c.Y, c.Z }).Select(v => Math.Round(v, 9)));
         }
     }
 }
