@@ -20,10 +20,12 @@ namespace Tests
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(folder, "jre", "bin"));
             File.Copy(Path.Combine(root, stub), Path.Combine(folder, "jre", "bin", "java.exe"));
+            File.Copy(Assembly.Load("JavaLauncher").Location, Path.Combine(folder, "JavaLauncher.exe"));
 
-            var start = new ProcessStartInfo("mono", "\"" + Assembly.Load("JavaLauncher").Location + "\"")
+            // started from another folder, as a shortcut may: the launcher finds Java in its own
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "JavaLauncher.exe") + "\"")
             {
-                WorkingDirectory = folder,
+                WorkingDirectory = root,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
