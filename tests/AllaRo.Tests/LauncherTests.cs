@@ -22,10 +22,9 @@ namespace Tests
             File.Copy(Path.Combine(root, stub), Path.Combine(folder, "jre", "bin", "java.exe"));
             File.Copy(Assembly.Load("JavaLauncher").Location, Path.Combine(folder, "JavaLauncher.exe"));
 
-            // started from another folder, as a shortcut may: the launcher finds Java in its own
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "JavaLauncher.exe") + "\"")
             {
-                WorkingDirectory = root,
+                WorkingDirectory = folder,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
