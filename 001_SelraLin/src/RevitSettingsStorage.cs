@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
@@ -70,19 +71,18 @@ namespace SelraLin
                 viewpoint.Name = viewString[i * 12];
                 View view = new View();
                 view.ID = viewString[i * 12 + 1];
-                // double.Parse uses the current culture, as does the string concatenation in
-                // WriteSettings. A file is read back correctly only under a culture with the same
-                // decimal separator.
-                view.Center[0] = double.Parse(viewString[i * 12 + 2]);
-                view.Center[1] = double.Parse(viewString[i * 12 + 3]);
-                view.Center[2] = double.Parse(viewString[i * 12 + 4]);
-                view.Eye[0] = double.Parse(viewString[i * 12 + 5]);
-                view.Eye[1] = double.Parse(viewString[i * 12 + 6]);
-                view.Eye[2] = double.Parse(viewString[i * 12 + 7]);
-                view.Up[0] = double.Parse(viewString[i * 12 + 8]);
-                view.Up[1] = double.Parse(viewString[i * 12 + 9]);
-                view.Up[2] = double.Parse(viewString[i * 12 + 10]);
-                view.LensLength = double.Parse(viewString[i * 12 + 11]);
+                // Numbers are read and written in the invariant culture, so a document reads back
+                // the same under any culture.
+                view.Center[0] = double.Parse(viewString[i * 12 + 2], CultureInfo.InvariantCulture);
+                view.Center[1] = double.Parse(viewString[i * 12 + 3], CultureInfo.InvariantCulture);
+                view.Center[2] = double.Parse(viewString[i * 12 + 4], CultureInfo.InvariantCulture);
+                view.Eye[0] = double.Parse(viewString[i * 12 + 5], CultureInfo.InvariantCulture);
+                view.Eye[1] = double.Parse(viewString[i * 12 + 6], CultureInfo.InvariantCulture);
+                view.Eye[2] = double.Parse(viewString[i * 12 + 7], CultureInfo.InvariantCulture);
+                view.Up[0] = double.Parse(viewString[i * 12 + 8], CultureInfo.InvariantCulture);
+                view.Up[1] = double.Parse(viewString[i * 12 + 9], CultureInfo.InvariantCulture);
+                view.Up[2] = double.Parse(viewString[i * 12 + 10], CultureInfo.InvariantCulture);
+                view.LensLength = double.Parse(viewString[i * 12 + 11], CultureInfo.InvariantCulture);
                 viewpoint.getViews().Add(view);
                 SelraLinPlugin.GetPluginManager().getViewpoints().Add(viewpoint);
             }
@@ -103,7 +103,7 @@ namespace SelraLin
                     c.setSelect(bool.Parse(clipString[stringInc + 2]));
                     for (int j = 0; j < 15; j++)
                     {
-                        c.getClipBox()[j] = double.Parse(clipString[stringInc + j + 3]);
+                        c.getClipBox()[j] = double.Parse(clipString[stringInc + j + 3], CultureInfo.InvariantCulture);
                     }
                     // A single clip takes 18 fields: name, invert, select and 15 box values. This
                     // stride must match the writer's loop below, or every later clip is read
@@ -133,7 +133,7 @@ namespace SelraLin
                         c.setSelect(bool.Parse(clipGroupString[stringInc + 5]));
                         for (int k = 0; k < 15; k++)
                         {
-                            c.getClipBox()[k] = double.Parse(clipGroupString[stringInc + k + 6]);
+                            c.getClipBox()[k] = double.Parse(clipGroupString[stringInc + k + 6], CultureInfo.InvariantCulture);
                         }
                         cg.getClips().Add(c);
                         stringInc += 18;
@@ -218,16 +218,16 @@ namespace SelraLin
                 View view = viewpoint.getViews()[0];
                 viewString = viewString + viewpoint.Name + seperator + 
                     view.ID + seperator + 
-                    view.Center[0] + seperator +
-                    view.Center[1] + seperator +
-                    view.Center[2] + seperator +
-                    view.Eye[0] + seperator +
-                    view.Eye[1] + seperator +
-                    view.Eye[2] + seperator +
-                    view.Up[0] + seperator +
-                    view.Up[1] + seperator +
-                    view.Up[2] + seperator +
-                    (view.LensLength) + seperator;
+                    view.Center[0].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Center[1].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Center[2].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Eye[0].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Eye[1].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Eye[2].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Up[0].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Up[1].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.Up[2].ToString(CultureInfo.InvariantCulture) + seperator +
+                    view.LensLength.ToString(CultureInfo.InvariantCulture) + seperator;
             }
             eData.Set(SchemaId.GetField("Views"), viewString);
 
@@ -244,7 +244,7 @@ namespace SelraLin
                     (c.getSelect()) + seperator;
                 for (int i = 0; i < 15; i++)
                 {
-                    clipString = clipString + (c.getClipBox()[i]) + seperator;
+                    clipString = clipString + c.getClipBox()[i].ToString(CultureInfo.InvariantCulture) + seperator;
                 }
             }
             eData.Set(SchemaId.GetField("Clips"), clipString);
@@ -266,7 +266,7 @@ namespace SelraLin
                     (c.getSelect()) + seperator;
                     for (int i = 0; i < 15; i++)
                     {
-                        clipGroupString = clipGroupString + (c.getClipBox()[i]) + seperator;
+                        clipGroupString = clipGroupString + c.getClipBox()[i].ToString(CultureInfo.InvariantCulture) + seperator;
                     }
                 }
             }

@@ -297,7 +297,7 @@ namespace SelraLin
                 view = uiDoc.ActiveGraphicalView;
 
                 //Keep pointclouds up to date
-                FilteredElementCollector elecol = new FilteredElementCollector(VPCRevitDocument.GetCurrentDocument());
+                FilteredElementCollector elecol = new FilteredElementCollector(uiDoc.Document);
 
                 IList<Element> ieList = elecol.OfClass(typeof(PointCloudInstance)).ToElements();
 
@@ -355,7 +355,8 @@ namespace SelraLin
 
         public Result OnShutdown(UIControlledApplication application)
         {
-            // Shuts down the engine that was started in OnStartup.
+            // Stops the timer and shuts down the engine that were started in OnStartup.
+            eventTimer?.Dispose();
             XStreamEngine.shutdownEngine();
             return Result.Succeeded;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -135,7 +136,17 @@ namespace Tests
             group.setName("group");
             group.getClips().Add(clip);
 
-            revit.Raise("ControlledApplication_DocumentSaving", null, new DocumentSavingEventArgs(doc));
+            // saved where the decimal separator is a comma, read back where it is a point
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                revit.Raise("ControlledApplication_DocumentSaving", null, new DocumentSavingEventArgs(doc));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             // the lengths are stored in feet
             DataStorage ds = (DataStorage)new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).First();
             Entity stored = ds.GetEntity(RevitSettingsSchema.GetSchema());
@@ -173,6 +184,23 @@ namespace Tests
             {
                 ps.reset();
             }
+        }
+
+        [Fact]
+        public void IdlingAfterACancelledCloseStillPlacesTheClouds()
+        {
+            UIApplication app = revit.Open();
+            Document doc = app.ActiveUIDocument.Document;
+            PointCloudObject pco = revit.Manager.loadPointCloud(RevitFixture.Cloud("1 1 1 0 1 1 1"));
+            revit.Handler.Execute(app);
+            // The user cancels the close: the document stays active.
+            revit.Raise("DocumentClosing", null, new DocumentClosingEventArgs());
+            Transaction t = new Transaction(doc, "move");
+            t.Start();
+            ElementTransformUtils.MoveElement(doc, Assert.Single(all<PointCloudInstance>(app)).Id, new XYZ(0, 0, 1 / 0.3048));
+            t.Commit();
+            revit.Idle(app);
+            Assert.Equal(1, pco.getModelMatrix()[14], 9);
         }
 
         [Fact]
