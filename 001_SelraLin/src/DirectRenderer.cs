@@ -206,7 +206,7 @@ namespace SelraLin
             double dist2 = (cam.HorizontalExtent / 2) / SelraLinPlugin.M_SCALE;
 
             Plane nearPlane = Plane.CreateByNormalAndOrigin(cam.ViewDirection, eye);
-            Plane farPlane = Plane.CreateByNormalAndOrigin(cam.ViewDirection.Negate(), eye + (cam.FarDistance * cam.ViewDirection));
+            Plane farPlane = Plane.CreateByNormalAndOrigin(cam.ViewDirection.Negate(), eye + (cam.FarDistance / SelraLinPlugin.M_SCALE * cam.ViewDirection));
             Plane topPlane = Plane.CreateByNormalAndOrigin(cam.UpDirection.Negate(), eye + (dist * cam.UpDirection));
             Plane bottomPlane = Plane.CreateByNormalAndOrigin(cam.UpDirection, eye - (dist * cam.UpDirection));
             Plane rightPlane = Plane.CreateByNormalAndOrigin(right, eye - (dist2 * right));
@@ -318,7 +318,7 @@ namespace SelraLin
                    
                 }
 
-                DrawContext.FlushBuffer(db.vertexBuffer, db.size * CORNER_COUNT, indexBuffer, db.size * TRIANGLES_PER_CUBE, vertFormat, oEffects, pt, 0, db.size * TRIANGLES_PER_CUBE);
+                DrawContext.FlushBuffer(db.vertexBuffer, db.size * CORNER_COUNT, indexBuffer, db.size * ELEMENT_COUNT, vertFormat, oEffects, pt, 0, db.size * TRIANGLES_PER_CUBE);
             }
            
         }

@@ -92,13 +92,13 @@ namespace SelraLin
         static Mutex mutex = new Mutex();
         static ManualResetEvent oSignalEvent = new ManualResetEvent(false);
         /// <summary>
-        /// Pool worker. It reads a node's points once, then appends them under the mutex. A node
-        /// that would bring the total to 1,000,000 or more is skipped whole: at 999,000, a
-        /// 2,000-point node is dropped. A redraw follows each node.
+        /// Pool worker, counted in ACTIVE_THREADS from when it is queued. It reads a node's points
+        /// once, then appends them under the mutex. A node that would bring the total to 1,000,000
+        /// or more is skipped whole: at 999,000, a 2,000-point node is dropped. A redraw follows
+        /// each node.
         /// </summary>
         void GetPoints(object obj)
         {
-            Interlocked.Increment(ref VPCNode.ACTIVE_THREADS);
             try
             {
                 VPCNode node = (VPCNode)obj;
@@ -109,14 +109,20 @@ namespace SelraLin
                         node.readPoints(this.myFilter.Clone(), this.currentTransform);
                     }
                     mutex.WaitOne();
-                    if (this.pointIndex + node.GetFilteredSize() < 1000000)
+                    try
                     {
-                        Array.Copy(node.getPoints(), 0, this.bufferPoints, this.pointIndex, (int)node.GetFilteredSize());
-                        this.pointIndex += node.GetFilteredSize();
-                    }
+                        if (this.pointIndex + node.GetFilteredSize() < 1000000)
+                        {
+                            Array.Copy(node.getPoints(), 0, this.bufferPoints, this.pointIndex, (int)node.GetFilteredSize());
+                            this.pointIndex += node.GetFilteredSize();
+                        }
 
-                    SelraLinPlugin.GetPluginManager().redraw(false);
-                    mutex.ReleaseMutex();
+                        SelraLinPlugin.GetPluginManager().redraw(false);
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
 
 
                 }
@@ -145,7 +151,8 @@ namespace SelraLin
 
             // The following performs important visbility and filtering loads and static check to see if points need to be re-loaded
 
-            if (this.myFilter != null && this.m_pco.isValid())
+            // A cloud whose tree or voxel model failed to load in init has nothing to check.
+            if (this.myFilter != null && this.m_pco.isValid() && (voxelModel != null || this.breadthTree.Count > 0))
             {
                 // The first call only records the filter; reloads start from the second call.
                 if (this.previousFilter != null)
@@ -217,6 +224,7 @@ namespace SelraLin
                                 if (node.getVisible() != -1)
                                 {
                                     countSum += node.getPointCount();
+                                    Interlocked.Increment(ref VPCNode.ACTIVE_THREADS);
                                     ThreadPool.QueueUserWorkItem(this.GetPoints, node);
                                 }
 

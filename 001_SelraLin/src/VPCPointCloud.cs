@@ -102,16 +102,19 @@ namespace SelraLin
         public static Outline GetBoundingBox()
         {
             Outline rVal = null;
-            foreach (VPCPointCloud c in clouds)
+            lock (clouds)
             {
-                if (rVal == null)
+                foreach (VPCPointCloud c in clouds)
                 {
-                    rVal = new Outline(c.GetExtent());
-                }
-                else
-                {
-                    rVal.AddPoint(c.GetExtent().MinimumPoint);
-                    rVal.AddPoint(c.GetExtent().MaximumPoint);
+                    if (rVal == null)
+                    {
+                        rVal = new Outline(c.GetExtent());
+                    }
+                    else
+                    {
+                        rVal.AddPoint(c.GetExtent().MinimumPoint);
+                        rVal.AddPoint(c.GetExtent().MaximumPoint);
+                    }
                 }
             }
             return rVal;
@@ -130,27 +133,30 @@ namespace SelraLin
             while (running)
             {
                 oSignalEvent.WaitOne();
-                for (int i = 0; i < clouds.Count; i++)
+                // Resetting before the pass makes the thread block again until the next
+                // TriggerVisibilityCheck, and keeps one that comes during the pass for another pass.
+                oSignalEvent.Reset();
+                lock (clouds)
                 {
-                    // A null object means Free ran on this cloud, so this background pass cleans
-                    // it up and drops it from the list.
-                    if (clouds[i].GetPointCloudObject() == null)
+                    for (int i = 0; i < clouds.Count; i++)
                     {
-                        // Removing while walking forward: stepping i back keeps the element that
-                        // slides into this slot from being skipped.
-                        clouds[i].cleanup();
-                        clouds[i] = null;
-                        clouds.RemoveAt(i);
-                        i--;
-                    }
-                    else
-                    {
-                        clouds[i].CheckVisibility();
+                        // A null object means Free ran on this cloud, so this background pass cleans
+                        // it up and drops it from the list.
+                        if (clouds[i].GetPointCloudObject() == null)
+                        {
+                            // Removing while walking forward: stepping i back keeps the element that
+                            // slides into this slot from being skipped.
+                            clouds[i].cleanup();
+                            clouds[i] = null;
+                            clouds.RemoveAt(i);
+                            i--;
+                        }
+                        else
+                        {
+                            clouds[i].CheckVisibility();
+                        }
                     }
                 }
-                // Resetting after the pass makes the thread block again until the next
-                // TriggerVisibilityCheck.
-                oSignalEvent.Reset();
             }
         }
 
@@ -161,13 +167,17 @@ namespace SelraLin
 
         public static void UpdatePCO(PointCloudObject pco)
         {
-            foreach (VPCPointCloud pc in clouds)
+            lock (clouds)
             {
-                // Clouds are matched by link id; only the first match is updated.
-                if (pc.GetPointCloudObject().getLinkID().CompareTo(pco.getLinkID()) == 0)
+                foreach (VPCPointCloud pc in clouds)
                 {
-                    pc.UpdatePCO(pco);
-                    break;
+                    // Clouds are matched by link id; only the first match is updated. A freed cloud
+                    // (no object) waits for the background pass to drop it.
+                    if (pc.GetPointCloudObject() != null && pc.GetPointCloudObject().getLinkID().CompareTo(pco.getLinkID()) == 0)
+                    {
+                        pc.UpdatePCO(pco);
+                        break;
+                    }
                 }
             }
         }
@@ -193,7 +203,10 @@ namespace SelraLin
                 pco2.setLinkID(id);
                 cloud = new VPCPointCloud(pco2);
             }
-            clouds.Add(cloud);
+            lock (clouds)
+            {
+                clouds.Add(cloud);
+            }
 
             return cloud;
         }

@@ -292,7 +292,7 @@ namespace SelraLin
                     // heatmap mode
                     else if (colourMode == 2)
                     {
-                        System.Drawing.Color rgb = ColourUtils.HSVtoRGB(colourIndex[nIndex * 3 + 2] << 4);
+                        System.Drawing.Color rgb = ColourUtils.HSVtoRGB((byte)(colourIndex[nIndex * 3 + 2] << 4));
                         r = rgb.R;
                         g = rgb.G;
                         b = rgb.B;
