@@ -686,9 +686,6 @@ namespace AllaRo.ui
 
             align.Items.Add(new StackLayoutItem(xyzCombo, false));
             align.Items.Add(new StackLayoutItem(rotateButton, false));
-            // resetButton was already added at the start of this row and is added a second time
-            // here.
-            align.Items.Add(new StackLayoutItem(resetButton, false));
 
             alignLayout.AddRow(alignLabel, align);
             alignLayout.AddRow();
@@ -1105,12 +1102,12 @@ namespace AllaRo.ui
                     {
                         if (!obj.Equals(this))
                         {
-                            // The Y and Z written here come from this item, not from obj, so every
-                            // selected cloud takes this cloud's full location and not only its X.
-                            obj.PCO.setLocation(value, PCO.getLocation()[1], PCO.getLocation()[2]);
+                            // Each selected cloud keeps its own Y and Z and takes only the new X.
+                            obj.PCO.setLocation(value, obj.PCO.getLocation()[1], obj.PCO.getLocation()[2]);
                         }
                     }
                     update("XPos");
+                    OnPropertyChanged("XYZPos");
                 }
             }
             public double Scale
@@ -1145,12 +1142,12 @@ namespace AllaRo.ui
                     {
                         if (!obj.Equals(this))
                         {
-                            // X and Z come from this item, so each selected cloud moves to this
-                            // cloud's X and Z as well as the new Y.
-                            obj.PCO.setLocation(PCO.getLocation()[0], value, PCO.getLocation()[2]);
+                            // Each selected cloud keeps its own X and Z and takes only the new Y.
+                            obj.PCO.setLocation(obj.PCO.getLocation()[0], value, obj.PCO.getLocation()[2]);
                         }
                     }
                     update("YPos");
+                    OnPropertyChanged("XYZPos");
                 }
             }
             public double ZPos
@@ -1166,12 +1163,12 @@ namespace AllaRo.ui
                     {
                         if (!obj.Equals(this))
                         {
-                            // X and Y come from this item, so each selected cloud takes this
-                            // cloud's X and Y along with the new Z.
-                            obj.PCO.setLocation(PCO.getLocation()[0], PCO.getLocation()[1], value);
+                            // Each selected cloud keeps its own X and Y and takes only the new Z.
+                            obj.PCO.setLocation(obj.PCO.getLocation()[0], obj.PCO.getLocation()[1], value);
                         }
                     }
                     update("ZPos");
+                    OnPropertyChanged("XYZPos");
                 }
             }
             /// <summary>
