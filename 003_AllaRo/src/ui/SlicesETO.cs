@@ -521,17 +521,15 @@ namespace AllaRo.ui
             clippingCheckBox.Unbind();
             stepStepper.Unbind();
             widthStepper.Unbind();
-            // The list is cleared and refilled with the first selected row only.
+            // The list is cleared and refilled with every selected row.
             SliceItem.selectedItems.Clear();
             //This is a deliberate non-MVVM approach. Sure it works for one or multiple selection, but this isn't mega robust. Be careful.
             foreach (SliceItem item in m_grid.SelectedItems)
             {
                 // Only the first selected row is bound. Its value shows in the controls, and edits
-                // fan out via selectedItems. Later rows in the selection are skipped and are never
-                // added to selectedItems.
+                // fan out via selectedItems to the later rows in the selection.
                 if (SliceItem.selectedItems.Count() == 0)
                 {
-                    SliceItem.selectedItems.Add(item);
                     manager.setSelectedSlice(item.GetSlice());
                     lockCheckBox.Bind(c => c.Checked, item, m => m.Lock, Eto.Forms.DualBindingMode.TwoWay);
                     nativeCheckBox.Bind(c => c.Checked, item, m => m.Native, Eto.Forms.DualBindingMode.TwoWay);
@@ -543,6 +541,7 @@ namespace AllaRo.ui
                     widthStepper.Bind(c => c.Value, item, m => m.Width, Eto.Forms.DualBindingMode.TwoWay);
                     
                 }
+                SliceItem.selectedItems.Add(item);
             }
             // With nothing selected, the setting controls are disabled, because no item is bound
             // to them.
@@ -906,10 +905,9 @@ namespace AllaRo.ui
             }
 
             /// <summary>
-            /// Shared by every SliceItem. This list holds at most one item, the first selected row
-            /// (see M_grid_SelectedItemsChanged), because that is the item the setting controls are
-            /// bound to. Setters iterate it to spread a value, and the copy is skipped for the item
-            /// itself.
+            /// Shared by every SliceItem. This list holds the selected rows (see
+            /// M_grid_SelectedItemsChanged); the setting controls are bound to the first. Setters
+            /// iterate it to spread a value, and the copy is skipped for the item itself.
             /// </summary>
             public static List<SliceItem> selectedItems = new List<SliceItem>();
         }
