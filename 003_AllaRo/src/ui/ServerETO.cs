@@ -30,6 +30,7 @@ namespace AllaRo.ui
         private TabPage brarelinPage = new TabPage();
         private GridView brarelin_grid;
         List<BrarelinItem> brarelinResults = new List<BrarelinItem>();
+        private bool okPressed = false;
         private ObservableCollection<BrarelinItem> brarelin_items = new ObservableCollection<BrarelinItem>();
         private TextBox brarelinURLBox = new TextBox();
         private Button pasteButton = MainETO.CreateButton();
@@ -142,9 +143,7 @@ namespace AllaRo.ui
 
             
 
-            // These named arguments are assignment expressions, so the dialog's own Padding and
-            // Size properties are set as a side effect of the call.
-            layout.BeginCentered(padding: Padding = 5, spacing: Size = new Size(5, 5));   
+            layout.BeginCentered(padding: 5, spacing: new Size(5, 5));   
             layout.AddRow(ok_cancel_row);
             layout.EndCentered();
             layout.AddRow();
@@ -242,13 +241,13 @@ namespace AllaRo.ui
         }
 
         /// <summary>
-        /// Call after the dialog closes. A non-empty URL box adds one item named by the URL text,
-        /// next to any grid selection. Each call appends that item again, so calling twice gives a
-        /// duplicate.
+        /// Call after the dialog closes. If it closed with OK, a non-empty URL box adds one item
+        /// named by the URL text, next to any grid selection. Each call appends that item again,
+        /// so calling twice gives a duplicate.
         /// </summary>
         public List<BrarelinItem> getSelectedBrarelinClouds()
         {
-            if(brarelinURLBox.Text.Length>0)
+            if(okPressed && brarelinURLBox.Text.Length>0)
             {
                 var item = new BrarelinItem();
                 item.Name = brarelinURLBox.Text;
@@ -280,6 +279,7 @@ namespace AllaRo.ui
                 {
                     brarelinResults.Add(brarelin_row);
                 }
+                okPressed = true;
                 this.Close();
             };
 
