@@ -166,10 +166,16 @@ namespace AllaRo.ui
                 {
                     Application.Instance.Invoke(() => { progressBar.Indeterminate = true; });
 
-                    // If this call throws, the worker thread ends before the flag below is cleared
-                    // and the progress bar is reset, and every later click only shows the wait
-                    // message.
-                    manager.ProcessImageDataAI(seasonText, timeText, weatherText, ratio, resolution, advancedText, photoRealistic);
+                    // A call that throws is reported as a failed job, and the progress bar and the
+                    // flag below are still reset, so later clicks can start a new job.
+                    try
+                    {
+                        manager.ProcessImageDataAI(seasonText, timeText, weatherText, ratio, resolution, advancedText, photoRealistic);
+                    }
+                    catch (System.Exception)
+                    {
+                        Application.Instance.Invoke(() => { MessageBox.Show("AI Error. Please try again.", MessageBoxType.Information); });
+                    }
                     Application.Instance.Invoke(() =>
                     {
                         progressBar.Indeterminate = false;
