@@ -32,6 +32,7 @@ namespace AllaRo.ui
         static bool success = false;
         static bool runTimer = true;
         bool autoLogin = true;
+        System.Timers.Timer aTimer;
 
         public BrarelinETO()
         {
@@ -54,6 +55,8 @@ namespace AllaRo.ui
         private void BrarelinETO_Closing(object sender, CancelEventArgs e)
         {
             runTimer = false;
+            aTimer.Stop();
+            aTimer.Dispose();
         }
 
         private void SetupHomeFolder()
@@ -145,7 +148,7 @@ namespace AllaRo.ui
 
         private void SetupTimer()
         {
-            System.Timers.Timer aTimer = new System.Timers.Timer(5000);
+            aTimer = new System.Timers.Timer(5000);
             aTimer.Elapsed += LoginTimer_Elapsed;
             aTimer.Start();
         }
@@ -174,8 +177,8 @@ namespace AllaRo.ui
             {
                 try
                 {
-                    FileStream pwdFile = File.Open(PASSWORD_FILE_LOCATION, FileMode.Open);
-                    BinaryReader reader = new BinaryReader(pwdFile);
+                    using FileStream pwdFile = File.Open(PASSWORD_FILE_LOCATION, FileMode.Open);
+                    using BinaryReader reader = new BinaryReader(pwdFile);
                     int size = reader.ReadInt32();
                     byte[] buffer = reader.ReadBytes(size);
                     size = reader.ReadInt32();
@@ -201,8 +204,8 @@ namespace AllaRo.ui
                 try
                 {
                     Directory.CreateDirectory(PASSWORD_DIRECTORY);
-                    FileStream pwdFile = File.Open(PASSWORD_FILE_LOCATION, FileMode.OpenOrCreate);
-                    BinaryWriter writer = new BinaryWriter(pwdFile);
+                    using FileStream pwdFile = File.Open(PASSWORD_FILE_LOCATION, FileMode.OpenOrCreate);
+                    using BinaryWriter writer = new BinaryWriter(pwdFile);
                     byte[] buffer = Encoding.UTF8.GetBytes(userBox.Text);
                     encodeDecode(buffer, 233);
                     byte[] buffer2 = Encoding.UTF8.GetBytes(passwordBox.Text);
@@ -220,7 +223,7 @@ namespace AllaRo.ui
                     Console.WriteLine(ex.Message);
                 }
             }
-            else
+            else if (File.Exists(PASSWORD_FILE_LOCATION))
             {
                 File.Delete(PASSWORD_FILE_LOCATION);
             }
