@@ -454,10 +454,9 @@ namespace AllaRo.ui
                 {
                     clip.IsNameSet = true;
                     // Elapsed runs on a thread-pool thread, so the grid reload has to be
-                    // marshalled to the UI thread. The row index was captured when the timer
-                    // started, so it points to a different item if rows are removed before the
-                    // view name arrives.
-                    Application.Instance.Invoke(() => { m_grid_clips.ReloadData(row); });
+                    // marshalled to the UI thread. The row is looked up again there, since rows
+                    // may have been removed before the view name arrived.
+                    Application.Instance.Invoke(() => { row = m_clips.IndexOf(clip); if (row >= 0) { m_grid_clips.ReloadData(row); } });
                     timer.Stop();
                     timer.Dispose();
                 }

@@ -198,12 +198,12 @@ namespace AllaRo.ui
         {
             // A name with no matching embedded resource yields a null stream, which makes
             // CreateFromStream fail and the exception be rethrown.
-            var svg1Stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
+            using var svg1Stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
                 "AllaRo.Resources.svg." + filename);
             Bitmap bitmap = null;
             try
             {
-                var svg = SKSvg.CreateFromStream(svg1Stream);
+                using var svg = SKSvg.CreateFromStream(svg1Stream);
                 var imageStream = new MemoryStream();
                 // Rendered at a scale of 0.75 on a transparent background, so only drawn pixels
                 // keep alpha.

@@ -303,10 +303,10 @@ namespace AllaRo.ui
         {
             enabledCheckBox.CheckedChanged += (b, c) =>
             {
-                // Lighting mode 2 is the "Intensity" mode named in the message. Unchecking here
-                // fires this handler again; that nested run takes the else branch and disables the
-                // shader for the view.
-                if(manager.getLightingMode() == 2)
+                // Lighting mode 2 is the "Intensity" mode named in the message, and only checking
+                // the box is refused. Unchecking here fires this handler again; that nested run
+                // takes the else branch and disables the shader for the view.
+                if(manager.getLightingMode() == 2 && enabledCheckBox.Checked == true)
                 {
                     enabledCheckBox.Checked = false;
                     MessageBox.Show(
