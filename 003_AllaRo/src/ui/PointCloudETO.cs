@@ -686,6 +686,9 @@ namespace AllaRo.ui
 
             align.Items.Add(new StackLayoutItem(xyzCombo, false));
             align.Items.Add(new StackLayoutItem(rotateButton, false));
+            // resetButton was already added at the start of this row and is added a second time
+            // here.
+            align.Items.Add(new StackLayoutItem(resetButton, false));
 
             alignLayout.AddRow(alignLabel, align);
             alignLayout.AddRow();
