@@ -106,13 +106,13 @@ namespace ZalnoRex
 
         /// <summary>
         /// Stops the polling loop and waits for the thread to finish before shutting the engine
-        /// down, so the thread never calls a stopped engine. This assumes Initialized has already
-        /// created the thread; if it has not, loadingThread is null.
+        /// down, so the thread never calls a stopped engine. When the plug-in loaded after
+        /// Initialized, there is no thread (loadingThread is null) and the engine is shut down at once.
         /// </summary>
         private void RhinoApp_Closing1(object sender, EventArgs e)
         {
             runThreads = false;
-            while (loadingThread.IsAlive)
+            while (loadingThread != null && loadingThread.IsAlive)
             {
                 Thread.Sleep(100);
             }

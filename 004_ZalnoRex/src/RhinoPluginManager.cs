@@ -1092,7 +1092,8 @@ namespace ZalnoRex
 			(List<Clip> clips)
 		{ 
 			// Clips are processed off the UI thread, and the worker handles them one at a time,
-			// each on its own thread polled every 50 ms, so selections never overlap.
+			// each on its own thread polled every 50 ms, so selections never overlap. The views are
+			// read and redrawn through the UI thread.
 			System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(this.processClipsThread), clips);
 		}
 
@@ -1128,12 +1129,12 @@ namespace ZalnoRex
 				}
 
 				int size = clip.getScreenPoints().Count;
-				this.activateSliceForClipping();
+				Eto.Forms.Application.Instance.Invoke(() => this.activateSliceForClipping());
 				XStreamEngine.selectPointsByScreen(clip.getViewMatrix(), clip.getProjectionMatrix(), viewport,
 					points, size, !clip.getSelect(), clip.getInvert());
 			}
 
-			this.redraw(true);
+			Eto.Forms.Application.Instance.Invoke(() => this.redraw(true));
 		}
 
 		public override ClipGroup addClipGroup()

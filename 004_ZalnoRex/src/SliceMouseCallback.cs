@@ -30,9 +30,9 @@ namespace ZalnoRex {
         }
         /// <summary>
         /// Leaves pickPoint unchanged when the user cancels or picks an invalid point, so callers
-        /// keep whatever value it held before (a fresh Point3d is the origin).
+        /// keep whatever value it held before (a fresh Point3d is the origin), and returns false.
         /// </summary>
-        private void getPickPoint(ref Point3d pickPoint) {
+        private bool getPickPoint(ref Point3d pickPoint) {
             try {
                 GetPoint gp = new GetPoint();
                 gp.SetCommandPrompt("Click for new point");
@@ -44,11 +44,13 @@ namespace ZalnoRex {
                         pickPoint.Y = gpoint.Y;
                         pickPoint.Z = gpoint.Z;
                         RhinoApp.WriteLine(pickPoint.ToString());
+                        return true;
                     }
                 }
             } catch (Exception e) {
 
             }
+            return false;
         }
         /// <summary>
         /// Converts a viewport pixel to world space and snaps it onto the active construction
@@ -148,16 +150,19 @@ namespace ZalnoRex {
         }
         /// <summary>
         /// Runs once per slice: after both picks setTwoPointConfigured stops re-entry and ends the
-        /// hover preview in OnMouseMove.
+        /// hover preview in OnMouseMove. A cancelled pick leaves the slice unconfigured, to be redone.
         /// </summary>
         public void doTwoPointSlice() {
             try {
                 if (manager.getSelectedSlice() != null && manager.getSelectedSlice().isTwoPoint() && !manager.getSelectedSlice().isTwoPointConfigured()) {
-                    getPickPoint(ref twoPointA);
+                    bool picked = getPickPoint(ref twoPointA);
                     // Setting the count to 1 before the second pick freezes twoPointA in the
                     // mouse-move preview while twoPointB keeps following the cursor.
                     twoPointClickCount++;
-                    getPickPoint(ref twoPointB);
+                    if (!picked || !getPickPoint(ref twoPointB)) {
+                        twoPointClickCount = 0;
+                        return;
+                    }
                     manager.getSelectedSlice().setTwoPointConfigured();
                     // Origin is the midpoint, e.g. A=(0,0,0) and B=(4,2,0) give (2,1,0).
                     Point3d pickPoint = Point3d.Add(twoPointA, twoPointB);

@@ -89,6 +89,71 @@ namespace Tests
             Assert.Empty((object[])script.ListPointClouds());
         }
 
+        /// <summary>Records the thread of each frame drawn while the engine holds a selection.</summary>
+        private class SelectionFrames : DisplayConduit
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<Thread> Threads = new System.Collections.Concurrent.ConcurrentQueue<Thread>();
+
+            protected override void PostDrawObjects(DrawEventArgs e)
+            {
+                if (XStreamEngine.getSelectedPointsCount() > 0) Threads.Enqueue(Thread.CurrentThread);
+            }
+        }
+
+        [Fact]
+        public void LassoClipRedrawsOnTheUiThread()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.loadPointCloud(RhinoHost.cloud(three));
+            var frames = new SelectionFrames { Enabled = true };
+            Thread ui = null;
+            // Rhino raises mouse events on its UI thread; the clip's selection is made on a worker.
+            Eto.Forms.Application.Instance.Invoke(() =>
+            {
+                ui = Thread.CurrentThread;
+                manager.addClip(false, true, false);
+                click(350, 250, MouseButton.Left);
+                click(450, 250, MouseButton.Left);
+                click(450, 350, MouseButton.Left);
+                click(350, 350, MouseButton.Right);
+            });
+            waitFor(() => !frames.Threads.IsEmpty);
+            frames.Enabled = false;
+            Assert.NotEmpty(frames.Threads);
+            Assert.All(frames.Threads, t => Assert.Same(ui, t));
+        }
+
+        [Fact]
+        public void TwoPointSliceWaitsForBothPicks()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            // As the panel's two-point button does: a new slice, selected, in two-point mode.
+            Slice slice = manager.addSlice(false);
+            slice.setTwoPoint();
+            manager.setSelectedSlice(slice);
+            // The second pick is cancelled: the slice stays unconfigured and is picked again.
+            GetPoint.Picks.Enqueue(new Point3d(0, 0, 0));
+            manager.doTwoPointSlice();
+            Assert.False(slice.isTwoPointConfigured());
+            GetPoint.Picks.Enqueue(new Point3d(0, 0, 0));
+            GetPoint.Picks.Enqueue(new Point3d(4, 2, 0));
+            manager.doTwoPointSlice();
+            Assert.True(slice.isTwoPointConfigured());
+            Assert.Equal(new double[] { 2, 1, 0 }, slice.getOrigin());
+        }
+
+        [Fact]
+        public void ClosingAfterALoadPastInitialisation()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            // The plug-in loaded after Rhino had initialised, so Initialized never reached it.
+            Assert.Null(Record.Exception(() => RhinoApp.RaiseClosing()));
+            // Rhino is not started again here: the conduit is set drawing again for the tests that follow.
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object conduit = typeof(RhinoPluginManager).GetField("conduit", flags).GetValue(manager);
+            conduit.GetType().GetField("runThreads", flags).SetValue(conduit, true);
+        }
+
         [Fact]
         public void ExportSelectedPoints()
         {
