@@ -60,6 +60,11 @@ namespace ZalnoRex
                     initialiseClip(e);
 
                 }
+                // Clicks in another view are left to Rhino: the clip's points belong to its own view.
+                else if (!currentClip.getViewID().Equals(e.View.ActiveViewport.Id))
+                {
+                    return;
+                }
 
                 //Clicking the left button adds a point
                 if (e.MouseButton.Equals(MouseButton.Left))

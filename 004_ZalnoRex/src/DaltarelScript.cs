@@ -214,11 +214,11 @@ namespace ZalnoRex
         }
 
         /// <summary>
-        /// Only an index below the cloud count closes a cloud. Any other index does nothing.
+        /// Only an index from 0 to below the cloud count closes a cloud. Any other index does nothing.
         /// </summary>
         public void RemovePointCloud(int index)
         {
-            if (index < manager.getPointCloudsObjects().Count)
+            if (index >= 0 && index < manager.getPointCloudsObjects().Count)
             {
                 PointCloudObject pco = manager.getPointCloudsObjects()[index];
                 manager.closePointCloud(pco);

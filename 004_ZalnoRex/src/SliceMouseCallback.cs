@@ -213,6 +213,9 @@ namespace ZalnoRex {
         /// </summary>
         void findSliceUnderMouse(MouseCallbackEventArgs e) {
             try {
+                // The hand cursor set for the slice found before is cleared.
+                if (currentSlice != null)
+                    System.Windows.Input.Mouse.OverrideCursor = null;
                 currentSlice = null;
                 System.Drawing.Point innerMousePt = new System.Drawing.Point(e.ViewportPoint.X, e.ViewportPoint.Y);
                 Transform xform;
