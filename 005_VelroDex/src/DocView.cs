@@ -687,6 +687,9 @@ namespace VelroDex
             {               
                 return (0);
             }            
+            // The hook is shared by every view: this view's handler and key leave it.
+            gHook.KeyUp -= GHook_KeyUp;
+            gHook.HookedKeys.Remove(Keys.Escape);
             return (0);
         }
 

@@ -74,10 +74,11 @@ namespace VelroDex
 
         public bool DisconnectModelViews()
         {
-            foreach (DictionaryEntry openModelView in openModelViews)
+            // A copy is walked, as entries are removed from the table on the way.
+            foreach (DictionaryEntry openModelView in openModelViews.Cast<DictionaryEntry>().ToList())
             {
                 ((DocView)openModelView.Value).DetachEventHandlers();
-                openModelViews.Remove(openModelView);
+                openModelViews.Remove(openModelView.Key);
             }
 
 

@@ -30,6 +30,8 @@ namespace VelroDex
         private int Doc_SaveNotify(string FileName)
         {
             // Passes the active document rather than this drawing; FileName is ignored.
+            // The manager holds the active document's state only; every other document had its own
+            // written to it by OnDocChange when it stopped being active.
             userAddin.getSWPluginManager().onSave((SolidWorks.Interop.sldworks.ModelDoc2)userAddin.SwApp.ActiveDoc);
             return 0;
         }

@@ -41,6 +41,8 @@ namespace VelroDex
         {
             // Passes the active document, not necessarily this handler's document; FileName is
             // ignored.
+            // The manager holds the active document's state only; every other document had its own
+            // written to it by OnDocChange when it stopped being active.
             userAddin.getSWPluginManager().onSave((SolidWorks.Interop.sldworks.ModelDoc2)userAddin.SwApp.ActiveDoc);
             return 0;
         }

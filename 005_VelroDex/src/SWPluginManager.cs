@@ -113,8 +113,8 @@ namespace VelroDex
 
         /// <summary>
         /// Without force, the slice starts at the view centre and direction. With force, it starts
-        /// with a zero origin and normal. Every existing slice is disabled, so only the new one is
-        /// enabled. With no active document, nothing is added and the result is null.
+        /// with a zero origin and normal. Without force, every existing slice is disabled, so only
+        /// the new one is enabled. With no active document, nothing is added and the result is null.
         /// </summary>
         public override Slice addSlice(Boolean force)
         {
@@ -134,9 +134,12 @@ namespace VelroDex
                 Guid tempId = new Guid(new byte[16]);
                 Slice slice = new Slice(tempId, projectFolder, origin, normal, 1.0);
 
-                foreach (Slice other in this.slices)
+                if (!force)
                 {
-                    other.setEnabled(false);
+                    foreach (Slice other in this.slices)
+                    {
+                        other.setEnabled(false);
+                    }
                 }
                 slice.setupDefaults();
                 this.slices.Add(slice);
@@ -230,6 +233,10 @@ namespace VelroDex
         /// </summary>
         public override void generateVector(Boolean outline)
         {
+            if (swApp.ActiveDoc == null)
+            {
+                return;
+            }
             this.vectorizing = true;
             ModelDoc2 model = (ModelDoc2)swApp.ActiveDoc;
             ModelView mv = (ModelView) model.IActiveView;
@@ -583,22 +590,23 @@ namespace VelroDex
                     Vector3d normalNormal = new Vector3d(slice.getNormal()[0], slice.getNormal()[1], slice.getNormal()[2]).Normalized();
 
                     // Two in-plane directions come from crossing the normal with X and with Y. Z
-                    // takes over for whichever one falls to zero length.
-                    Vector3d axis1 = Vector3d.Cross(normalNormal, Vector3d.UnitX).Normalized();
-                    Vector3d axis2 = Vector3d.Cross(normalNormal, Vector3d.UnitY).Normalized();
+                    // takes over for whichever one falls to zero length, or for the second when
+                    // both fall in line (a normal in the XY plane).
+                    Vector3d axis1 = Vector3d.Cross(normalNormal, Vector3d.UnitX);
+                    Vector3d axis2 = Vector3d.Cross(normalNormal, Vector3d.UnitY);
                     if (axis1.Length == 0.0)
                     {
                         axis1 = Vector3d.Cross(normalNormal, Vector3d.UnitZ).Normalized();
                     }
-                    else if (axis2.Length == 0.0)
+                    else if (Vector3d.Cross(axis1, axis2).Length == 0.0)
                     {
                         axis2 = Vector3d.Cross(normalNormal, Vector3d.UnitZ).Normalized();
                     }
 
                     // The points are placed one bounds radius from the origin along each
                     // direction, so the plane feature is about as big as the clouds.
-                    axis1 = origin + axis1 * this.getBoundsRadius();
-                    axis2 = origin + axis2 * this.getBoundsRadius();
+                    axis1 = origin + axis1.Normalized() * this.getBoundsRadius();
+                    axis2 = origin + axis2.Normalized() * this.getBoundsRadius();
 
                     // The triangle is moved so that its centroid lands on the slice origin. After
                     // adding diff, (origin + axis1 + axis2) / 3 equals the original origin.
@@ -648,14 +656,12 @@ namespace VelroDex
                 int selCount = swSelMgr.GetSelectedObjectCount();
                 int swSelType;
 
-                // Only the type of the first selected item is read. It decides the test for every
-                // item in the selection.
-                swSelType = (int)swSelMgr.GetSelectedObjectType3(1, -1);
-
                 for (int selectionCount = 0; selectionCount < selCount; selectionCount++)
                 {
                     object selectedObject =
                         swSelMgr.GetSelectedObject6(selectionCount + 1, -1);
+                    // Each item's own type decides whether it is a plane.
+                    swSelType = (int)swSelMgr.GetSelectedObjectType3(selectionCount + 1, -1);
 
                     if (swSelType == (int)swSelectType_e.swSelDATUMPLANES)
                     {
@@ -1313,8 +1319,7 @@ namespace VelroDex
             for (int i = 0; i < sliceCount; i++)
             {
                 // Passing force leaves the new slice at a zero origin and normal until the stored
-                // ones are set below. addSlice disables all earlier slices, so the stored enabled
-                // flag is applied after creation and wins.
+                // ones are set below, and leaves the slices loaded before it as they are.
                 Slice slice = this.addSlice(true);
 
                 reader.Read();
@@ -1562,27 +1567,32 @@ namespace VelroDex
             // restored.
             this.ignoreChanges = true;
 
-            IModelDoc2 model = modelDoc;
-            if (model != null)
+            try
             {
-                // Existing state is reset only when the document is editing itself. Otherwise the
-                // loaded items are added to what is already there.
-                if (model.IsEditingSelf())
+                IModelDoc2 model = modelDoc;
+                if (model != null)
                 {
-                    this.reset();
+                    // Existing state is reset only when the document is editing itself. Otherwise the
+                    // loaded items are added to what is already there.
+                    if (model.IsEditingSelf())
+                    {
+                        this.reset();
+                    }
+
+                    string customV4D = model.Extension.CustomPropertyManager[""].Get("Daltarel4D");
+
+                    this.fromJSON(customV4D);
                 }
-
-                string customV4D = model.Extension.CustomPropertyManager[""].Get("Daltarel4D");
-
-                this.fromJSON(customV4D);
             }
-
-            this.ignoreChanges = false;
+            finally
+            {
+                this.ignoreChanges = false;
+            }
         }
 
         /// <summary>
         /// Copies the transform of the one selected component into the cloud's model matrix. The
-        /// rotation comes from m[0..8] and the translation from m[9..11].
+        /// rotation comes from m[0..8], scaled by m[12], and the translation from m[9..11].
         /// </summary>
         public override void snapToModel(PointCloudObject pco)
         {
@@ -1600,11 +1610,13 @@ namespace VelroDex
                         MathTransform mathTransform = ((IComponent2)selectedObject).Transform2;
                         double[] m = (double[]) mathTransform.ArrayData;
 
-                        OpenTK.Matrix4d.Scale(m[15]);
+                        OpenTK.Matrix4d scale = OpenTK.Matrix4d.Scale(m[12]);
                         OpenTK.Matrix4d translation = OpenTK.Matrix4d.CreateTranslation(m[9], m[10], m[11]);
                         translation.M11 = m[0]; translation.M12 = m[1]; translation.M13 = m[2];
                         translation.M21 = m[3]; translation.M22 = m[4]; translation.M23 = m[5];
                         translation.M31 = m[6]; translation.M32 = m[7]; translation.M33 = m[8];
+                        // m[12] scales the rotation rows; the translation row stays as it is.
+                        translation = scale * translation;
 
                         // The 16-value array is rewritten from the OpenTK matrix in row order, so
                         // the translation ends up in slots 12 to 14.
@@ -1645,16 +1657,16 @@ namespace VelroDex
                         // The centre is taken as -W along the normalised normal.
                         Vector3d center = norm * -planeVector.W;
 
-                        Vector3d axis1 = Vector3d.Cross(norm, Vector3d.UnitX).Normalized();
-                        Vector3d axis2 = Vector3d.Cross(norm, Vector3d.UnitY).Normalized();
+                        Vector3d axis1 = Vector3d.Cross(norm, Vector3d.UnitX);
+                        Vector3d axis2 = Vector3d.Cross(norm, Vector3d.UnitY);
                         if (axis1.Length == 0) {
                             axis1 = Vector3d.Cross(norm, Vector3d.UnitZ).Normalized();
-                        } else if (axis2.Length == 0) {
+                        } else if (Vector3d.Cross(axis1, axis2).Length == 0) {
                             axis2 = Vector3d.Cross(norm, Vector3d.UnitZ).Normalized();
                         }
 
-                        axis1 = center + axis1 * this.getBoundsRadius();
-                        axis2 = center + axis2 * this.getBoundsRadius();
+                        axis1 = center + axis1.Normalized() * this.getBoundsRadius();
+                        axis2 = center + axis2.Normalized() * this.getBoundsRadius();
 
                         Vector3d centroid = (center + axis1 + axis2) / 3;
                         Vector3d diff = center - centroid;
@@ -1759,7 +1771,12 @@ namespace VelroDex
                     string saveSlicePath = System.IO.Path.GetTempFileName();
                     model.SaveBMP(saveSlicePath, swModelView.FrameWidth, swModelView.FrameHeight);
 
-                    screenshotImage = (Bitmap)Bitmap.FromFile(saveSlicePath);
+                    // The copy frees the file, which is then deleted.
+                    using (Image image = Image.FromFile(saveSlicePath))
+                    {
+                        screenshotImage = new Bitmap(image);
+                    }
+                    System.IO.File.Delete(saveSlicePath);
                 }
             });
 

@@ -52,13 +52,13 @@ namespace VelroDex
             float[] dir = new float[3];
             double[] eye = new double[3];
 
-            // The direction always points from the eye back to the origin, not to the camera
-            // target, so it is just the negated eye.
+            // The direction points from the eye to the camera target (the origin without a camera).
             eye = getEYE(modDoc, m_MathUtils);
+            double[] center = getCENTER(modDoc);
 
-            dir[0] = (float)(-eye[0]);
-            dir[1] = (float)(-eye[1]);
-            dir[2] = (float)(-eye[2]);
+            dir[0] = (float)(center[0] - eye[0]);
+            dir[1] = (float)(center[1] - eye[1]);
+            dir[2] = (float)(center[2] - eye[2]);
             return dir;
         }
 

@@ -142,12 +142,14 @@ namespace VelroDex
 
                 addinkey.SetValue("Description", SWattr.Description);
                 addinkey.SetValue("Title", SWattr.Title);
+                addinkey.Close();
 
                 // The per-user startup value, 1 or 0, decides whether the add-in loads when the
                 // application starts.
                 keyname = "Software\\SolidWorks\\AddInsStartup\\{" + t.GUID.ToString() + "}";
                 Microsoft.Win32.RegistryKey addinkey2 = hkcu.CreateSubKey(keyname);
                 addinkey2.SetValue(null, Convert.ToInt32(SWattr.LoadAtStartup), Microsoft.Win32.RegistryValueKind.DWord);
+                addinkey2.Close();
             }
             catch (System.NullReferenceException nl)
             {
@@ -384,9 +386,9 @@ namespace VelroDex
         {
             if (modelDoc != null)
             {
-                // The handler is looked up but the entry stays in openDocs, so the same document
-                // is not wired again when it becomes active once more.
+                // The handler has detached itself; its entry leaves openDocs with the document.
                 DocumentEventHandler docHandler = (DocumentEventHandler)openDocs[modelDoc];
+                openDocs.Remove(modelDoc);
 
                 manager.reset();
 

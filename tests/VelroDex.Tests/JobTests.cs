@@ -92,7 +92,11 @@ namespace Tests
             using (Session s = new Session())
             {
                 PointCloudObject pc = s.cloud(0, 0, 0, 1, 1, 1);
-                s.Manager.addSlice(false).setWidth(2.5);
+                Slice first = s.Manager.addSlice(false);
+                first.setWidth(2.5);
+                // A second slice disables the first, which the user enables again: both are saved enabled.
+                s.Manager.addSlice(false);
+                first.setEnabled(true);
                 s.Manager.addClip(true, true, true).getScreenPoints().Add(new Point(3, 4));
                 s.Manager.addClipGroup().getClips().Add(new Clip(false));
                 s.Manager.getPlaneShader().Distance = 7;
@@ -103,7 +107,8 @@ namespace Tests
                 Action restored = () =>
                 {
                     Assert.Equal(pc.getFileLocation(), Assert.Single(s.Manager.getPointCloudsObjects()).getFileLocation());
-                    Assert.Equal(2.5, Assert.Single(s.Manager.getSlices()).getWidth());
+                    Assert.Equal(2.5, s.Manager.getSlices()[0].getWidth());
+                    Assert.Equal(new[] { true, true }, s.Manager.getSlices().Select(slice => slice.isEnabled()));
                     Clip clip = Assert.Single(s.Manager.getClips());
                     Assert.True(clip.getInvert());
                     Assert.Equal(new Point(3, 4), Assert.Single(clip.getScreenPoints()));
@@ -146,6 +151,8 @@ namespace Tests
                 s.Part.SketchManager.Insert3DSketch(true);
                 s.Manager.planeFromSlice();
                 Feature plane = Assert.Single(s.Part.Features);
+                // A face picked first: each selected item's own type decides.
+                s.Part.Selection.Add(new Face(0, 0, 0, 1, 0, 0, 1, 1, 0, 0, 1, 0));
                 s.Part.Selection.Add(plane);
                 s.Manager.sliceFromPlane();
                 Slice fromPlane = s.Manager.getSlices()[1];
@@ -165,6 +172,28 @@ namespace Tests
                 Assert.True(s.Manager.planeThroughPoints());
                 RefPlane fitted = (RefPlane)s.Part.Features[1].GetSpecificFeature2();
                 Assert.Equal(1, Math.Abs(fitted.Transform.ArrayData[8]), 6);
+            }
+        }
+
+        [Theory]
+        [InlineData(1, 0, 0)]
+        [InlineData(0, 1, 0)]
+        [InlineData(1, 1, 0)]
+        public void PlaneFromASliceFacingXOrYOrStandingUpright(double x, double y, double z)
+        {
+            using (Session s = new Session())
+            {
+                s.cloud(0, 0, 0, 1, 1, 1);
+                Slice slice = s.Manager.addSlice(false);
+                slice.setOrigin(new double[] { 1, 2, 3 });
+                slice.setNormal(new[] { x, y, z });
+                s.Manager.setSelectedSlice(slice);
+                s.Part.SketchManager.Insert3DSketch(true);
+                s.Manager.planeFromSlice();
+                double[] t = ((RefPlane)Assert.Single(s.Part.Features).GetSpecificFeature2()).Transform.ArrayData;
+                // The plane's own z axis is the slice normal, and it passes through the slice origin.
+                Assert.Equal(Math.Sqrt(dot(slice.getNormal(), slice.getNormal())), Math.Abs(dot(new[] { t[6], t[7], t[8] }, slice.getNormal())), 6);
+                Assert.Equal(0, dot(new[] { t[9] - 1, t[10] - 2, t[11] - 3 }, slice.getNormal()), 6);
             }
         }
 
@@ -276,7 +305,8 @@ namespace Tests
                 s.Manager.configurePlaneShader();
                 PlaneShader shader = s.Manager.getPlaneShader();
                 near(new double[] { 1, 2, 3 }, shader.Center);
-                near(new double[] { 0, 0, -1 }, shader.Direction);
+                // From the eye to the target, (1, 2, -7), made unit length.
+                near(new[] { 1 / Math.Sqrt(54), 2 / Math.Sqrt(54), -7 / Math.Sqrt(54) }, shader.Direction);
                 s.Manager.enablePlaneShader(true, false);
                 Assert.True(shader.isEnabled("0"));
                 // The shader page reads the state under the current view id.
