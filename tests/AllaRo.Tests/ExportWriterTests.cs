@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using AllaRo.api;
 using AllaRo.file;
@@ -79,6 +80,28 @@ namespace Tests
 
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(new[] { "2", "10.5 -2.25 3 -2048 255 1 2", "12 4.5 -1.75 2032 3 128 4" }, lines);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PtsWriterWritesPointDecimalsUnderCommaCulture()
+        {
+            CultureInfo before = CultureInfo.CurrentCulture;
+            string file = tempFile();
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var writer = new PTSWriter();
+                writer.setOutputFile(new FileStream(file, FileMode.Create), 2);
+                writer.writePoints(points());
+                writer.close();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
+
+            Assert.Equal("10.5 -2.25 3 -2048 255 1 2", File.ReadAllLines(file)[1]);
             File.Delete(file);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -185,6 +186,26 @@ namespace Tests
             string csv = Path.GetTempFileName();
             manager.generateReport(csv);
             Assert.Equal(-0.2, double.Parse(File.ReadAllLines(csv)[1].Split(',')[8]), 9);
+        }
+
+        [Fact]
+        public void ReportKeepsPointDecimalsUnderCommaCulture()
+        {
+            RhinoPluginManager manager = RhinoHost.open();
+            manager.loadPointCloud(RhinoHost.cloud(new[] { 1.5, 0.25, 2 }));
+            topSlice(manager, new double[] { 0, 0, 1.75 }, new double[] { 0, 0, -1 }).setWidth(1);
+            string csv = Path.GetTempFileName();
+            CultureInfo before = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                manager.generateReport(csv);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
+            Assert.Equal("1.5,0.25,2,0,0,0,128,0,-0.25", File.ReadAllLines(csv)[1]);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime;
 using AllaRo.api;
@@ -18,7 +19,7 @@ namespace AllaRo.file {
 
         public void writePoints(List<KPoint> points) {
             foreach (KPoint p in points) {
-                sw.WriteLine(p.x + " " + p.y + " " + p.z + " " + ((p.intensity & 0xFF) * 16 - 2048) + " " + ((int)p.r & 0xFF) + " " + ((int)p.g & 0xFF) + " " + ((int)p.b & 0xFF));
+                sw.WriteLine(p.x.ToString(CultureInfo.InvariantCulture) + " " + p.y.ToString(CultureInfo.InvariantCulture) + " " + p.z.ToString(CultureInfo.InvariantCulture) + " " + ((p.intensity & 0xFF) * 16 - 2048) + " " + ((int)p.r & 0xFF) + " " + ((int)p.g & 0xFF) + " " + ((int)p.b & 0xFF));
             }
         }
 

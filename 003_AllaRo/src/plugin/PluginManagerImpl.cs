@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using AllaRo.api;
@@ -790,9 +791,9 @@ namespace AllaRo.plugin
 							double y = position[j * 3 + 1];
 							double z = position[j * 3 + 2];
 							double dist = SDKUtils.pointToPlaneDistance(slice, x / scale, y / scale, z / scale, scale);
-							// Numbers are written with ToString(), so the decimal separator
-							// follows the current culture.
-							stringBuilder.AppendLine(x.ToString() + "," + y.ToString() + "," + z.ToString() + "," + rgbi[j * 5].ToString() + "," + rgbi[j * 5 + 1].ToString() + "," + rgbi[j * 5 + 2].ToString() + "," + rgbi[j * 5 + 3].ToString() + "," + rgbi[j * 5 + 4].ToString() + "," + dist.ToString());
+							// Numbers are written in the invariant culture, so the decimal separator
+							// is always a point and never adds a field.
+							stringBuilder.AppendLine(x.ToString(CultureInfo.InvariantCulture) + "," + y.ToString(CultureInfo.InvariantCulture) + "," + z.ToString(CultureInfo.InvariantCulture) + "," + rgbi[j * 5].ToString() + "," + rgbi[j * 5 + 1].ToString() + "," + rgbi[j * 5 + 2].ToString() + "," + rgbi[j * 5 + 3].ToString() + "," + rgbi[j * 5 + 4].ToString() + "," + dist.ToString(CultureInfo.InvariantCulture));
 						}
 						System.IO.File.AppendAllText(filePath, stringBuilder.ToString());
 						i += batchSize;
