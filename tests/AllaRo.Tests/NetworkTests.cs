@@ -4,6 +4,7 @@ using System.Net;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Text;
+using System.Threading;
 using AllaRo.api;
 using AllaRo.plugin;
 using Xunit;
@@ -80,6 +81,36 @@ namespace Tests
 
                 Assert.Equal("ok", pointServer.getServerStringData("info=1"));
                 Assert.Equal("/cloud?info=1", server.Targets[1]);
+            }
+        }
+
+        [Fact]
+        public void PointServerRequestsKeepTheTokenWhileTheTimerRefreshesIt()
+        {
+            int users = 0;
+            var refreshed = new ManualResetEventSlim();
+            using (var server = new LocalHttpServer(target =>
+            {
+                if (!target.Contains("?user=")) return Encoding.ASCII.GetBytes("ok");
+                if (Interlocked.Increment(ref users) == 2)
+                {
+                    Thread.Sleep(1000); // the timer's refresh, 30 s on, is answered slowly
+                    refreshed.Set();
+                }
+                return Encoding.ASCII.GetBytes("tok0123456789");
+            }))
+            using (var pointServer = new PointServer("http://127.0.0.1:" + server.Port + "/cloud"))
+            {
+                for (int i = 0; i < 3000 && !refreshed.IsSet; i++)
+                {
+                    pointServer.getServerStringData("info=1");
+                    Thread.Sleep(20);
+                }
+                Assert.True(refreshed.IsSet);
+                lock (server.Targets)
+                {
+                    Assert.All(server.Targets.Where(t => t.Contains("info=1")), t => Assert.EndsWith("&token=tok0123456789", t));
+                }
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace AllaRo.plugin
@@ -8,10 +9,11 @@ namespace AllaRo.plugin
     /// <summary>
     /// Helper class to handle input and output streams from a pointclound server
     /// </summary>
-    public class PointServer
+    public class PointServer : IDisposable
     {
         private string token = null; //used to validate user is in session
         private string url;
+        private System.Timers.Timer tokenTimeoutTimer;
 
         /// <summary>
         /// Pointserver Constructor
@@ -29,7 +31,7 @@ namespace AllaRo.plugin
             validateUser();
 
             //setup watchdog timer to account for token expiry
-            System.Timers.Timer tokenTimeoutTimer = new System.Timers.Timer();
+            tokenTimeoutTimer = new System.Timers.Timer();
             tokenTimeoutTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
             tokenTimeoutTimer.Interval = 30000; // set to 30 seconds
             tokenTimeoutTimer.Enabled = true;
@@ -44,13 +46,22 @@ namespace AllaRo.plugin
         }
 
         /// <summary>
+        /// Stops the token refresh
+        /// </summary>
+        public void Dispose()
+        {
+            tokenTimeoutTimer.Dispose();
+        }
+
+        /// <summary>
         /// Query server for string based data
         /// </summary>
         public string getServerStringData(string query)
         { 
+            WebResponse response = null;
             try
             {
-                WebResponse response = WebRequest.Create(url + "?" + applyToken(query)).GetResponse();
+                response = WebRequest.Create(url + "?" + applyToken(query)).GetResponse();
                 Stream dataStream = response.GetResponseStream();
 
                 // Open the stream using a StreamReader for easy access.
@@ -68,6 +79,13 @@ namespace AllaRo.plugin
             }
             catch (Exception)
             { 
+            }
+            finally
+            {
+                if (response != null)
+                {
+                    response.Close();
+                }
             }
 
             return "";
@@ -94,13 +112,12 @@ namespace AllaRo.plugin
                     pos += retVal;
                 }
             }
-            catch (Exception)
-            { 
+            finally
+            {
+                // Cleanup the streams and the response.
+                dataStream.Close();
+                response.Close();
             }
-
-            // Cleanup the streams and the response.
-            dataStream.Close();
-            response.Close();
 
             return buffer;
         }
@@ -108,6 +125,7 @@ namespace AllaRo.plugin
         /// <summary>
         /// Used to add token to request
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private string applyToken(string request)
         {
             if (this.token != null && this.token.Length > 0)
@@ -118,8 +136,9 @@ namespace AllaRo.plugin
         }
 
         /// <summary>
-        /// Helper method to validate user and maintain token
+        /// Helper method to validate user and maintain token; requests wait for it to finish
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void validateUser()
         {
             this.token = "";
