@@ -25,8 +25,8 @@ namespace AllaRo.api
 		
 		
 		/// <summary>
-		/// Returns true only when the online version has the same or a newer major and minor number
-		/// and differs in service pack or patch; any exception returns false.
+		/// Returns true only when the online version is newer, comparing major, minor, service pack
+		/// and patch in turn; any exception returns false.
 		/// </summary>
 		public static bool checkVersion(PluginManagerInterface pluginManager) {
 			if(!versionChecked) {
@@ -40,7 +40,7 @@ namespace AllaRo.api
 					HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create("http://www.updates.example/downloads/software.ver");
 					// A two-second timeout keeps a slow network from stalling the caller for long.
 					httpWReq.Timeout = 2000;
-					HttpWebResponse httpWResp = (HttpWebResponse)httpWReq.GetResponse();
+					using HttpWebResponse httpWResp = (HttpWebResponse)httpWReq.GetResponse();
 					Stream stream = httpWResp.GetResponseStream();
 					string resultStr = null;
 					int count = 0;
@@ -80,10 +80,8 @@ namespace AllaRo.api
 					int appPatch = 0;
 					int.TryParse(appVersionArray[3], out appPatch);
 					
-					if(liveMajorVersion >= appMajorVersion && liveMinorVersion >= appMinorVersion) {
-						if(liveSp != appSp || livePatch != appPatch) {
-							return true;
-						}
+					if(new Version(liveMajorVersion, liveMinorVersion, liveSp, livePatch) > new Version(appMajorVersion, appMinorVersion, appSp, appPatch)) {
+						return true;
 					}
 				}
 				catch(Exception) { // want to ignore if can't always connect

@@ -225,13 +225,13 @@ namespace AllaRo.plugin
         }
 
         /// <summary>
-        /// Any path containing "http" in any case is opened as a remote cloud; everything else is
+        /// Any path starting with "http" in any case is opened as a remote cloud; everything else is
         /// opened as a local file. The new cloud is appended to the shared list and returned.
         /// </summary>
         public virtual PointCloudObject loadPointCloud(string file)
         {
             PointCloudObject pco = null;
-            if (file.ToLowerInvariant().Contains("http")) {
+            if (file.ToLowerInvariant().StartsWith("http")) {
                 pco = new PointCloudObject(file, PointCloudObject.BRARELIN_TYPE);
             } else {
 
@@ -891,14 +891,14 @@ namespace AllaRo.plugin
 
 		/// <summary>
 		/// True when the project version is lower than the running version. Versions are compared
-		/// after removing the dots, so "2023.1.5" becomes 202315.
+		/// part by part, so "2023.1.5" is older than "2023.10".
 		/// </summary>
 		private bool isOlder()
 		{
 			bool result = false;
-			// Both strings must contain only digits and dots, otherwise Int64.Parse throws.
-			long me = Int64.Parse(this.getVersion().Replace(".", String.Empty));
-			if (Int64.Parse(this.PROJECT_VERSION.Replace(".", String.Empty)) < me)
+			// Both strings must be two to four numeric parts, otherwise Version.Parse throws.
+			Version me = Version.Parse(this.getVersion());
+			if (Version.Parse(this.PROJECT_VERSION) < me)
 			{
 				result = true;
 			}
