@@ -99,8 +99,8 @@ namespace Tests
                 }
                 return Encoding.ASCII.GetBytes("tok0123456789");
             }))
-            using (var pointServer = new PointServer("http://127.0.0.1:" + server.Port + "/cloud"))
             {
+                var pointServer = new PointServer("http://127.0.0.1:" + server.Port + "/cloud");
                 for (int i = 0; i < 3000 && !refreshed.IsSet; i++)
                 {
                     pointServer.getServerStringData("info=1");

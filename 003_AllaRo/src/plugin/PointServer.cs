@@ -9,11 +9,10 @@ namespace AllaRo.plugin
     /// <summary>
     /// Helper class to handle input and output streams from a pointclound server
     /// </summary>
-    public class PointServer : IDisposable
+    public class PointServer
     {
         private string token = null; //used to validate user is in session
         private string url;
-        private System.Timers.Timer tokenTimeoutTimer;
 
         /// <summary>
         /// Pointserver Constructor
@@ -31,7 +30,7 @@ namespace AllaRo.plugin
             validateUser();
 
             //setup watchdog timer to account for token expiry
-            tokenTimeoutTimer = new System.Timers.Timer();
+            System.Timers.Timer tokenTimeoutTimer = new System.Timers.Timer();
             tokenTimeoutTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
             tokenTimeoutTimer.Interval = 30000; // set to 30 seconds
             tokenTimeoutTimer.Enabled = true;
@@ -43,14 +42,6 @@ namespace AllaRo.plugin
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             validateUser();
-        }
-
-        /// <summary>
-        /// Stops the token refresh
-        /// </summary>
-        public void Dispose()
-        {
-            tokenTimeoutTimer.Dispose();
         }
 
         /// <summary>
