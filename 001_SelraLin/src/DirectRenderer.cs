@@ -253,10 +253,11 @@ namespace SelraLin
                     blobs.Add(new DataBlob());
                 }
 
-                // Blobs are never removed, so every one gets a fresh buffer and size 0. Blobs left
-                // over from a larger batch then stop the draw loop.
+                // Blobs are never removed, so every one gets a fresh buffer (the old one is
+                // disposed) and size 0. Blobs left over from a larger batch then stop the draw loop.
                 foreach (DataBlob db in blobs)
                 {
+                    db.vertexBuffer?.Dispose();
                     db.vertexBuffer = new VertexBuffer(MAX_SIZE * VERTEX_COUNT);
                     db.buffered = false;
                     db.size = 0;

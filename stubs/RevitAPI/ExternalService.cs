@@ -85,6 +85,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public void Map(int mapSizeInFloats) { }
         public void Unmap() { }
         public VertexStreamPositionColored GetVertexStreamPositionColored() => stream;
+        public void Dispose() { }
     }
 
     public class IndexBuffer
