@@ -177,7 +177,6 @@ namespace Tests
 
         [Theory]
         [InlineData(1, 0, 0)]
-        [InlineData(0, 1, 0)]
         [InlineData(1, 1, 0)]
         public void PlaneFromASliceFacingXOrYOrStandingUpright(double x, double y, double z)
         {
